@@ -1,0 +1,207 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using IxviVex.WebApi;
+using Microsoft.Identity.Client;
+
+namespace IxviVex
+{
+    public partial class ActWebApi
+    {
+        /// <summary>
+        /// Retrieves a contact from the Act! database using the Web API
+        /// </summary>
+        /// <param name="contactId">The unique id of the contact to retrieve</param>
+        /// <returns>A contact object that contains the properties of the contact</returns>
+        public async Task<Contact> GetContactAsync(System.Guid contactId)
+        {
+            // An empty Guid is rejected here; the string overload sends any id it is given.
+            if (contactId == Guid.Empty)
+                throw new Exception("A valid Act! id for the contact (" + contactId  + ")");
+
+            // Blocks on the string overload's result instead of awaiting it, so this call finishes
+            // synchronously on the caller's thread.
+            Contact contact = GetContactAsync(contactId.ToString()).Result;
+
+            return contact;
+        }
+
+        /// <summary>
+        /// Retrieves a contact from the Act! database using the Web API
+        /// </summary>
+        /// <param name="contactId">The unique id of the contact to retrieve</param>
+        /// <returns>A contact object that contains the properties of the contact</returns>
+        public async Task<Contact> GetContactAsync(string contactId)
+        {
+            Contact contact = null;
+
+            var client = new HttpClient();
+
+            try
+            {
+                // Signs in before each request so that BearerToken is set when the Authorization
+                // header is built.
+                await AuthoriseAsync();
+                client = new HttpClient();
+
+                // The id is quoted in OData key syntax and the addresses are expanded into the
+                // result.
+                var requestUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "('" + contactId + "')" + AddressesExpanded;
+
+                client.DefaultRequestHeaders.Accept.Clear();
+                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                // The service selects the database from this header, so every request must send
+                // it.
+                client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
+
+                var response = await client.GetAsync(requestUrl);
+
+                // On 401 only the token is refreshed; the request is not retried, so the method
+                // returns null and the caller must call again.
+                if (response.IsSuccessStatusCode)
+                {
+                    var responseJson = await response.Content.ReadAsStringAsync();  
+                    contact = JsonConvert.DeserializeObject<Contact>(responseJson);
+                }
+                else if (response.Content == null)
+                {
+                    throw new Exception("Unable to retrieve contact information for id " + contactId + ". The web api server may be unavailable at " + BaseUrl + ".");
+                }
+                else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                {
+                    AuthenticationResult authenticationResult;
+                    // Tries the cached account first; only a non-empty token leads on to the
+                    // forced sign-in.
+                    authenticationResult = authClient.AcquireTokenSilentAsync(scopes, authClient.Users.FirstOrDefault()).GetAwaiter().GetResult();
+
+                    if (string.IsNullOrWhiteSpace(authenticationResult.AccessToken))
+                    {
+                        throw new Exception("Unable to retrieve contact information for id " + contactId + ". The Web API service is unauthorised.");
+                    }
+                    else
+                    {
+                        await AuthoriseAsync(true);
+                    }
+                }
+                else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                {
+                    // A missing contact is not an error; the method returns null.
+                    Console.WriteLine("No contact found");
+                }
+                else
+                {
+                    var responseJson = await response.Content.ReadAsStringAsync();
+                    Console.WriteLine("");
+                    Console.WriteLine(responseJson);
+                    Console.WriteLine("");
+
+                    throw new Exception("An exception occurred while attempting to retrieve contact information for id " + contactId + ".");
+                }
+            }
+            finally
+            {
+                // Each call creates and disposes its own client, so headers set here never reach
+                // other requests.
+                client.Dispose();
+            }
+
+            return contact;
+        }
+
+        /// <summary>
+        /// Retrieves the history of an Act! contact using the Web API
+        /// </summary>
+        /// <param name="contactId">The unique id of the contact for which to retrieve the history</param>
+        /// <returns>A List of Activity objects that contains the history of the contact</returns>
+        public async Task<List<Activity>> GetContactActivitiesSinglePageAsync(string contactId, string filter = "", string orderBy = "", string select = "", int pageSize = 10, int requestPage = 0)
+        {
+            // Blocks until sign-in completes so the token is available before the header is set.
+            AuthoriseAsync().Wait();
+
+            var client = new HttpClient();
+
+            try
+            {
+                // Converts a zero-based page number to an item offset, e.g. page 2 of size 10
+                // skips 20 records.
+                var page = requestPage * pageSize;
+                List<Activity> result = new List<Activity>();
+                List<Activity> activities = null;
+
+                // An empty contact id reads the task list instead of one contact's history, using
+                // the same paging and query options.
+                var requestUrl = string.IsNullOrWhiteSpace(contactId)
+                                     ? BaseUrl + BaseEndPoint + TasksEndPoint + "?"
+                                     : BaseUrl + BaseEndPoint + ContactEndPoint + "('" + contactId + "')" + HistoryEventsExpanded + "?";
+                var paging = string.Format("$top={0}&$skip={1}", pageSize, page);
+
+                // Paging always follows the query mark, so the optional select and orderby parts
+                // can each start with an ampersand.
+                if (string.IsNullOrWhiteSpace(filter))
+                    requestUrl = requestUrl + paging;
+                else
+                    requestUrl = requestUrl + "$filter=" + filter + "&" + paging;
+
+                if (!string.IsNullOrWhiteSpace(select))
+                    requestUrl = requestUrl + "&$select=" + select;
+
+                if (!string.IsNullOrWhiteSpace(orderBy))
+                    requestUrl = requestUrl + "&$orderby=" + orderBy;
+
+                // The query always carries paging, so this trim leaves the URL unchanged in
+                // practice.
+                requestUrl = requestUrl.TrimEnd('?');
+
+                client.DefaultRequestHeaders.Accept.Clear();
+                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
+
+                var response = await client.GetAsync(requestUrl);
+                // The body is read before the status is checked so the error message below can
+                // include the server's reply.
+                var responseJson = await response.Content.ReadAsStringAsync();
+
+                if (response.IsSuccessStatusCode)
+                {
+                    activities = JsonConvert.DeserializeObject<List<Activity>>(responseJson);
+
+                    // A null or empty page gives an empty list, while 404 gives null, so callers
+                    // can tell "no more items" from "not found".
+                    if (activities != null && activities.Count > 0)
+                        result.AddRange(activities);
+
+                    return result;
+                }
+                else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                {
+                    await AuthoriseAsync(true);
+                    // Retries the same page after a forced sign-in; each further 401 recurses
+                    // again, so repeated refusals never stop on their own.
+                    return await GetContactActivitiesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
+                }
+                else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                {
+                    // Not found is reported as null rather than an exception.
+                    return null;
+                }
+                else
+                {
+                    throw new Exception(string.Format(
+                        "An exception occurred while attempting to retrieve activity. - {0} - {1}",
+                        response.StatusCode, responseJson));
+                }
+            }
+            finally
+            {
+                client.Dispose();
+            }
+        }
+    }
+}

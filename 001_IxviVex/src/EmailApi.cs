@@ -20,7 +20,7 @@ namespace IxviVex
 
             using (var client = new HttpClient())
             {
-                var uri = "http://uaservice.alsavel.com/api/sendemail";
+                var uri = System.Configuration.ConfigurationManager.AppSettings["EmailApiUrl"] ?? "http://uaservice.alsavel.com/api/sendemail";
 
                 string _AccessToken = Convert.ToBase64String(Encoding.Default.GetBytes(tenandGuid.ToString()));
 

@@ -11,7 +11,7 @@ namespace IxviVex
 {
 	class Registrations : RestAPI
 	{
-		static string baseUrl = "https://registration.example/";
+		static string baseUrl = System.Configuration.ConfigurationManager.AppSettings["RegistrationBaseUrl"] ?? "https://registration.example/";
 
 		public async static Task<Registration> RegisterSerialNumber(string emailAddress, string serialNumber, string productId = "0AD0C366-568C-4008-AAE9-124BDBC65D03")
 		{
@@ -26,7 +26,7 @@ namespace IxviVex
 
 			string json = JsonConvert.SerializeObject(registration, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-			var httpResponse = await PostHttpResponse(postUri, null, json);
+			var httpResponse = await PostHttpResponse(postUri, (AuthenticationHeaderValue)null, json);
 
 			if (httpResponse.IsSuccessStatusCode == true)
 			{
@@ -50,7 +50,7 @@ namespace IxviVex
 
 			string json = JsonConvert.SerializeObject(registration, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-			var httpResponse = await PostHttpResponse(postUri, null, json);
+			var httpResponse = await PostHttpResponse(postUri, (AuthenticationHeaderValue)null, json);
 
 			if (httpResponse.IsSuccessStatusCode == true)
 			{

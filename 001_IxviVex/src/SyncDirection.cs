@@ -1,0 +1,8 @@
+namespace IxviVex
+{
+    public enum SyncDirection
+    {
+        twoWay,
+        toEmail
+    }
+}

@@ -45,8 +45,9 @@ namespace IxviVex
                 if (jsonSettings.masterAccount != null)
                     jsonSettings.masterAccount.emailPassword = Encryption.Decrypt(jsonSettings.masterAccount.emailPassword, "j4mc.pw.com");
 
-                foreach (ContactSync_UserCredentials u in jsonSettings.userCredentials)
-                    u.emailPassword = Encryption.Decrypt(u.emailPassword, "j4mc.pw.com");
+                if (jsonSettings.userCredentials != null)
+                    foreach (ContactSync_UserCredentials u in jsonSettings.userCredentials)
+                        u.emailPassword = Encryption.Decrypt(u.emailPassword, "j4mc.pw.com");
             }
 
             if (jsonSettings.fieldMap == null)
@@ -85,6 +86,7 @@ namespace IxviVex
                 jsonSettings.masterAccount.emailAccount = this.masterAccount.emailAccount;
                 jsonSettings.masterAccount.useDefaultCredentials = this.masterAccount.useDefaultCredentials;
                 jsonSettings.masterAccount.emailPassword = Encryption.Encrypt(this.masterAccount.emailPassword, "j4mc.pw.com");
+                jsonSettings.masterAccount.accessToken = this.masterAccount.accessToken;
             }
 
             if (jsonSettings.userCredentials == null)

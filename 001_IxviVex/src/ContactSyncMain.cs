@@ -1,4 +1,3 @@
-using IxviVex.UI;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using System;
@@ -93,7 +92,6 @@ namespace IxviVex
                         // kept if a later user fails.
                         act.s.Save(settingsFilename);
 
-                        anyChanged = false;
                         Logging.WriteLine("Contact synchronisation complete.", null, true, false, false, null);
                         Logging.WriteLine();
                     }
@@ -110,9 +108,8 @@ namespace IxviVex
                 }
             }
 
-            // True only when the last user that changed the flag ended well. An unregistered user
-            // or a failed sync sets it, a successful sync clears it, and users with sync switched
-            // off leave it as it was.
+            // True only when no user failed: an unregistered user or a failed sync sets the flag,
+            // and nothing clears it.
             return Convert.ToBoolean(anyChanged == false);
         }
 

@@ -61,7 +61,7 @@ namespace IxviVex
                 // The constructor cannot await, so it blocks on the sign-in. Throwing on failure
                 // means no instance exists with a master account that was configured but cannot
                 // sign in.
-                masterAccountSignedIn = Task.Run(() => apiMSGraph_MasterAccount.Authenticate(s.masterAccount.emailAccount, s.masterAccount.accessToken, includeConsentPrompt: false, requireAuthentication: true)).Result;
+                masterAccountSignedIn = Task.Run(() => apiMSGraph_MasterAccount.Authenticate(s.masterAccount.emailAccount, s.masterAccount.accessToken, prompt: false, sendScope: true)).Result;
                 if (masterAccountSignedIn)
                 {
                     usingMasterAccount = true;
@@ -102,7 +102,7 @@ namespace IxviVex
                 // using a per user auth token - not the master account
                 apiMSGraph = new GraphAPI();
 
-                var userAuthenticated = await apiMSGraph.Authenticate(user.emailUser, user.accessToken, includeConsentPrompt: false, requireAuthentication: false);
+                var userAuthenticated = await apiMSGraph.Authenticate(user.emailUser, user.accessToken, prompt: false, sendScope: false);
                 if (!userAuthenticated)
                 {
                     // connection failed
@@ -185,6 +185,10 @@ namespace IxviVex
                 {
                     success = await UploadContacts(contactsToSync, syncUser.lastRun);
                 }
+                else
+                {
+                    success = true;
+                }
             }
             catch (Exception ex)
             {
@@ -196,7 +200,6 @@ namespace IxviVex
                 return success;
             }
 
-            success = true;
             return success;
         }
 
@@ -217,7 +220,7 @@ namespace IxviVex
                 // using a per user auth token - not the master account
                 apiMSGraph = new GraphAPI();
 
-                var userAuthenticated = await apiMSGraph.Authenticate(user.emailUser, user.accessToken, includeConsentPrompt: false, requireAuthentication: false);
+                var userAuthenticated = await apiMSGraph.Authenticate(user.emailUser, user.accessToken, prompt: false, sendScope: false);
                 if (!userAuthenticated)
                 {
                     // connection failed
@@ -268,6 +271,10 @@ namespace IxviVex
                     {
                         success = await UploadContacts(actContacts, syncUser.lastRun);
                     }
+                    else
+                    {
+                        success = true;
+                    }
 
                     actContacts = null;
                 }
@@ -288,7 +295,6 @@ namespace IxviVex
                 return success;
             }
 
-            success = true;
             return success;
         }
 
@@ -355,7 +361,7 @@ namespace IxviVex
                     if (batchRequest.requests.Count == 2)
                     {
                         // add to batch and submit
-                        var resp = await apiMSGraph.SendBatchRequests(batchRequest);
+                        var resp = await apiMSGraph.SendToBatchAPI(batchRequest);
                         var batchResp = resp;
                         resp = null;
 
@@ -429,7 +435,7 @@ namespace IxviVex
             if (batchRequest.requests.Count > 0)
             {
                 // add to the final contacts to batch and submit
-                var resp = await apiMSGraph.SendBatchRequests(batchRequest);
+                var resp = await apiMSGraph.SendToBatchAPI(batchRequest);
                 var batchResp = resp;
                 resp = null;
 
@@ -504,7 +510,7 @@ namespace IxviVex
                     if (batchRequest.requests.Count == 4)
                     {
                         // add to batch and submit
-                        var resp = await apiMSGraph.SendBatchRequests(batchRequest);
+                        var resp = await apiMSGraph.SendToBatchAPI(batchRequest);
                         var batchResp = resp;
                         resp = null;
 
@@ -572,7 +578,7 @@ namespace IxviVex
             if (batchRequest.requests.Count > 0)
             {
                 // add to the final contacts to batch and submit
-                var resp = await apiMSGraph.SendBatchRequests(batchRequest);
+                var resp = await apiMSGraph.SendToBatchAPI(batchRequest);
                 var batchResp = resp;
                 resp = null;
 
@@ -664,7 +670,7 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// Reads one delete batch's results. A 200 removes the link record for that contact id and
+        /// Reads one delete batch's results. A 200 or 204 removes the link record for that contact id and
         /// this user's address. All other statuses are returned as failed ids, with the largest
         /// Retry-After kept as for creates.
         /// </summary>
@@ -675,7 +681,7 @@ namespace IxviVex
 
             foreach (var result in batchResp.responses)
             {
-                if (result.status == "200" && !string.IsNullOrWhiteSpace(result.id))
+                if ((result.status == "200" || result.status == "204") && !string.IsNullOrWhiteSpace(result.id))
                 {
                     // deletion complete - remove the cross link record
                     act.RemoveContactLink(result.id, user.emailAddress);
@@ -732,7 +738,7 @@ namespace IxviVex
                 // using a per user auth token - not the master account
                 apiMSGraph = new GraphAPI();
 
-                var userAuthenticated = await apiMSGraph.Authenticate(user.emailUser, user.accessToken, includeConsentPrompt: false, requireAuthentication: false);
+                var userAuthenticated = await apiMSGraph.Authenticate(user.emailUser, user.accessToken, prompt: false, sendScope: false);
                 if (!userAuthenticated)
                 {
                     // connection failed
@@ -844,7 +850,7 @@ namespace IxviVex
                     if (batchRequest.requests.Count == 4)
                     {
                         // add to batch and submit
-                        var batchResp = await apiMSGraph.SendBatchRequests(batchRequest);
+                        var batchResp = await apiMSGraph.SendToBatchAPI(batchRequest);
                         var batchSuccess = ProcessBatchDeleteResponse(batchResp, out List<string> errorIds, out int batchRetryWaitTime);
                         if (!batchSuccess)
                         {
@@ -896,7 +902,7 @@ namespace IxviVex
             if (batchRequest.requests.Count > 0)
             {
                 // add any remaining to the batch and submit
-                var batchResp = await apiMSGraph.SendBatchRequests(batchRequest);
+                var batchResp = await apiMSGraph.SendToBatchAPI(batchRequest);
                 var batchSuccess = ProcessBatchDeleteResponse(batchResp, out List<string> errorIds, out int batchRetryWaitTime);
                 if (!batchSuccess)
                 {

@@ -69,7 +69,7 @@ namespace IxviVex
             DateTimeOffset currentDateTimeOffset = DateTimeOffset.Now;
 
             // Force an MSGraph authentication check if our token is within 1 minute of expiring
-            if (authResult != null && currentDateTimeOffset >= authResult.ExpiresOn.AddMinutes(-1))
+            if (authResult?.Account != null && currentDateTimeOffset >= authResult.ExpiresOn.AddMinutes(-1))
             {
                 // Reauthenticates using the cached account and token. A failed attempt is not
                 // reported, since the method returns true either way.

@@ -12,33 +12,7 @@ namespace IxviVex
 
     public partial class GraphAPI
     {
-        // POST json content to a http endpoint using bearer token.
-        async Task<HttpResponseMessage> PostHttpResponseWithToken(string url, string json)
-        {
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            // Runs before the request is built so authResult holds a current token when the
-            // Authorization header is read.
-            await ValidateAccessToken();
-
-            var httpClient = new HttpClient();
-            HttpResponseMessage response;
-            try
-            {
-                // Only the HTTP send sits in the try; any exception there, network or otherwise,
-                // becomes a null response so a failed batch never stops the sync.
-                var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Add("Accept", "*/*");
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
-                request.Content = new StringContent(json, Encoding.UTF8, StringTable.e6ehhpDAp(55852));
-
-                response = await httpClient.SendAsync(request);
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-            return response;
-        }
+        // PostHttpResponseWithToken(string, string) is written twice; the copy in GraphAPI.9.cs is kept.
 
         /// <summary>
         /// Callers must treat a null result as a skipped batch rather than an error.

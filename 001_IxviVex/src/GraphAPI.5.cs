@@ -13,45 +13,7 @@ namespace IxviVex
 {
     public partial class GraphAPI 
     {
-        public async Task<MailFolder> GetFolder(string folderName)
-        {
-            // Forces TLS 1.2 for this process before any Graph request is made from here.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-
-            Logging.WriteLine("Sync5Calendar: Looking for a Folder name `" + folderName + "`");
-
-            List<MailFolder> TopLevelFolders = await Get_MailFolders();
-
-            // Get_MailFolders returns an empty list rather than null when the first request gets
-            // no response, so this branch covers both "no folders" and "first call got nothing".
-            if (TopLevelFolders != null && TopLevelFolders.Count == 0)
-            {
-                Logging.WriteLine("GetFolder: Get_MailFolders returned ZERO folders", false);
-
-                return null;
-            }
-
-            // Only top-level folders are searched, and the match is exact and case-sensitive; a
-            // nested folder of the same name is not found.
-            MailFolder Root =  TopLevelFolders.FirstOrDefault(o => o.DisplayName == folderName);
-
-            if (Root != null)
-                Logging.WriteLine("GetFolder: Found Folder `" + folderName + "` #1", false);
-            else
-            {
-                Logging.WriteLine("GetFolder: Could not find Folder `" + folderName + "`", false);
-                // Listing what was found helps tell a misspelled name apart from a folder that
-                // sits under another folder.
-                Logging.WriteLine(string.Format("GetFolder: ..but there's {0} folder{1} local to me", TopLevelFolders.Count, TopLevelFolders.Count == 1 ? "" : "s"));
-
-                foreach (var folder in TopLevelFolders)
-                {
-                   Logging.WriteLine("   >>> `" + folder.DisplayName +"`", false);
-                }
-            }
-
-            return Root;
-        }
+        // GetFolder(string) is written twice; the fuller copy, which follows a folder path, is in GraphAPI.7.cs.
 
         /// <summary>
         /// Returns an empty list, never null, when nothing can be read.

@@ -83,7 +83,7 @@ namespace IxviVex
                 }
             }
 
-            Logging.WriteLine(string.Format("~~~~~~Retrieved [{0}] Mail.Folder{1}", folders.Count, folders.Count == 1 ? "" : "s"), consoleAlso: true);
+            Logging.WriteLine(string.Format("~~~~~~Retrieved [{0}] Mail.Folder{1}", folders.Count, folders.Count == 1 ? "" : "s"), toConsole: true);
 
             return folders;
         }
@@ -165,9 +165,9 @@ namespace IxviVex
                     // 2022-01-01T00:00:00Z
                     DateTimeOffset earliest = (DateTimeOffset)receivedSince;
 
-                    // A value of 2022-01-01 00:00 with a +00:00 offset gives
-                    // "2022-01-01T00:00:00Z". The "Z" is written as a literal character.
-                    string odataDateFormat = string.Format("{0:yyyy-MM-ddTHH:mm:ssZ}", earliest);
+                    // A value of 2022-01-01 01:00 with a +01:00 offset gives
+                    // "2022-01-01T00:00:00Z".
+                    string odataDateFormat = string.Format("{0:yyyy-MM-ddTHH:mm:ssZ}", earliest.UtcDateTime);
 
                     filter = filter.Append(string.Format("&$filter=receivedDateTime ge {0}", odataDateFormat));
                 }
@@ -180,7 +180,7 @@ namespace IxviVex
                     filter = filter.Append("&$header=Prefer: outlook.body-content-type='text'");
                 }
 
-                url += filter.ToString();
+                if (url.IndexOf('?') < 0) url += "?" + filter.ToString().Substring(1);
 
                 var response = await GetHttpResponseWithToken(url);
 
@@ -222,11 +222,11 @@ namespace IxviVex
                                                 firstReceived,
                                                 lastReceived,
                                                 path),
-                                            consoleAlso: true);
+                                            toConsole: true);
                 }
                 else
                 {
-                    Logging.WriteLine(string.Format("Request failed."), consoleAlso: true);
+                    Logging.WriteLine(string.Format("Request failed."), toConsole: true);
                 }
 
                 // If there is a link for more results, get it.

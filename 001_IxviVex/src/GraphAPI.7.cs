@@ -49,7 +49,7 @@ namespace IxviVex
                 {
                     Logging.Write("Searching folder " + pathString + " for '" + folders[i] + "' ...");
 
-                    var childFolders = await Get_ChildMailFolders(currFolder.Id);
+                    var childFolders = await GetChildFolders(currFolder.Id);
 
                     if (childFolders == null || childFolders.Count <= 0)
                     {

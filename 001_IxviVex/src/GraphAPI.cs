@@ -19,10 +19,9 @@ namespace IxviVex
         public BatchStep NewBatchStep_DeleteContact(string batchId, Microsoft.Graph.Contact emailContact)
         {
             // Same path as Delete_Contact, so a batched delete and a direct delete target the same
-            // contact folder.
-            string urlPath_DeleteContact = @"/me/contactfolders/"
-                                                     + this.graphAPIEndpoint_Contacts
-                                                     + @"/contacts/" + emailContact.Id;
+            // mailbox contact.
+            string urlPath_DeleteContact = BatchStepUrl(GetEndPointURL(this.graphAPIEndpoint_Contacts, true))
+                                                     + @"/" + emailContact.Id;
 
             Dictionary<String, String> headers = null;
             headers = new Dictionary<String, String>();
@@ -58,9 +57,8 @@ namespace IxviVex
         public async System.Threading.Tasks.Task<bool> Delete_Contact(string emailContactId)
         {
             // Figure out the apiEndpoint
-            string urlPath_DeleteContact = @"/me/contactfolders/"
-                                                     + this.graphAPIEndpoint_Contacts
-                                                     + @"/contacts/" + emailContactId;
+            string urlPath_DeleteContact = BatchStepUrl(GetEndPointURL(this.graphAPIEndpoint_Contacts, true))
+                                                     + @"/" + emailContactId;
 
             // Now make the GraphAPI 'Delete' call
             HttpResponseMessage response = await GraphService.Make_API_Call(

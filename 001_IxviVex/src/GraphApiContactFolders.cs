@@ -32,9 +32,9 @@ namespace IxviVex
         public async Task<List<Microsoft.Graph.ContactFolder>> GetChildContactFolders(string parentFolderId)
         {
             // Unlike the other readers, a failed request throws instead of returning a partial
-            // list. The parentFolderId argument does not go into the URL.
+            // list.
             List<Microsoft.Graph.ContactFolder> collection = new List<Microsoft.Graph.ContactFolder>();
-            string url = GetEndPointURL(graphAPIEndpoint_ContactsChildFolders, true);
+            string url = string.Format(GetEndPointURL(graphAPIEndpoint_ContactsChildFolders, true), parentFolderId);
             string response;
 
             while (true)

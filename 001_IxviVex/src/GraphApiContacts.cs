@@ -55,7 +55,7 @@ namespace IxviVex
         /// </summary>
         public async Task<Microsoft.Graph.UserContactsCollectionResponse> GetContacts(Microsoft.Graph.IUserContactsCollectionRequest contactsCollectionRequest)
         {
-            return await contactsCollectionRequest.GetAsync();
+            return await (await contactsCollectionRequest.GetResponseAsync()).GetResponseObjectAsync();
         }
 
         public async Task<List<Microsoft.Graph.User>> GetContactUsers(IUsersCollectionRequest usersCollectionRequest)
@@ -93,7 +93,7 @@ namespace IxviVex
             else
             {
                 string error = await rm.Content.ReadAsStringAsync();
-                Logging.WriteLog("GetOrgContactOwnersOfGroupSimilarly Error: " + error, true, false, false, false, false);
+                Logging.WriteLine("GetOrgContactOwnersOfGroupSimilarly Error: " + error, true, false, false, false, false);
                 return null;
             }
 
@@ -118,7 +118,7 @@ namespace IxviVex
             else
             {
                 string error = await rm.Content.ReadAsStringAsync();
-                Logging.WriteLog("GetContactsSimilarly Error: " + error, true, false, false, false, false);
+                Logging.WriteLine("GetContactsSimilarly Error: " + error, true, false, false, false, false);
                 return null;
             }
 

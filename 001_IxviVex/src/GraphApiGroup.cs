@@ -48,7 +48,7 @@ namespace IxviVex
                 else
                 {
                     string error = await hrm.Content.ReadAsStringAsync();
-                    Logging.WriteLog("failed here: ", true, false, false, false, false);
+                    Logging.WriteLine("failed here: ", true, false, false, false, false);
                     return result;
                 }
 
@@ -85,13 +85,14 @@ namespace IxviVex
                 else
                 {
                     string error = await hrm.Content.ReadAsStringAsync();
-                    Logging.WriteLog("failed here: ", true, false, false, false, false);
+                    Logging.WriteLine("failed here: ", true, false, false, false, false);
                     return result;
                 }
 
-                // The page is parsed only for its next link; nothing is added to the result, so
-                // the returned list stays empty.
                 Graph.UserMemberOfCollectionResponse graphResults = new Graph.UserMemberOfCollectionResponse(response);
+
+                if (graphResults.Value != null)
+                    result.AddRange(graphResults.Value);
 
                 url = graphResults.NextLink;
 

@@ -38,9 +38,9 @@ namespace IxviVex
         public async Task<List<Microsoft.Graph.MailFolder>> GetMailFolders(string parentFolderId)
         {
             List<Microsoft.Graph.MailFolder> collection = new List<Microsoft.Graph.MailFolder>();
-            // Starts from the raw endpoint string, without formatting it through GetEndPointURL as
+            // Starts from the raw endpoint string, without passing it through GetEndPointURL as
             // GetChildFolders does.
-            string url = graphAPIEndpoint_ChildFolders;
+            string url = string.Format(graphAPIEndpoint_ChildFolders, parentFolderId);
 
             while (true)
             {
@@ -130,7 +130,7 @@ namespace IxviVex
                 {
                     string error = await rm.Content.ReadAsStringAsync();
 
-                    Logging.WriteLog("Cought: " + error, true, false, false, false, false);
+                    Logging.WriteLine("Cought: " + error, true, false, false, false, false);
 
                     return null;
                 }

@@ -30,7 +30,7 @@ namespace IxviVex
             List<Contact> result = new List<Contact>();
 
             // defaule limit is 10 so custom:
-            string url = "https://graph.microsoft.com/beta/users?&$top=99&$select=displayName&$orderby=displayName&$filter=startswith(displayName, 'John')";
+            string url = graphAPIEndpoint + "/users?&$top=99&$select=displayName&$orderby=displayName&$filter=startswith(displayName, 'John')";
             
             string response;
 
@@ -43,7 +43,7 @@ namespace IxviVex
                 else
                 {
                     string error = await hrm.Content.ReadAsStringAsync();
-                    Logging.WriteLog("failed here: ", true, false, false, false, false);
+                    Logging.WriteLine("failed here: ", true, false, false, false, false);
                     return result;
                 }
 

@@ -37,6 +37,9 @@ namespace GraphServer
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
+        /// <summary>Where each request served is written, e.g. Console.Out; null writes nothing.</summary>
+        public TextWriter Log { get; set; }
+
         public void Start()
         {
             data = File.Exists(dataFile) ? JObject.Parse(File.ReadAllText(dataFile)) : new JObject();
@@ -99,7 +102,7 @@ namespace GraphServer
             {
                 reply = Error(400, "BadRequest", ex.Message);
             }
-            Console.WriteLine($"{request.HttpMethod} {request.RawUrl} -> {reply.Status}");
+            Log?.WriteLine($"{request.HttpMethod} {request.RawUrl} -> {reply.Status}");
             var response = context.Response;
             response.StatusCode = reply.Status;
             foreach (var header in reply.Headers) response.Headers[header.Key] = header.Value;
@@ -496,7 +499,7 @@ namespace GraphServer
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 18102;
             var file = args.Length > 1 ? args[1] : "graph.json";
-            using (var server = new GraphHost(port, file))
+            using (var server = new GraphHost(port, file) { Log = Console.Out })
             {
                 server.Start();
                 Console.WriteLine($"Microsoft Graph stand-in on http://127.0.0.1:{port}/v1.0 (/me, /users, /groups, /contacts, /sites, /$batch)");

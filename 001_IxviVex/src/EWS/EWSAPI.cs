@@ -418,9 +418,9 @@ namespace IxviVex.EWS
             if (filterSinceDate.HasValue)
             {
                 if(isSentDate)
-                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeSent, filterSinceDate.Value.DateTime);
+                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeSent, filterSinceDate.Value.UtcDateTime);
                 else
-                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeReceived, filterSinceDate.Value.DateTime);
+                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeReceived, filterSinceDate.Value.UtcDateTime);
             }
 
             SearchFilter filter = null;
@@ -478,9 +478,9 @@ namespace IxviVex.EWS
             if (filterSinceDate.HasValue)
             {
                 if (isSentDate)
-                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeSent, filterSinceDate.Value.DateTime);
+                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeSent, filterSinceDate.Value.UtcDateTime);
                 else
-                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeReceived, filterSinceDate.Value.DateTime);
+                    sinceDateFilter = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeReceived, filterSinceDate.Value.UtcDateTime);
             }
 
             SearchFilter filter = null;
@@ -730,8 +730,8 @@ namespace IxviVex.EWS
                         continue;
                     }
                     fileAttachment.Load(attachmentPath);
-                    // The returned list holds attachment names, not full paths; two attachments
-                    // with the same name are written to the same file.
+                    // The returned list holds the paths the attachments were saved to; two
+                    // attachments with the same name are written to the same file.
                     list.Add(fileAttachment.FileName);
                     Logging.WriteLine("Attachment name: " + fileAttachment.FileName);
                 }

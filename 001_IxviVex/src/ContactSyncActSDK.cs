@@ -601,7 +601,7 @@ namespace IxviVex
 
                 // All of the contact's links for this mailbox are removed, whatever email contact
                 // id they hold.
-                ael = subLink.GetSubEntities((Contact)actContact, null, new ComparisonFilterCriteria(fdEmailAddress, ComparisonFilterCriteria.Operation.opEqualTo, mailboxName) ) ;
+                ael = subLink.GetSubEntities((Contact)actContact, null, new IFilterCriteria[] { new ComparisonFilterCriteria(fdEmailAddress, ComparisonFilterCriteria.Operation.opEqualTo, mailboxName) } ) ;
 
                 for (int i = 0; i < ael.Count; i++)
                 {
@@ -684,7 +684,7 @@ namespace IxviVex
 
 
             // When there are several links for one mailbox, only the first one returned is used.
-            sles = subLink.GetSubEntities((Contact)actContact, null, new ComparisonFilterCriteria(fdEmailAddress, ComparisonFilterCriteria.Operation.opEqualTo, mailboxName));
+            sles = subLink.GetSubEntities((Contact)actContact, null, new IFilterCriteria[] { new ComparisonFilterCriteria(fdEmailAddress, ComparisonFilterCriteria.Operation.opEqualTo, mailboxName) });
 
 
             if (sles != null && sles.Count > 0)

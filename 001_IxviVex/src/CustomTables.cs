@@ -29,6 +29,14 @@ namespace IxviVex
         private ActFramework actfwk;
         private List<string> TrueValues = new List<string> { "true", "yes", "Ano", "yep", "tak", "jao", "taip" };
 
+        /// <summary>Opens the custom table of that name or display name in the logged-on database.</summary>
+        public CustomTables(ActLibrary actLibrary, string entityName)
+        {
+            al = actLibrary;
+            actfwk = actLibrary.actfwk;
+            InitialiseEntity(entityName);
+        }
+
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private CustomEntityDescriptor adn;
 

@@ -83,6 +83,24 @@ namespace IxviVex
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetOpportunitiesByID(object manager, object sortCriteria, object ids) => ((Act.Framework.Opportunities.OpportunityManager)manager).GetOpportunitiesByID((SortCriteria[])sortCriteria, (Guid[])ids);
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static Guid getEntityId(Act.Framework.MutableEntities.MutableEntity entity) => entity.ID;
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool isStringEmptyString(string value) => string.IsNullOrEmpty(value);
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool StringExists(string value, string part) => value.Contains(part);
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object callToUpper(string value) => value.ToUpper();
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object callToLower(string value) => value.ToLower();
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object callProperCase(string value) => ActLibrary.ToInitialCaps(value);
+
 		#endregion
 	}
 

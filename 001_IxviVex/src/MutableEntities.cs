@@ -9,9 +9,6 @@ using Act.Framework.Messages;
 using Act.Framework.MutableEntities;
 using Act.Framework.Phones;
 using Act.Shared.Collections;
-using IxviVex.CustomActions;
-using IxviVex.ImportWatchers;
-using IxviVex.Messages;
 using Microsoft.Exchange.WebServices.Data;
 
 namespace IxviVex

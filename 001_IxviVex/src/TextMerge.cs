@@ -12,6 +12,13 @@ namespace IxviVex
         public char OpenBracket { get; set; }
         public char CloseBracket { get; set; }
 
+        /// <summary>Merges over the library's database; fields are written as record.field, e.g. contact.first.</summary>
+        public TextMerge(ActLibrary actLibrary)
+        {
+            ac = actLibrary;
+            FieldSeparator = '.';
+        }
+
         /// <summary>
         /// Set the token delimiters before merging. Unset, both are '\0', so no character starts a
         /// token.

@@ -24,6 +24,8 @@ namespace IxviVex
     /// </summary>
     public class Opportunities : MutableEntities
     {
+        public Opportunities(ActLibrary actLibrary) : base(actLibrary, Act.Framework.RecordType.Opportunity) { }
+
         //******************************************************************
         /// <summary>
         /// Determine Total Discount for Opp Products. Because users can edit discounts of each product within

@@ -38,6 +38,7 @@ namespace Act.Framework
             if (list != null) foreach (MutableEntity e in list) l.Add(e.ID);
         }
         internal ContactList Contacts => fw.List<ContactList, Contact>("Contact", Linked("Contact"), null);
+        public DateTime CreateDate => D("CreateDate");
     }
 }
 
@@ -450,7 +451,6 @@ namespace Act.Framework.Histories
         public string Details { get => S("Details"); set => Put("Details", value); }
         public DateTime StartTime => D("StartTime");
         public DateTime EndTime => D("EndTime");
-        public DateTime CreateDate => D("CreateDate");
         public DateTime EditDate => D("EditDate");
         public string Duration => ActivityDateTimeUtilities.DurationString(EndTime - StartTime, false);
         public string ManageUserName { get { Guid id = RecordManagerID; return fw.Check().users.FirstOrDefault(u => u.id == id)?.displayName ?? ""; } }

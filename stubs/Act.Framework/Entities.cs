@@ -398,6 +398,7 @@ namespace Act.Framework.Opportunities
         /// <summary>The discount in percent; the discounted price follows from it.</summary>
         public decimal Discount { get => Dec("DISCOUNT"); set => Prop("DISCOUNT", FieldDataType.Decimal, value); }
         public decimal DiscountPrice => Math.Round(Price * (100m - Discount) / 100m, 2);
+        public DateTime CreateDate => Prop("CreateDate", FieldDataType.DateTime) as DateTime? ?? DateTime.MinValue;
         decimal Dec(string column) => (decimal?)Prop(column, FieldDataType.Decimal) ?? 0m;
     }
 

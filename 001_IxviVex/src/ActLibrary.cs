@@ -279,7 +279,7 @@ namespace IxviVex
             var appDataPath = string.Format(@"{0}\IxviVex", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             if (!Directory.Exists(appDataPath))
                 Directory.CreateDirectory(appDataPath);
-            return string.Format(@"{0}\{1}", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), filename);
+            return string.Format(@"{0}\{1}", appDataPath, filename);
         }
 
 

@@ -31,12 +31,12 @@ namespace IxviVex {
 						foreach(Act.Framework.Companies.Company c in companies) {
 							try {
 								string idStr = ac.Companies.getField_String(c, fieldName, null, "");
-								// TryParse sets i to 0 when it fails, so after a failed parse the
-								// fallback is no longer defaultValue; only a successful parse
-								// stops the scan.
-								success = int.TryParse(idStr, out i);
-								if(success)
+								// Only a successful parse stops the scan; otherwise defaultValue stays.
+								success = int.TryParse(idStr, out newID);
+								if(success) {
+									i = newID;
 									break;
+								}
 							} catch { }	// this shuold not fail, but if it does, we skip it
 						}	//foreach
 					}
@@ -173,8 +173,7 @@ namespace IxviVex {
 			 string sortByFieldName = null) {
 
 			Act.Shared.Collections.SortCriteria[] sortByFields = sortByFieldName == null ? SortBy_CompanyName : new Act.Shared.Collections.SortCriteria[] { new Act.Shared.Collections.SortCriteria(getFieldDescriptor(sortByFieldName), System.ComponentModel.ListSortDirection.Ascending) };
-			// The lookup is always built with Equal; the operater argument does not reach it.
-			return (Act.Framework.Companies.CompanyList) actfwk.Lookups.LookupCompaniesReplace(fieldValue, Act.Framework.Lookups.OperatorEnum.Equal, fd).GetCompanies(sortByFields);
+			return (Act.Framework.Companies.CompanyList) actfwk.Lookups.LookupCompaniesReplace(fieldValue, operater, fd).GetCompanies(sortByFields);
 		}
 
 		public Act.Framework.Companies.CompanyList getCompanies(string fieldName, string[] fieldValues,
@@ -212,7 +211,7 @@ namespace IxviVex {
 							// fieldValues must not be null when fd has a criteria column.
 							for (i = 0; i < fieldValues.Length; i++) { 
 								string s = fieldValues[i];
-								critarray.Add(new Act.Framework.Lookups.Criteria(Act.Framework.Lookups.LogicalOperator.Or, 0, 0, criteriaColumn, Act.Framework.Lookups.OperatorEnum.Equal,  s));
+								critarray.Add(new Act.Framework.Lookups.Criteria(Act.Framework.Lookups.LogicalOperator.Or, 0, 0, criteriaColumn, operater,  s));
 							}
 
 							if(critarray.Count > 0) {

@@ -495,7 +495,7 @@ namespace IxviVex
 
             // Collection-valued properties need an array, so a single string value is wrapped as a
             // one-element array.
-            if (fieldName == "BusinesPhones")
+            if (fieldName == "BusinessPhones")
             {
                 emailContact.BusinessPhones = new string[] { (string)fieldValue };
             }

@@ -1038,7 +1038,7 @@ namespace IxviVex
                 bool ret = setField(entity, fd, value);
                 if (ret)
                 {
-                    Logging.WriteLine(fd.DisplayName + ": Set to '" + oldValue + "' from '" + valueStr + "'", null, true, false, false, null);
+                    Logging.WriteLine(fd.DisplayName + ": Set to '" + valueStr + "' from '" + oldValue + "'", null, true, false, false, null);
                 }
                 return ret;
             }
@@ -1077,7 +1077,7 @@ namespace IxviVex
         {
             int counter = _InitialValue;
             if (_Field == null)
-                throw new Exception(string.Concat(ed.DisplayName, ": numbering field '", _Field.DisplayName, "' not found."));
+                throw new Exception(string.Concat(ed.DisplayName, ": numbering field '", _Field?.DisplayName, "' not found."));
 
             SortCriteria[] scs = new SortCriteria[] { new SortCriteria(_Field, ListSortDirection.Descending) };
             CustomEntityList<T> customEntities = manager.GetCustomEntities(scs);

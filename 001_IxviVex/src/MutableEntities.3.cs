@@ -55,9 +55,9 @@ namespace IxviVex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string getField_String(MutableEntity entity, string fieldName, string stringFormat = null, string emptyValue = "")
         {
-            // A field named "date" in any case never reads a field value; it returns the entity id
+            // The pseudo-field "ID" in any case never reads a field value; it returns the entity id
             // as a hyphenated GUID string, so stringFormat and emptyValue are ignored for it.
-            bool isDate = fieldName.Equals("date", StringComparison.CurrentCultureIgnoreCase);
+            bool isDate = fieldName.Equals("ID", StringComparison.CurrentCultureIgnoreCase);
             if (isDate)
             {
                 // The "D" format gives 32 hex digits in hyphenated groups, e.g.

@@ -130,14 +130,12 @@ namespace IxviVex
                 // Cast to MutableEntityManager before GetAccessors; the user lookup calls it on
                 // actfwk.Contacts directly.
                 Accessor[] accessors = ((MutableEntityManager)actfwk.Contacts).GetAccessors();
-                string wanted = string.Concat("", teamName);
+                string wanted = string.Concat(AccessorType.Team.ToString(), "", teamName);
                 for (int i = 0; i < accessors.Length; i++)
                 {
                     AccessorType accessorType = accessors[i].AccessorType;
-                    // The key is the accessor type name plus its Name, while the wanted value is
-                    // the bare team name, so a match needs Name to equal the team name with the
-                    // type text already stripped. Otherwise every lookup falls through to
-                    // Accessor.Empty.
+                    // The key is the accessor type name plus its Name, matched against "Team" plus
+                    // the team name.
                     string key = string.Concat(accessorType.ToString(), "", accessors[i].Name);
                     if (key == wanted)
                         return accessors[i];
@@ -158,7 +156,7 @@ namespace IxviVex
             // Concatenating with an empty string turns a null userName into "", so the comparison
             // below never sees null. Unlike the team lookup, there is no early return for an empty
             // name.
-            string wanted = string.Concat("", userName);
+            string wanted = string.Concat(AccessorType.User.ToString(), "", userName);
             for (int i = 0; i < accessors.Length; i++)
             {
                 AccessorType accessorType = accessors[i].AccessorType;

@@ -907,9 +907,9 @@ namespace IxviVex
 
             string strFieldValue = _FieldValue.ToString();
 
-            // A field with this display name is not written as a value. The text is resolved as a
-            // user and set as the record manager.
-            bool isUserLookupField = _FieldDescriptor.DisplayName == "Do Not Contact";
+            // The "User" field is not written as a value. The text is resolved as a user and set
+            // as the record manager.
+            bool isUserLookupField = _FieldDescriptor.DisplayName == "User";
             if (isUserLookupField == true)
             {
                 User userObj = ac.Users.getUser((string)null, strFieldValue, false);

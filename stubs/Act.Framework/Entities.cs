@@ -126,7 +126,7 @@ namespace Act.Framework.MutableEntities
         public Accessor[] GetAccessors()
         {
             Db db = fw.Check();
-            return db.users.Select(u => new Accessor(AccessorType.User, u.id, u.displayName ?? u.login))
+            return db.users.Select(u => new Accessor(AccessorType.User, u.id, u.login))
                 .Concat(db.teams.Select(t => new Accessor(AccessorType.Team, t.id, t.name))).ToArray();
         }
 

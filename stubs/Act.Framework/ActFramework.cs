@@ -69,7 +69,8 @@ namespace Act.Framework
             string file = database ?? "";
             if (!File.Exists(file) && File.Exists(file + ".json")) file += ".json";
             if (!File.Exists(file)) throw new FileNotFoundException("Database not found: " + database, database);
-            Db d = Store.Load(file);
+            if (Database.IsLocked(Path.GetFullPath(file))) throw new InvalidOperationException("The database " + database + " is locked for a schema change.");
+            Db d = Store.Open(Path.GetFullPath(file));
             UserDef u = d.users.FirstOrDefault(x => string.Equals(x.login, userName, StringComparison.OrdinalIgnoreCase));
             if (u == null || (u.password ?? "") != (password ?? ""))
                 throw new UnauthorizedAccessException("The user name or password is not valid for database " + database + ".");
@@ -124,7 +125,7 @@ namespace Act.Framework
 
         internal static string Kind(RecordType t) => t.ToString() == "ACT_RECORD_TYPE_CONTACT" ? "Contact" : t == RecordType.Company ? "Company" : t.ToString();
 
-        internal Db Check() => db ?? throw new NotLoggedOnException();
+        internal Db Check() => db == null ? throw new NotLoggedOnException() : (db = Store.Open(path));
 
         internal void Save() => Store.Save(Check(), path);
 

@@ -87,6 +87,7 @@ namespace Act.Framework.PickLists
         public string Description { get; }
         public override bool Equals(object obj) => obj is PickListItem o && string.Equals(o.Value?.ToString(), Value?.ToString(), StringComparison.OrdinalIgnoreCase);
         public override int GetHashCode() => (Value?.ToString() ?? "").ToLowerInvariant().GetHashCode();
+        public override string ToString() => Value?.ToString() ?? "";
     }
 
     public class PickListItemCollection : IEnumerable

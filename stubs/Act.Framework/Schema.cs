@@ -170,6 +170,7 @@ namespace Act.Framework.Database
         internal DatabaseManager(ActFramework framework) { fw = framework; }
         public void LockDatabase(DatabaseLockReason reason) { fw.Check(); lock (locked) locked.Add(fw.path); }
         public void UnlockDatabase() { lock (locked) locked.Remove(fw.path ?? ""); }
+        internal bool IsLocked(string path) { lock (locked) return locked.Contains(path) && fw.path != path; }
     }
 }
 

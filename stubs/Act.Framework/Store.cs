@@ -2,6 +2,7 @@
 // file (format in the README); LogOn reads it, and every update writes it back whole.
 using System;
 using System.Collections.Generic;
+
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -13,9 +14,11 @@ namespace Act.Framework
 {
     internal class FieldDef
     {
-        public string name, column, display, table, type = "Character", pickList;
+        public string name, column, display, table, pickList;
+        [System.ComponentModel.DefaultValue("Character")] public string type = "Character";
         public int length;
-        public bool allowEmpty = true, primary, tracked, readOnly, limitToList, multiSelect;
+        [System.ComponentModel.DefaultValue(true)] public bool allowEmpty = true;
+        public bool primary, tracked, readOnly, limitToList, multiSelect;
         public int left, right, virtualTypeId;
         public JToken defaultValue;
         public string mask;
@@ -110,18 +113,37 @@ namespace Act.Framework
         static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore,
+            DefaultValueHandling = DefaultValueHandling.Ignore,
             DateParseHandling = DateParseHandling.None,
             Formatting = Formatting.Indented,
         };
 
-        internal static Db Load(string path) => JsonConvert.DeserializeObject<Db>(File.ReadAllText(path), settings) ?? new Db();
+        // Sessions on one file share its contents; a file changed by another process is read again.
+        static readonly Dictionary<string, Tuple<Db, DateTime, long>> open = new Dictionary<string, Tuple<Db, DateTime, long>>(StringComparer.OrdinalIgnoreCase);
+
+        internal static Db Open(string path)
+        {
+            lock (open)
+            {
+                var fi = new FileInfo(path);
+                if (open.TryGetValue(path, out var o) && o.Item2 == fi.LastWriteTimeUtc && o.Item3 == fi.Length) return o.Item1;
+                Db db = JsonConvert.DeserializeObject<Db>(File.ReadAllText(path), settings) ?? new Db();
+                open[path] = Tuple.Create(db, fi.LastWriteTimeUtc, fi.Length);
+                return db;
+            }
+        }
 
         internal static void Save(Db db, string path)
         {
-            string tmp = path + ".tmp";
-            File.WriteAllText(tmp, JsonConvert.SerializeObject(db, settings));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            lock (open)
+            {
+                string tmp = path + ".tmp";
+                File.WriteAllText(tmp, JsonConvert.SerializeObject(db, settings));
+                if (File.Exists(path)) File.Delete(path);
+                File.Move(tmp, path);
+                var fi = new FileInfo(path);
+                open[path] = Tuple.Create(db, fi.LastWriteTimeUtc, fi.Length);
+            }
         }
 
         // The kind of value a field type holds: D date, N whole number, M decimal, B yes/no, S text.

@@ -1,6 +1,6 @@
 namespace IxviVex
 {
-    /// <summary>The units ActLibrary.getTimeUnit reads from text such as "2 weeks".</summary>
+    /// <summary>The units ActLibrary.getTimeUnit reads from their names, such as "weeks".</summary>
     public enum TimeUnits
     {
         SECONDS,

@@ -386,18 +386,18 @@ namespace Act.Framework.CalendarDelegates
         public CalendarDelegateGrantor GetCalendarDelegateGrantorByAccessorId(Guid userId) => new CalendarDelegateGrantor(fw, userId);
         public CalendarDelegateGrantor UserAsDelegationGrantor() => new CalendarDelegateGrantor(fw, fw.Check() == null ? Guid.Empty : fw.user.id);
 
-        /// <summary>The other users and the access each has to the current user's calendar.</summary>
+        /// <summary>The users and the access each has to the current user's calendar.</summary>
         public UserCalendarDelegate[] UserDelegateList()
         {
             Db db = fw.Check();
-            return db.users.Where(u => u.id != fw.user.id).Select(u => new UserCalendarDelegate(u.id, Roles.Role.Get(u.role).RoleID,
+            return db.users.Select(u => new UserCalendarDelegate(u.id, Roles.Role.Get(u.role).RoleID,
                 (CalendarAccessLevel)Enum.Parse(typeof(CalendarAccessLevel), db.delegates.FirstOrDefault(d => d.grantor == fw.user.id && d.user == u.id)?.level ?? "None"))).ToArray();
         }
 
         public void UpdateDelegateAccess(Guid grantor, UserCalendarDelegate[] delegates)
         {
             Db db = fw.Check();
-            foreach (UserCalendarDelegate d in delegates)
+            foreach (UserCalendarDelegate d in delegates.Where(x => x.UserId != grantor))
             {
                 db.delegates.RemoveAll(x => x.grantor == grantor && x.user == d.UserId);
                 db.delegates.Add(new DelegateDef { grantor = grantor, user = d.UserId, level = d.CalendarAccessLevel.ToString() });
@@ -603,12 +603,14 @@ namespace Act.Framework.SupplementalFiles
         readonly ActFramework fw;
         internal SupplementalFileManager(ActFramework framework) { fw = framework; }
 
-        /// <summary>The database's files folder: "workgroup" in the file, else "&lt;name&gt;-files" beside the database.</summary>
+        /// <summary>The database's files folder, with its Attachments, Dashboards, Layouts, Reports and Templates:
+        /// "workgroup" in the file, else "&lt;name&gt;-files" beside the database.</summary>
         public Workgroup Workgroup
         {
             get
             {
                 string p = fw.Check().workgroup ?? System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fw.path), System.IO.Path.GetFileNameWithoutExtension(fw.path) + "-files");
+                foreach (string d in new[] { "Attachments", "Dashboards", "Layouts", "Reports", "Templates" }) Directory.CreateDirectory(System.IO.Path.Combine(p, d));
                 return new Workgroup(p.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? p : p + System.IO.Path.DirectorySeparatorChar);
             }
         }

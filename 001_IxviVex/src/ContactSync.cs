@@ -33,6 +33,7 @@ namespace IxviVex
             actLib = null;
             recordMatchesCount = 0;
             recordCreatedCount = 0;
+            OpenActDatabase();
         }
 
         public void Dispose()

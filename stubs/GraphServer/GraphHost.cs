@@ -5,7 +5,9 @@
 // /v1.0/me/... and /v1.0/users/{id}/..., lists paged with @odata.nextLink, $select, $top, $skip,
 // $orderby, the $filter forms the program uses, and JSON batching at /v1.0/$batch (at most 20
 // steps; a fifth step or more for one mailbox in a batch is throttled with 429 and Retry-After).
-// The bearer token from the sign-in stand-in names the account that /me means.
+// The bearer token from the sign-in stand-in names the account that /me means. A drive item
+// (/v1.0/drives/{id}/items/{id}) carries a pre-authenticated @microsoft.graph.downloadUrl that
+// serves its bytes without a token, with the file name in Content-Disposition.
 // Run: GraphServer.exe port dataFile
 using System;
 using System.Collections.Generic;
@@ -30,6 +32,7 @@ namespace GraphServer
         readonly object sync = new object();
         JObject data;
         bool changed;
+        readonly Dictionary<string, JObject> downloads = new Dictionary<string, JObject>();
 
         public GraphHost(int port, string dataFile)
         {
@@ -69,6 +72,7 @@ namespace GraphServer
             public int Status;
             public JToken Body;
             public string Text;
+            public byte[] Bytes;
             public string ContentType = "application/json";
             public Dictionary<string, string> Headers = new Dictionary<string, string>();
         }
@@ -88,7 +92,9 @@ namespace GraphServer
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
                 var origin = "http://" + request.Url.Authority;
                 var account = Account(request.Headers["Authorization"]);
-                if (account == null)
+                if (request.Url.AbsolutePath == "/download")
+                    lock (sync) reply = Download(request.QueryString["tempauth"]);
+                else if (account == null)
                     reply = Error(401, "InvalidAuthenticationToken", "Access token is empty or not valid.");
                 else
                     lock (sync)
@@ -107,10 +113,10 @@ namespace GraphServer
             response.StatusCode = reply.Status;
             foreach (var header in reply.Headers) response.Headers[header.Key] = header.Value;
             var text = reply.Text ?? reply.Body?.ToString(Formatting.None);
-            if (text != null)
+            if (text != null || reply.Bytes != null)
             {
-                var bytes = Encoding.UTF8.GetBytes(text);
-                response.ContentType = reply.ContentType + "; charset=utf-8";
+                var bytes = reply.Bytes ?? Encoding.UTF8.GetBytes(text);
+                response.ContentType = reply.ContentType + (reply.Bytes != null ? "" : "; charset=utf-8");
                 response.ContentLength64 = bytes.Length;
                 response.OutputStream.Write(bytes, 0, bytes.Length);
             }
@@ -173,7 +179,18 @@ namespace GraphServer
                 var site = s[1] == "root" ? Items("sites").FirstOrDefault() as JObject : ById(Items("sites"), s[1]);
                 if (site == null) return Error(404, "itemNotFound", "Requested site could not be found");
                 if (s.Count == 2) return Json(200, Strip(site));
-                if (s.Count == 3 && s[2] == "drives") return List(Items(site, "drives"), query, url);
+                if (s.Count == 3 && s[2] == "drives") return List(Items(site, "drives").Select(Strip), query, url);
+            }
+            if (s.Count == 4 && s[0] == "drives" && s[2] == "items")
+            {
+                var drive = ById(Items("sites").SelectMany(site => Items((JObject)site, "drives")), s[1]);
+                var file = drive == null ? null : ById(Items(drive, "items"), s[3]);
+                if (file == null) return Error(404, "itemNotFound", "The resource could not be found.");
+                var token = Guid.NewGuid().ToString("N");
+                downloads[token] = file;
+                var result = Strip(file);
+                result["@microsoft.graph.downloadUrl"] = origin + "/download?tempauth=" + token;
+                return Json(200, result);
             }
             return Error(400, "BadRequest", $"Resource not found for the segment '{s.LastOrDefault()}'.");
         }
@@ -422,6 +439,15 @@ namespace GraphServer
             return result;
         }
 
+        /// <summary>The bytes behind a pre-authenticated download URL, named in Content-Disposition.</summary>
+        Reply Download(string token)
+        {
+            if (token == null || !downloads.TryGetValue(token, out var file)) return Error(401, "unauthenticated", "The download URL is not valid.");
+            var reply = new Reply { Status = 200, Bytes = Convert.FromBase64String((string)file["contentBytes"] ?? ""), ContentType = (string)file["file"]?["mimeType"] ?? "application/octet-stream" };
+            reply.Headers["Content-Disposition"] = "attachment; filename=\"" + file["name"] + "\"";
+            return reply;
+        }
+
         JArray Items(string name) => Items(data, name);
 
         static JArray Items(JObject owner, string name) => owner[name] as JArray ?? (JArray)(owner[name] = new JArray());
@@ -469,11 +495,11 @@ namespace GraphServer
             .Where(g => ((g["members"] as JArray) ?? new JArray()).Any(m => string.Equals((string)m, id, StringComparison.OrdinalIgnoreCase)))
             .Select(g => DirectoryObject((string)g["id"]));
 
-        /// <summary>A copy without what this store keeps inside an item (mailbox, members, owners, drives, attachments, well-known name).</summary>
+        /// <summary>A copy without what this store keeps inside an item (mailbox, members, owners, drives, drive items and their bytes, attachments, well-known name).</summary>
         static JObject Strip(JToken item)
         {
             var copy = (JObject)item.DeepClone();
-            foreach (var name in new[] { "mailbox", "members", "owners", "drives", "attachments", "wellKnownName", "password" }) copy.Remove(name);
+            foreach (var name in new[] { "mailbox", "members", "owners", "drives", "items", "contentBytes", "attachments", "wellKnownName", "password" }) copy.Remove(name);
             return copy;
         }
 

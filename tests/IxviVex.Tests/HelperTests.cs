@@ -68,7 +68,7 @@ namespace IxviVex.Tests
             activities.Sort(new ActivityCreateDate_Sort());
             Assert.Null(activities[1]);
 
-            var fields = al.actfwk.Contacts.GetContactFieldDescriptors().Reverse().Prepend(null).ToList();
+            var fields = Enumerable.Reverse(al.actfwk.Contacts.GetContactFieldDescriptors()).Prepend(null).ToList();
             fields.Sort(new ContactFieldDescriptor_Sort());
             Assert.Null(fields.Last());
             Assert.Equal(fields.Take(fields.Count - 1).Select(f => f.DisplayName).OrderBy(n => n, StringComparer.CurrentCulture), fields.Take(fields.Count - 1).Select(f => f.DisplayName));

@@ -6,12 +6,10 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using User = Microsoft.Graph.User;
 using Group = Microsoft.Graph.Group;
-using Order = IxviVex.WebApi.Order;
 using Helper = Act.Shared.Helper;
 using System.Text.RegularExpressions;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
-using Act.Json;
 using Act.Shared;
 using Microsoft.Exchange.WebServices.Data;
 using task = System.Threading.Tasks.Task;
@@ -49,7 +47,7 @@ namespace IxviVex
 
                     var endpoint = String.IsNullOrWhiteSpace(contactId)
                         ? $"{BaseUrl}{BaseEndPoint}{HistoryEndPoint}"
-                        : $"{BaseUrl}{BaseEndPoint}{ContactEndPoint}{contactId}{HistoryEndPoint}";
+                        : $"{BaseUrl}{BaseEndPoint}{ContactEndPoint}{contactId}/{HistoryEndPoint}";
 
                     var query = $"$top={pageSize}&$skip={offset}";
 

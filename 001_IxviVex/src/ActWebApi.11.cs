@@ -1,5 +1,3 @@
-using ContactSync.Entities;
-using ContactSync.Shared;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -26,11 +24,10 @@ namespace IxviVex
                 // Pages are zero-based, so page 2 with size 50 skips 100 rows.
                 int skip = requestPage * pageSize;
 
-                // Without a contact the collection URL already ends in "?". The contact URL relies
-                // on HistoryEndPoint to supply whatever precedes the query.
+                // Both URLs end in "?", ready for the query.
                 var request = string.IsNullOrWhiteSpace(contactId)
                     ? BaseUrl + BaseEndPoint + HistoryEndPoint + "?"
-                    : BaseUrl + BaseEndPoint + ContactEndPoint + $"({contactId})" + HistoryEndPoint;
+                    : BaseUrl + BaseEndPoint + ContactEndPoint + $"({contactId})/" + HistoryEndPoint + "?";
 
                 var sort = $"$top={pageSize}&$skip={skip}";
 
@@ -114,18 +111,17 @@ namespace IxviVex
 
                 var request = string.IsNullOrWhiteSpace(contactId)
                     ? BaseUrl + BaseEndPoint + NoteEndPoint
-                    : BaseUrl + BaseEndPoint + ContactEndPoint + $"({contactId})" + NoteEndPoint;
+                    : BaseUrl + BaseEndPoint + ContactEndPoint + $"({contactId})/" + NoteEndPoint;
 
                 var sort = $"$top={pageSize}&$skip={skip}";
 
-                // The filter is appended raw, so it must carry its own "?" and "$filter=" prefix.
-                // Paging is concatenated last with no separator, so the caller's text must end
-                // ready to take it.
+                // NoteEndPoint ends in "?". The filter is appended raw, so it must carry its own
+                // "$filter=" prefix. Paging is joined last with "&".
                 if (!string.IsNullOrWhiteSpace(filter)) request += filter;
                 if (!string.IsNullOrWhiteSpace(orderBy)) request += "&$orderby=" + orderBy;
                 if (!string.IsNullOrWhiteSpace(select)) request += "&$select=" + select;
 
-                var uri = $"{request}{sort}";
+                var uri = $"{request}&{sort}";
 
                 while (true)
                 {

@@ -10,20 +10,6 @@ namespace IxviVex
 {
     public partial class ActWebApi
     {
-        public async Task<List<WebApi.Contact>> GetContactsAsync(DateTime? editedSince = null)
-        {
-            string filter = string.Empty;
-            // With no date the filter stays empty, so every contact is returned.
-            if (editedSince != null) filter = Uri.EscapeDataString(string.Format(EditSinceFilter, editedSince.Value.ToString()));
-            return await GetContactsAsync(filter);
-        }
-
-        public async Task<List<WebApi.Contact>> GetContactsAsync(string Filter)
-        {
-            List<WebApi.Contact> contacts;
-            contacts = await WebApi.Instance.GetContactsAsync(Filter);
-            return contacts;
-        }
 
         public async Task<List<WebApi.Note>> GetContactNoteSinglePageAsync(string contactId = "", string filter = "", string orderBy = "", string select = "", int pageSize = 30, int requestPage = 0)
         {
@@ -38,7 +24,7 @@ namespace IxviVex
                 // With a contact id the notes are read under that contact; without one, notes of
                 // all contacts are read.
                 if (!string.IsNullOrWhiteSpace(contactId))
-                    requestUri = $"{BaseUrl}{BaseEndPoint}{ContactEndPoint}({contactId}){NotesEndPoint}?";
+                    requestUri = $"{BaseUrl}{BaseEndPoint}{ContactEndPoint}({contactId})/{NotesEndPoint}?";
                 string query = $"$top={pageSize}&$skip={skip}";
                 // The filter goes into the query unescaped, so callers pass it already escaped, as
                 // the DateTime overload does.

@@ -22,7 +22,7 @@ namespace IxviVex
                 using (var client = new HttpClient())
                 {
                     // Construct URL with query parameters for filtering
-                    var url = $"{BaseUrl}{BaseEndPoint}{CustomTableEndPoint}/{entityName}";
+                    var url = $"{BaseUrl}{BaseEndPoint}{CustomTableEndPoint}{entityName}";
                     if (!string.IsNullOrWhiteSpace(filter))
                     {
                         // The filter is appended as an extra path segment, not as a query string.
@@ -155,40 +155,6 @@ namespace IxviVex
         }
 
         #region DropDown Methods
-
-        /// <summary>
-        /// Gets a specific dropdown by name
-        /// </summary>
-        public async Task<DropDown> GetDropDownAsync(string pickListName = "")
-        {
-            DropDown dropDown = null;
-
-            using (var client = new HttpClient())
-            {
-                var url = $"{BaseUrl}{BaseEndPoint}{DropDownEndPoint}";
-                if (!string.IsNullOrWhiteSpace(pickListName))
-                {
-                    // The page size is limited to 1 only when a name is given. Without a name the
-                    // default list endpoint is called, and only its first entry is used.
-                    url = $"{url}?pickListName={pickListName}&pageSize=1";
-                }
-
-                client.DefaultRequestHeaders.Accept.Clear();
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
-
-                HttpResponseMessage response = await client.GetAsync(url);
-                string jsonData = await response.Content.ReadAsStringAsync();
-                List<DropDown> drop = JsonConvert.DeserializeObject<List<DropDown>>(jsonData);
-                // Returns null when the response deserialises to null or to an empty list.
-                if (drop != null && drop.Count > 0)
-                {
-                    dropDown = drop[0];
-                }
-            }
-            return dropDown;
-        }
 
         #endregion
     }

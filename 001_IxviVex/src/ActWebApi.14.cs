@@ -14,30 +14,6 @@ namespace IxviVex
 	{
 		#region GetFieldAsync
 
-		/// <summary>
-		/// recordType is not used in the lookup; fields of any record type share one search.
-		/// </summary>
-		public async Task<Field> GetFieldAsync(string recordType, string displayName)
-		{
-			Field field = null;
-
-			// All fields are fetched on every call, so each lookup costs one full request.
-			Field[] fields = await this.GetFieldsAsync();
-
-			foreach (Field f in fields)
-			{
-				// Match is exact and case-sensitive on name; the first field with that name wins,
-				// and no match returns null.
-				if (f.name == displayName)
-				{
-					field = f;
-					break;
-				}
-			}
-
-			return field;
-		}
-
 		#endregion
 
 		#region GetDropDownAsync

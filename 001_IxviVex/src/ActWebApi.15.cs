@@ -110,7 +110,7 @@ namespace IxviVex
 
                 do
                 {
-                    string url = $"{BaseUrl}{BaseEndPoint}{GroupEndPoint}/{groupId}{AssociatedContactsEndPoint}";
+                    string url = $"{BaseUrl}{BaseEndPoint}{GroupEndPoint}{groupId}/{AssociatedContactsEndPoint}";
 
                     string pageString = string.Format(pageParameter, take, skip);
 

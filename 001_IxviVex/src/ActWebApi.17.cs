@@ -41,29 +41,6 @@ namespace IxviVex
             return historyTypes;
         }
 
-        public async Task<HistoryType> GetHistoryTypeAsync(string historyTypeName)
-        {
-            HistoryType historyType = null;
-            await this.AuthoriseAsync(false);
-            using (HttpClient httpClient = new HttpClient())
-            {
-                // The name is appended to the path without URL encoding, so a name with spaces,
-                // slashes or '?' changes the requested address.
-                string url = this.BaseUrl + this.BaseEndPoint + this.HistoryTypeEndPoint + "/" + historyTypeName;
-
-                httpClient.DefaultRequestHeaders.Accept.Clear();
-                httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                httpClient.DefaultRequestHeaders.Add("ActDatabaseName", this.ActDatabaseName);
-                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.BearerToken);
-
-                HttpResponseMessage httpResponseMessage = await httpClient.GetAsync(url);
-                string content = await httpResponseMessage.Content.ReadAsStringAsync();
-                historyType = JsonConvert.DeserializeObject<HistoryType>(content);
-
-            }
-            return historyType;
-        }
-
         /// <summary>
         /// Unlike the other two calls, this does not call AuthoriseAsync first, so BearerToken must
         /// already hold a token from an earlier sign-in or the request goes out with whatever value

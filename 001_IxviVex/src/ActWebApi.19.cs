@@ -1,6 +1,4 @@
-using Act.Library;
 using IxviVex.WebApi;
-using Act.Library.Tracing.Interfaces;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
@@ -17,19 +15,19 @@ namespace IxviVex
         /// Sends a history edit as a JSON PATCH and returns true on success; any other non-401
         /// outcome throws, with an empty message unless a known failure is recognised.
         /// </summary>
-        private async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = false)
+        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = false)
         {
             await AuthoriseAsync(false);
             // Appending only when missing keeps repeated calls from stacking "/api" onto the
             // shared base URL.
-            if (!BaseUrl.EndsWith(@"/api"))
+            if (!BaseUrl.TrimEnd('/').EndsWith(@"/api"))
                 BaseUrl += @"/api";
             Logging.WriteLine("Base URL: " + BaseUrl);
             Logging.WriteLine("Base Endpoint: " + BaseEndPoint);
             Logging.WriteLine("History Endpoint: " + HistoryEndPoint);
 
             // set up request
-            var requestUrl = BaseUrl + BaseEndPoint + HistoryEndPoint + $"/{historyChanges.id}";
+            var requestUrl = BaseUrl + BaseEndPoint + HistoryEndPoint + $"{historyChanges.id}";
             // Null properties are left out so only the fields being changed are sent; with
             // datesUTC each date is written as noon UTC on its day, e.g. 2024-03-05 becomes
             // "2024-03-05T12:00:00Z".
@@ -55,7 +53,7 @@ namespace IxviVex
                 // get a new bearer token
                 await AuthoriseAsync(true);
                 // redo this method with the new bearer token
-                return await PatchHistoryAsync(historyChanges, true);
+                return await PatchHistoryAsync(historyChanges, datesUTC);
             }
 
             var responseError = JsonConvert.DeserializeObject<ErrorResponse>(responseContent);
@@ -92,59 +90,6 @@ namespace IxviVex
             }
 
             throw new Exception(errorMessage);
-        }
-
-        /// <summary>
-        /// Unlike the history patch, this neither refreshes the token first nor adjusts BaseUrl,
-        /// and the retry's result is discarded, so a 401 always returns false.
-        /// </summary>
-        private async Task<bool> PatchRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC = false)
-        {
-            var success = false;
-
-            // set up request
-            var requestUrl = BaseUrl + BaseEndPoint + $"/{recordType}/{recordId}";
-            var requestContent = JsonConvert.SerializeObject(recordChanges,
-                Newtonsoft.Json.Formatting.Indented,
-                new JsonSerializerSettings
-                {
-                    NullValueHandling = NullValueHandling.Ignore,
-                    DateFormatHandling = DateFormatHandling.IsoDateFormat,
-                    DateFormatString = "yyyy-MM-dd" + (datesUTC ? "T12:00:00Z" : "")
-                });
-            // make request
-            var response = await RestAPI.PatchHttpResponseWithBearerToken(requestUrl, BearerToken, requestContent);
-            // check for authorisation issue
-            var unauthorized = response.StatusCode == HttpStatusCode.Unauthorized;
-            var responseContent = default(string);
-            if (response == null)
-            {
-            }
-            else
-            {
-                responseContent = await response.Content.ReadAsStringAsync();
-            }
-            // The error body is parsed only on 401 and is not read afterwards.
-            var responseError = unauthorized ? JsonConvert.DeserializeObject<ErrorResponse>(responseContent) : default(ErrorResponse);
-            if (unauthorized)
-            {
-                // get a new bearer token
-                await AuthoriseAsync(true);
-                // redo this method with the new bearer token
-                await PatchRecordAsync(recordType, recordId, recordChanges, datesUTC);
-            }
-            else
-            {
-                var notFound = response.StatusCode == HttpStatusCode.NotFound;
-                if (notFound)
-                {
-                    throw new Exception("Looks like we hit an error with Workflo that can occur if a change is made too quickly. Please try again.");
-                }
-                // get actual response
-                success = response.IsSuccessStatusCode;
-            }
-
-            return success;
         }
 
     }

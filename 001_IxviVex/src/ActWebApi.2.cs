@@ -1,7 +1,4 @@
 using IxviVex.WebApi;
-using ContactSync;
-using ContactSync.Utilities;
-using FileManager;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -12,7 +9,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading.Tasks;
-using Utilities;
 
 namespace IxviVex
 {
@@ -21,61 +17,6 @@ namespace IxviVex
     /// </summary>
     public partial class ActWebApi
     {
-        /// <summary>
-        /// Update a history record for a contact, lead or account
-        /// Patch history?$filter=msdyn_sourceobject/_msdyn_sourceobject_value eq {sourceobject-id} and activitycategory eq null with the properties to update.
-        /// It will update only one record.
-        /// </summary>
-        /// <param name="historyChanges"></param>
-        /// <returns></returns>
-        public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = true)
-        {
-            var rtnBool = false;
-
-            if (historyChanges == null) return rtnBool;
-
-            var recordType = "history";
-            // Without an id the filter below cannot target a single record, so the request is
-            // never sent.
-            var recordId = historyChanges.returnRecordId();
-
-            if (string.IsNullOrWhiteSpace(recordId)) return rtnBool;
-
-            var uri = getApiUrl_Record(recordType, "records");
-            // The record is matched by activityid through a filter clause, not by the
-            // source-object filter described in the summary.
-            uri = uri.AppendFilterClage($"activityid eq {recordId}");
-
-            // A null response would throw on the next line. Unlike the attachment methods, this
-            // one has no null check.
-            var response = await patchRequest(uri, historyChanges, datesUTC);
-
-            rtnBool = response.IsSuccessStatusCode;
-
-            return rtnBool;
-        }
-        /// <summary>
-        /// Update a record using its unique ID property.
-        /// Must get the record first in order to get the mappings to Act specific API names
-        /// </summary>
-        /// <param name="recordType">String value containing the type of Act record this will be</param>
-        /// <param name="recordId">string guid</param>
-        /// <param name="recordChanges">The record instance that contains all the fields to be updated</param>
-        /// <returns></returns>
-        public async Task<bool> PatchRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC = true)
-        {
-            var rtnBool = false;
-            // recordType is not checked. It is used both as the entity name and as the
-            // "{recordType}id" key column in the filter.
-            if (recordChanges == null || string.IsNullOrWhiteSpace(recordId)) return rtnBool;
-            var uri = getApiUrl_Record(recordType, "records");
-            uri = uri.AppendFilterClage($"{recordType}id eq {recordId}");
-            var response = await patchRequest(uri, recordChanges, datesUTC);
-            
-            rtnBool = response.IsSuccessStatusCode;
-
-            return rtnBool;
-        }
         public async Task<bool> PutRecordAsync(string recordType, string recordId, object recordChanges, bool datesUTC = true)
         {
             var rtnBool = false;
@@ -87,116 +28,6 @@ namespace IxviVex
             var response = await putRequest(uri, recordChanges, datesUTC);
 
             rtnBool = response.IsSuccessStatusCode;
-
-            return rtnBool;
-        }
-        /// <summary>
-        /// https://docs.microsoft.com/en-us/dynamics365/customer-engagement/web-api/emodelfileattachment?view=dynamics-ce-odata-9
-        /// The following table lists the properties for the entity by category for the history entity type.
-        /// Category	    Properties
-        /// Primary key	    activityid
-        /// Required    	None
-        /// Read-only   	createdon, createdby, modifiedon, modifiedby
-        /// Attachment records (all record types) have the following general format:
-        /// {
-        ///   "filename": "string",
-        ///   "body": "string",
-        ///   "[other attachment properties]"
-        /// }
-        /// </summary>
-        /// <param name="NewHistory"></param>
-        /// <param name="fileName"></param>
-        /// <returns></returns>
-        public async Task<Attachment> CreateHistoryAttachmentAsync(History NewHistory, string fileName)
-        {
-            var rtnAttachment = (Attachment)null;
-
-            // This assumes NewHistory and its attachments are non-null. Only a missing file's data
-            // is handled, by returning null.
-            var content = NewHistory.attachments.getFileData(fileName);
-
-            if (content == null) return rtnAttachment;
-
-            var recType = "history";
-
-            var recordId = NewHistory.returnRecordId();
-            if (string.IsNullOrWhiteSpace(recordId)) return rtnAttachment;
-
-            var uri = getApiUrl_Record(recType, "files");
-            // The attachment goes to the files endpoint of the history record, keyed by
-            // "historyid" and not by the activityid used in PatchHistoryAsync.
-            uri = uri.AppendFilterClage($"{recType}id eq {recordId}");
-            var response = await postRequest(uri, content);
-
-            if (response != null)
-            {
-                if (response.IsSuccessStatusCode)
-                {
-                    var stringContent = await response.Content.ReadAsStreamAsync();
-                    var FileAttachments = stringContent.parseAttachments();
-                    // Only the first attachment in the response is returned. A success response
-                    // with no parsable attachments returns null.
-                    if (FileAttachments.Count > 0)
-                        rtnAttachment = FileAttachments.First();
-                }
-            }
-
-            return rtnAttachment;
-        }
-        /// <summary>
-        /// Get the base64 content of a file attached to a record.
-        /// Failed requests are written to the plugin log.
-        /// </summary>
-        /// <param name="parentRecordType"></param>
-        /// <param name="recordId"></param>
-        /// <param name="fileName"></param>
-        /// <returns></returns>
-        public async Task<string> GetAttachmentAsync(string parentRecordType, string recordId, string fileName)
-        {
-            var attachmentBase64 = (string)null;
-
-            var uri = getApiUrl_Record(parentRecordType, "files");
-            uri = uri.AppendFilterClage($"{parentRecordType}id eq {recordId}");
-            // fileName goes into the OData literal unescaped, so a name containing a quote breaks
-            // the filter. contains() matches substrings, and only the first match is used.
-            uri = uri.AppendFilterClage($"contains(filename, '{fileName}')");
-
-            var response = await getRequest(uri);
-            if (response != null)
-            {
-                if (response.IsSuccessStatusCode)
-                {
-                    var stringContent = await response.Content.ReadAsStreamAsync();
-                    var FileAttachments = stringContent.parseAttachments();
-                    if (FileAttachments.Count > 0)
-                        attachmentBase64 = FileAttachments.First().body;
-                }
-                else
-                {
-                    var stringContent = await response.Content.ReadAsStreamAsync();
-                    // The error stream is read once for the log and then again for the console.
-                    // The second parse starts from wherever the first one left the stream.
-                    actStuff.Stuff.writeToPluginLog(stringContent.parseApiMessageResponse(), 52);
-                    Console.WriteLine(stringContent.parseApiMessageResponse());
-                }
-            }
-
-            return attachmentBase64;
-        }
-        public async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId)
-        {
-            var rtnBool = false;
-
-            var uri = getApiUrl_Record(parentRecordType, "files");
-            // No file name is filtered on, so this targets every file matching the parent record
-            // id. A null response returns false.
-            uri = uri.AppendFilterClage($"{parentRecordType}id eq {recordId}");
-
-            var response = await deleteRequest(uri);
-            if (response != null)
-            {
-                rtnBool = response.IsSuccessStatusCode;
-            }
 
             return rtnBool;
         }
@@ -218,24 +49,6 @@ namespace IxviVex
             rtnUser = lUsers.FirstOrDefault();
 
             return rtnUser;
-        }
-        /// <summary>
-        /// Get the contact record linked to the signed-in Azure AD user.
-        /// </summary>
-        /// <returns></returns>
-        public async Task<Contact> GetMyRecordAsync()
-        {
-            var rtnContact = (Contact)null;
-
-            var callerId = Settings.Current.Storage.AzureToken_ObjectId;  //should be AD assigned Calling User ID
-
-            // The result is null when no contact carries the stored object id, or when the request
-            // fails.
-            var lContacts = await GetCustomEntities<Contact>("contacts", $"azureActiveDirectoryObjectId eq '{callerId}'");
-
-            rtnContact = lContacts.FirstOrDefault();
-
-            return rtnContact;
         }
 
         /// <summary>
@@ -283,91 +96,6 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// Get the properties of a single field for a specific record type
-        /// </summary>
-        /// <param name="recordType"></param>
-        /// <param name="displayName"></param>
-        /// <returns></returns>
-        public async Task<IxviVex.WebApi.Field> GetFieldAsync(string recordType, string displayName)
-        {
-            var rtnField = (IxviVex.WebApi.Field)null;
-
-            var recordApi = getWebApiRecordTypeAPI(recordType);
-
-            // The same logical-name check is put on the attribute filter, with recordType as the
-            // value, while recordApi selects the entity.
-            var filter = $"{Fields.Attribute.Fields.LogicalName}='{recordType}' and {Fields.Attribute.Fields.DisplayName}='{displayName}'";
-
-            var lFields = await GetCustomEntities<Field>("EntityDefinitions(LogicalName='" + recordApi + "')/Attributes", filter);
-
-            rtnField = lFields.FirstOrDefault();
-
-            return rtnField;
-        }
-        /// <summary>
-        /// Retrieve the metadata definition for a single picklist (optionset) attribute by using the field Name and entity logical name.
-        /// Or the Field Name and the Display Name depending on what you have.
-        /// In the case of using a Display Name it gets a little tricky
-        /// EntityDefinitions(LogicalName='{recordtype}')/Attributes?$filter={field/*which you know*/}='{valueAboutTheField}'&$select=LogicalName
-        /// This will bring back one field.
-        /// </summary>
-        /// <param name="recordType"></param>
-        /// <param name="displayName"></param>
-        /// <returns></returns>
-        public async Task<IxviVex.WebApi.DropDown> GetDropDownAsync(string recordType, string displayName)
-        {
-            var rtnDropDown = (IxviVex.WebApi.DropDown)null;
-
-            var recordTypeApi = getWebApiRecordTypeAPI(recordType);
-            // Both conditions go through AppendFilterClage, and only three properties are
-            // selected, so the options themselves are not part of the result.
-            var uri = getApiUrl_Record("EntityDefinitions(LogicalName='" + recordTypeApi + "')/Attributes")
-                .AppendFilterClage($"{Fields.Field.Fields.LogicalName}='{recordType}'")
-                .AppendFilterClage($"{Fields.Field.Fields.DisplayName}='{displayName}'")
-                .AppendSelectClause($"{Fields.DropDown.Fields.Name},{Fields.DropDown.Fields.IsCustomAttribute},{Fields.DropDown.Fields.AttributeType}");
-
-            var response = await getRequest(uri);
-            if (response != null)
-            {
-                if (response.IsSuccessStatusCode)
-                {
-                    var stringContent = await response.Content.ReadAsStreamAsync();
-                    rtnDropDown = stringContent.parseListOf<IxviVex.WebApi.DropDown>().FirstOrDefault();
-                }
-            }
-
-            return rtnDropDown;
-        }
-
-        /// <summary>
-        /// Retrieve the metadata definition for a single picklist (optionset) attribute described by a field.
-        /// </summary>
-        /// <param name="field"></param>
-        /// <returns></returns>
-        public async Task<IxviVex.WebApi.DropDown> GetDropDownAsync(Field field)
-        {
-            var rtnDropDown = (IxviVex.WebApi.DropDown)null;
-
-            var recordTypeApi = getWebApiRecordTypeAPI(field.logicalName);
-            var uri = getApiUrl_Record("EntityDefinitions(LogicalName='" + recordTypeApi + "')/Attributes")
-                .AppendFilterClage($"{Fields.Attribute.Fields.LogicalName}='{field.logicalName}'")
-                .AppendFilterClage($"{Fields.Attribute.Fields.DisplayName}='{field.displayName}'")
-                .AppendSelectClause($"{Fields.Attribute.Fields.LogicalName},{Fields.Attribute.Fields.IsCustomAttribute},{Fields.Attribute.Fields.AttributeType}");
-
-            var response = await getRequest(uri);
-            if (response != null)
-            {
-                if (response.IsSuccessStatusCode)
-                {
-                    var stringContent = await response.Content.ReadAsStreamAsync();
-                    rtnDropDown = stringContent.parseListOf<IxviVex.WebApi.DropDown>().FirstOrDefault();
-                }
-            }
-
-            return rtnDropDown;
-        }
-
-        /// <summary>
         /// Retrieve the metadata definition for a single picklist (optionset) using its identifier 
         /// OptionSetMetadata
         /// </summary>
@@ -393,57 +121,6 @@ namespace IxviVex
             }
 
             return rtnDropDown;
-        }
-
-        /// <summary>
-        /// Retrieve the metadata definition for a single picklist (optionset) using its Name
-        /// </summary>
-        /// <param name="pickListName"></param>
-        /// <returns></returns>
-        public async Task<IxviVex.WebApi.DropDown> GetDropDownAsync(string pickListName)
-        {
-            var rtnDropDown = (IxviVex.WebApi.DropDown)null;
-            // The name is not escaped, so a quote in pickListName ends the key literal early.
-            var uri = getApiUrl_Record("GlobalOptionSetDefinitions(Name='" + pickListName + "')");
-
-            var response = await getRequest(uri);
-            if (response != null)
-            {
-                if (response.IsSuccessStatusCode)
-                {
-                    var stringContent = await response.Content.ReadAsStreamAsync();
-                    rtnDropDown = stringContent.parseListOf<IxviVex.WebApi.DropDown>().FirstOrDefault();
-                }
-            }
-
-            return rtnDropDown;
-        }
-        /// <summary>
-        /// https://docs.microsoft.com/en-us/dynamics365/customer-engagement/web-api/globaloptionsetmetadata?view=dynamics-ce-odata-9
-        /// </summary>
-        /// <param name="dropDown"></param>
-        /// <returns></returns>
-        public async Task<bool> UpdateDropDownAsync(IxviVex.WebApi.DropDown dropDown)
-        {
-            var rtnSuccess = false;
-
-            // This assumes dropDown and Options are non-null. Missing values throw before the
-            // empty checks.
-            if (string.IsNullOrWhiteSpace(dropDown.Name)) return rtnSuccess;
-
-            var content = dropDown.Options;
-            // Nothing is sent when there are no options, and false is returned.
-            if (content.Count <= 0) return rtnSuccess;
-
-            var uri = getApiUrl_Record("GlobalOptionSetDefinitions(Name='" + dropDown.Name + "')", "records");
-
-            // Only the options collection is sent as the body, not the whole DropDown. datesUTC
-            // keeps the default from patchRequest.
-            var response = await patchRequest(uri, content);
-
-            rtnSuccess = response.IsSuccessStatusCode;
-
-            return rtnSuccess;
         }
 
         /// <summary>

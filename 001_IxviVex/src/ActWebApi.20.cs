@@ -38,7 +38,7 @@ namespace IxviVex
             if (!BaseUrl.EndsWith("/"))
                 BaseUrl += '/';
 
-            string apiUrl = $"{BaseUrl}{BaseEndPoint}/{recordType}/{recordId}";
+            string apiUrl = $"{BaseUrl}{BaseEndPoint}{recordType}/{recordId}";
 
             // Only the changed fields should be sent. With nulls ignored, a property left null is
             // omitted rather than cleared on the server.
@@ -61,7 +61,7 @@ namespace IxviVex
                 RestAPI.PatchHttpResponseWithBearerToken(apiUrl,
                                                         this.BearerToken,
                                                         recordJsonSerialised,
-                                                        ""
+                                                        "application/json"
                                                        );
 
             // Get the 'free text' version of the error..

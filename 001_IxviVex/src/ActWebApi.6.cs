@@ -12,7 +12,7 @@ namespace IxviVex
     public partial class ActWebApi
     {
         // eg add an attachment
-        async Task<Attachment> CreateHistoryAttachmentAsync(History NewHistory, string fileName)
+        public async Task<Attachment> CreateHistoryAttachmentAsync(History NewHistory, string fileName)
         {
             Attachment attachment = null;
 
@@ -131,7 +131,7 @@ namespace IxviVex
         }
 
         // eg delete an attachment
-        async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId)
+        public async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId)
         {
             bool success;
 

@@ -10,47 +10,6 @@ namespace IxviVex
 {
 	public partial class ActWebApi
 	{
-		/// <summary>
-		/// Deletes one contact. Throws if the id is null or empty or the call fails; otherwise
-		/// returns true only when the success response has no body text.
-		/// </summary>
-		public async Task<bool> DeleteContactAsync(string contactId)
-	{
-		if (!string.IsNullOrEmpty(contactId))
-		{
-
-
-			using (var client = new HttpClient())
-			{
-
-
-				var requestUr = BaseUrl + BaseEndPoint + ContactEndPoint + "/" + contactId;
-
-				client.DefaultRequestHeaders.Accept.Clear();
-				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
-				client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
-
-				// The body is read before the status check so the server's error text can go into
-				// the exception message.
-				var response = client.DeleteAsync(requestUr).Result;
-
-				bool deleted = response.IsSuccessStatusCode;
-
-				string content = await response.Content.ReadAsStringAsync();
-
-				if (!deleted)
-				{
-					throw new Exception(string.Format("Unable to delete contact attachmentsuring API DeleteContactAttachment, HTTP status: {0} : {1}", response.StatusCode, content));
-				}
-				else return string.IsNullOrWhiteSpace(content);
-			}
-		}
-		else
-		{
-			throw new Exception(string.Format("Unable to delete contact - ContactId={0}", contactId));
-		}
-	}
 
 	/// <summary>
 	/// Downloads a record's attachment and writes it to fileName, overwriting any file there.
@@ -65,7 +24,7 @@ namespace IxviVex
 
 		using (var client = new HttpClient())
 		{
-			string requestUrl = BaseUrl + BaseEndPoint + AttachmentEndPoint + "/" + parentRecordType + "/" + recordId;
+			string requestUrl = BaseUrl + BaseEndPoint + AttachmentEndPoint + parentRecordType + "/" + recordId;
 			client.DefaultRequestHeaders.Accept.Clear();
 			client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/vnd.act.attachment"));
 			client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
@@ -125,7 +84,7 @@ namespace IxviVex
 				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
 				client.DefaultRequestHeaders.Add("ActDatabaseName", ActDatabaseName);
-				var response = client.GetAsync(BaseUrl + BaseEndPoint + ContactEndPoint + "/" + contactId + FollowupEndPoint + "?page=1&pageSize=" + pageSize + GetODataUrlString(filter, orderBy, select)).Result;
+				var response = client.GetAsync(BaseUrl + BaseEndPoint + ContactEndPoint + contactId + FollowupEndPoint + "?page=1&pageSize=" + pageSize + GetODataUrlString(filter, orderBy, select)).Result;
 
 				if (response.IsSuccessStatusCode)
 				{
@@ -149,7 +108,7 @@ namespace IxviVex
 							{
 								currentPage += 1;
 
-								nextUrl = BaseUrl + BaseEndPoint + ContactEndPoint + "/" + contactId + FollowupEndPoint + "?page=" + currentPage + "&pageSize=" + pageSize + GetODataUrlString(filter, orderBy, select);
+								nextUrl = BaseUrl + BaseEndPoint + ContactEndPoint + contactId + FollowupEndPoint + "?page=" + currentPage + "&pageSize=" + pageSize + GetODataUrlString(filter, orderBy, select);
 
 								response = client.GetAsync(nextUrl).Result;
 

@@ -106,7 +106,7 @@ namespace IxviVex
         /// <summary>
         /// This is to request for edit since filtering
         /// </summary>
-        private string EditSinceFilter => "editSince";
+        private string EditSinceFilter => "edited ge {0}";
         private string SortByName => "sortByName";
 
         #endregion Properties
@@ -197,42 +197,6 @@ namespace IxviVex
         #endregion Authorize Async
 
         #region Contact Async Methods
-
-        /// <summary>
-        /// Returns a Contact for the ContactId specified
-        /// </summary>
-        /// <param name="contactId"></param>
-        /// <returns></returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<Contact> GetContactAsync(Guid contactId)
-        {
-            Contact result = null;
-            // The Guid is formatted with its default hyphenated form before being placed in the
-            // contact URI.
-            result = await GetContactAsync(contactId.ToString());
-            return result;
-        }
-
-
-        /// <summary>
-        /// Returns a Contact for the ContactId specified
-        /// </summary>
-        /// <param name="contactId"></param>
-        /// <returns></returns>
-        public async Task<Contact> GetContactAsync(string contactId)
-        {
-            Contact result = null;
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                System.Diagnostics.Debug.WriteLine($"Retrieving contact: {contactId}");
-                client = CreateNewClient();
-                var json = await client.GetStringAsync(BuildContactUri(contactId));
-                result = JsonConvert.DeserializeObject<Contact>(json);
-                client.Dispose();
-            }
-            return result;
-        }
 
         #region Delete Contact
         /// <summary>
@@ -397,28 +361,6 @@ namespace IxviVex
             }
             return result;
         }
-        #region Create Contact
-        /// <summary>
-        /// Create a new contact
-        /// </summary>
-        /// <returns>Returns the created by contact.</returns>
-        /// <param name="NewContact">New Contact.</param>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<Contact> CreateContactAsync(Contact NewContact)
-        {
-            // This method does not call AuthoriseAsync, so it sends whatever token state earlier
-            // calls left.
-            Contact result;
-            HttpClient client;
-            client = CreateNewClient();
-            System.Diagnostics.Debug.WriteLine($"Creating contact: {NewContact.Name}");
-            var responseMessage = await client.PostAsync(BuildPostUri(ContactEndPoint), CreatePostContent(NewContact));
-            var rsp = await responseMessage.Content.ReadAsStringAsync();
-            result = JsonConvert.DeserializeObject<Contact>(rsp);
-            client.Dispose();
-            return result;
-        }
-        #endregion
         #region update contact
         /// <summary>
         /// *** Unreliable endpoint - not fully implemented yet PATCH
@@ -443,9 +385,8 @@ namespace IxviVex
 
             var logger = BuildPostUri(ContactEndPoint);
             System.Diagnostics.Debug.WriteLine($"logger= {logger}");
-            // The edited contact is sent by POST to the same URI that creation uses. updateUri is
-            // only written to the log file.
-            var responseMessage = await client.PostAsync(BuildPostUri(ContactEndPoint), CreatePostContent(EditedContact));
+            // The edited contact is sent by POST to the contact's own URI.
+            var responseMessage = await client.PostAsync(updateUri, CreatePostContent(EditedContact));
             ixviVexLogger.WriteLine("ResponseStatusCode: " + responseMessage.StatusCode);
 
             string rsp;
@@ -498,61 +439,7 @@ namespace IxviVex
             return result;
         }
 
-        /// <summary>
-        /// Return all Groups in ActDB
-        /// </summary>
-        /// <returns>The Group Contacts Async.</returns>
-        /// <param name="Filter">Returns all if null.</param>
-        public async Task<List<Group>> GetGroupsAsync(string Filter)
-        {
-            List<Group> result = new List<Group>();
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                System.Diagnostics.Debug.WriteLine($"Returning Groups {Filter}");
-                client = CreateNewClient();
-                var json = await client.GetStringAsync(BaseUrl + GroupEndPoint + '?' + Filter);
-                result = JsonConvert.DeserializeObject<List<Group>>(json);
-                client.Dispose();
-            }
-
-            // The loop walks a copy, because removing from the list being enumerated would throw.
-            foreach (var group in new List<Group>(result))
-            {
-                // Groups with a null MyUserId are kept, as are groups whose MyUserId equals this
-                // exact value. All others are dropped, and this happens even when sign-in failed
-                // and the list is empty.
-                if (group.MyUserId != null && group.MyUserId.ToString() != "61fa1c94-05eb-485f-b789-9f9f3ed92c18")
-                {
-                    result.Remove(group);
-                }
-            }
-
-            return result;
-        }
         #endregion
-        public async Task<List<Contact>> GetGroupContactsAsync(string groupId, DateTime? editedSince = null)
-        {
-            List<Contact> result = new List<Contact>();
-            // editedSince is not passed on. Filter and select go through as null, so the first
-            // page of 50 is returned.
-            result = await GetGroupContactsAsync(groupId, null, null);
-
-            return result;
-        }
-        ///// <summary>
-        ///// Return all contacts in a group
-        ///// </summary>
-        ///// <returns>The Group Contacts Async.</returns>
-        ///// <param name="GroupId">Group Identifier.</param>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<List<Contact>> GetGroupContactsAsync(string groupId, string filter = null, string select = null)
-        {
-            List<Contact> result = new List<Contact>();
-            result = await GetGroupContactsAsync(groupId, filter, select, 0, 50);
-
-            return result;
-        }
 
         /// <summary>
         /// Return all contacts in a group
@@ -643,9 +530,9 @@ namespace IxviVex
         {
             List<History> result = new List<History>();
             System.Diagnostics.Debug.WriteLine($"Returning histories where {filter} for contact id: {contactId}");
-            // Page numbers start at 1. The loop stops only on a null or empty page, so a service
+            // Page numbers start at 0. The loop stops only on a null or empty page, so a service
             // that keeps returning data never ends the loop.
-            var itemCounter = 1;
+            var itemCounter = 0;
             while (true)
             {
                 // The literal text "undefined" is sent for orderBy and select.
@@ -658,23 +545,6 @@ namespace IxviVex
                 // service.
                 result = result.Concat(resultPage).ToList();
                 itemCounter = itemCounter + 1;
-            }
-            return result;
-        }
-
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<List<History>> GetContactHistoriesSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage)
-        {
-            List<History> result = new List<History>();
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                client = CreateNewClient();
-                // In this method orderBy and select are URL-encoded along with the filter. In the
-                // sibling single-page methods only the filter is encoded.
-                var json = await client.GetStringAsync(BuildRetrieveUri($"{ContactEndPoint}{contactId}/{HistoryEndPoint}", WebUtility.UrlEncode($"{filter}"), WebUtility.UrlEncode(orderBy), WebUtility.UrlEncode(select), pageSize, requestPage));
-                result = JsonConvert.DeserializeObject<List<History>>(json);
-                client.Dispose();
             }
             return result;
         }
@@ -695,135 +565,8 @@ namespace IxviVex
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<List<Note>> GetContactNoteSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage)
-        {
-            List<Note> result = new List<Note>();
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                client = CreateNewClient();
-                var json = await client.GetStringAsync(BuildRetrieveUri($"{ContactEndPoint}{contactId}/{NotesEndPoint}", WebUtility.UrlEncode($"{filter}"), orderBy, select, pageSize, requestPage));
-                result = JsonConvert.DeserializeObject<List<Note>>(json);
-                client.Dispose();
-            }
-            return result;
-        }
-
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<List<Activity>> GetContactActivitiesSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage)
-        {
-            List<Activity> result = new List<Activity>();
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                client = CreateNewClient();
-                var json = await client.GetStringAsync(BuildRetrieveUri($"{ContactEndPoint}{contactId}/{TasksEndPoint}", WebUtility.UrlEncode($"{filter}"), orderBy, select, pageSize, requestPage));
-                result = JsonConvert.DeserializeObject<List<Activity>>(json);
-                client.Dispose();
-            }
-            return result;
-        }
         #endregion Get History
 
-        #region Update History
-        /// <summary>
-        /// *** UNRELIABLE ***
-        /// *** Not fully implemented by ACT! yet - PATCH in Swagger
-        /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<History> UpdateHistoryAsync(History editedHistory)
-        {
-            // This method does not call AuthoriseAsync and relies on the token state that earlier
-            // calls left.
-            History result;
-            HttpClient client;
-            client = CreateNewClient();
-            System.Diagnostics.Debug.WriteLine($"Updating history id: {editedHistory.HistoryID}");
-            var responseMessage = await client.PostAsync(BuildUpdateUri(HistoryEndPoint, editedHistory.HistoryID.ToString()), CreatePostContent(editedHistory));
-            var rsp = await responseMessage.Content.ReadAsStringAsync();
-            result = JsonConvert.DeserializeObject<History>(rsp);
-            client.Dispose();
-            return result;
-        }
-        #endregion
-
-
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<HistoryType> GetHistoryTypeAsync(string historyTypeName)
-        {
-            HistoryType result;
-            var historyTypes = await GetHistoryTypesAsync();
-            if (historyTypes != null)
-            {
-                // The match is exact and case-sensitive, and the first match wins. The result is
-                // null when there is no match or when the types could not be loaded.
-                result = historyTypes.FirstOrDefault(historyType => historyType.Name == historyTypeName);
-            }
-            else
-            {
-                result = null;
-            }
-
-            return result;
-        }
-        public async Task<List<HistoryType>> GetHistoryTypesAsync()
-        {
-            // Null, not an empty list, is returned when sign-in fails. Callers such as
-            // GetHistoryTypeAsync check for it.
-            List<HistoryType> result = null;
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                client = CreateNewClient();
-                System.Diagnostics.Debug.WriteLine($"Returning History Types.");
-                var json = await client.GetStringAsync(BaseUrl + HistoryTypeEndPoint);
-                result = JsonConvert.DeserializeObject<List<HistoryType>>(json);
-
-                client.Dispose();
-            }
-            return result;
-        }
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<History> GetHistoryAsync(Guid historyId)
-        {
-            History result = null;
-            HttpClient client;
-            if (await AuthoriseAsync() == "OK")
-            {
-                client = CreateNewClient();
-                System.Diagnostics.Debug.WriteLine($"Returning History for id: {historyId}");
-                var json = await client.GetStringAsync(BuildRetrieveUri(HistoryEndPoint, historyId));
-                result = JsonConvert.DeserializeObject<History>(json);
-                client.Dispose();
-            }
-            return result;
-        }
-
-        #region Create History
-        /// <summary>
-        /// Create a new History <see cref="History"/> note 
-        /// Using enum <see cref="ActHistoryTypes"/>
-        /// </summary>
-        /// <returns>Returns the created by history.</returns>
-        /// <param name="NewHistory">New History.</param>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public async Task<History> CreateHistoryAsync(History NewHistory, bool datesUTC = true)
-        {
-            History result;
-            HttpClient client;
-            client = CreateNewClient();
-            System.Diagnostics.Debug.WriteLine($"Creating history for contactId: {NewHistory.Contact}");
-            // datesUTC is handed to BuildPostUri, which decides how the dates in the new history
-            // are interpreted. This method does not sign in first.
-            var responseMessage = await client.PostAsync(BuildPostUri(HistoryEndPoint, datesUTC), CreatePostContent(NewHistory));
-            var rsp = await responseMessage.Content.ReadAsStringAsync();
-            result = JsonConvert.DeserializeObject<History>(rsp);
-            client.Dispose();
-            return result;
-        }
-
-        #endregion
         #endregion
     }
 }

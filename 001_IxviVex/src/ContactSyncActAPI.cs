@@ -64,7 +64,7 @@ namespace IxviVex
                 Logging.Write("Calling (GetGroupsAsync) API to check group ID for " + limitToGroup);
                 // Single quotes in the group name are doubled so the name stays one string literal
                 // inside the OData filter; a name like O'Neil becomes 'O''Neil'.
-                List<Group> groups = actApi.GetGroupsAsync("$filter=name eq '" + limitToGroup.Replace("'", "''") + "'").Result;
+                List<Group> groups = actApi.GetGroupsAsync("name eq '" + limitToGroup.Replace("'", "''") + "'").Result;
                 if (groups.Count > 0)
                 {
                     Logging.Successful();

@@ -6,11 +6,9 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using User = Microsoft.Graph.User;
 using Group = Microsoft.Graph.Group;
-using Helper = Act.Shared.Helper;
 using System.Text.RegularExpressions;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
-using Act.Shared;
 using Microsoft.Exchange.WebServices.Data;
 using task = System.Threading.Tasks.Task;
 

@@ -133,11 +133,11 @@ namespace ActWebApiServer
                 case "GET fields":
                     return Reply.Of(WebApiServer.Query(Fields(), call.Options));
                 case "GET dropdowns":
-                    var list = fw.PickLists.GetPickList(path.Last());
+                    var list = PickList(path.Last());
                     return id == null ? Reply.Of(new JArray(fw.PickLists.GetPickLists().Cast<PickList>().Select(DropDownJson)))
                          : list == null ? Reply.Code(404, "No drop-down " + path.Last()) : Reply.Of(DropDownJson(list));
                 case "PUT dropdowns":
-                    list = fw.PickLists.GetPickList(path.Last());
+                    list = PickList(path.Last());
                     if (list == null) return Reply.Code(404, "No drop-down " + path.Last());
                     foreach (var item in ((JObject)call.Json)["items"] ?? new JArray())
                     {
@@ -145,7 +145,7 @@ namespace ActWebApiServer
                         if (!list.Items.Contains(value)) list.Items.Add(value);
                     }
                     fw.PickLists.UpdatePickList(list);
-                    return Reply.Of(DropDownJson(fw.PickLists.GetPickList(list.Name)));
+                    return Reply.Of(DropDownJson(PickList(PickListId(list.Name))));
 
                 case "GET customtables":
                 case "PUT customtables":
@@ -289,14 +289,22 @@ namespace ActWebApiServer
                         ["displayName"] = d.DisplayName,
                         ["recordType"] = type.Key,
                         ["fieldType"] = d.FieldType.ToString(),
-                        ["picklist"] = list == null ? null : new JObject { ["id"] = list.Name },
+                        ["picklist"] = list == null ? null : new JObject { ["id"] = PickListId(list.Name) },
                     };
                 }
         }
 
+        /// <summary>
+        /// A pick list's id: a Guid made from its name, as names may hold '/'.
+        /// </summary>
+        static string PickListId(string name) =>
+            new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(name.ToLowerInvariant()))).ToString();
+
+        PickList PickList(string id) => fw.PickLists.GetPickLists().Cast<PickList>().FirstOrDefault(l => PickListId(l.Name) == id);
+
         static JObject DropDownJson(PickList list) => new JObject
         {
-            ["id"] = list.Name,
+            ["id"] = PickListId(list.Name),
             ["name"] = list.Name,
             ["items"] = new JArray(list.Items.Cast<PickListItem>().Select(i => i.ToString())),
         };

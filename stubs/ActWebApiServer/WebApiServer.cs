@@ -83,7 +83,7 @@ namespace ActWebApiServer
                 {
                     Method = request.HttpMethod,
                     Query = q < 0 ? "" : raw.Substring(q + 1),
-                    Path = segments.Skip(2).Select(Key).ToList(),
+                    Path = segments.Skip(2).SelectMany(Key).ToList(),
                     ContentType = request.ContentType,
                 };
                 call.Options = Options(call.Query);
@@ -169,12 +169,13 @@ namespace ActWebApiServer
         }
 
         /// <summary>
-        /// The record key of a path segment: "(id)", "('id')" and "Name(id)" all give id.
+        /// A path segment with its record key split off: "(id)" and "('id')" give id, "Name(id)"
+        /// gives Name and id.
         /// </summary>
-        static string Key(string segment)
+        static IEnumerable<string> Key(string segment)
         {
-            var m = Regex.Match(segment, @"^[\w-]*\('?([^']*)'?\)$");
-            return m.Success ? m.Groups[1].Value : segment;
+            var m = Regex.Match(segment, @"^([\w-]*)\('?([^']*)'?\)$");
+            return !m.Success ? new[] { segment } : m.Groups[1].Value == "" ? new[] { m.Groups[2].Value } : new[] { m.Groups[1].Value, m.Groups[2].Value };
         }
 
         /// <summary>

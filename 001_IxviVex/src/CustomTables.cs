@@ -29,6 +29,14 @@ namespace IxviVex
         private ActFramework actfwk;
         private List<string> TrueValues = new List<string> { "true", "yes", "Ano", "yep", "tak", "jao", "taip" };
 
+        /// <summary>Opens the custom table of that name or display name in the logged-on database.</summary>
+        public CustomTables(ActLibrary actLibrary, string entityName)
+        {
+            al = actLibrary;
+            actfwk = actLibrary.actfwk;
+            InitialiseEntity(entityName);
+        }
+
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private CustomEntityDescriptor adn;
 
@@ -1030,7 +1038,7 @@ namespace IxviVex
                 bool ret = setField(entity, fd, value);
                 if (ret)
                 {
-                    Logging.WriteLine(fd.DisplayName + ": Set to '" + oldValue + "' from '" + valueStr + "'", null, true, false, false, null);
+                    Logging.WriteLine(fd.DisplayName + ": Set to '" + valueStr + "' from '" + oldValue + "'", null, true, false, false, null);
                 }
                 return ret;
             }
@@ -1069,7 +1077,7 @@ namespace IxviVex
         {
             int counter = _InitialValue;
             if (_Field == null)
-                throw new Exception(string.Concat(ed.DisplayName, ": numbering field '", _Field.DisplayName, "' not found."));
+                throw new Exception(string.Concat(ed.DisplayName, ": numbering field '", _Field?.DisplayName, "' not found."));
 
             SortCriteria[] scs = new SortCriteria[] { new SortCriteria(_Field, ListSortDirection.Descending) };
             CustomEntityList<T> customEntities = manager.GetCustomEntities(scs);

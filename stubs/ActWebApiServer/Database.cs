@@ -200,13 +200,14 @@ namespace ActWebApiServer
         {
             var descriptors = fw.Contacts.GetContactFieldDescriptors();
             var custom = new JObject();
-            foreach (var d in descriptors)
-            {
-                var value = d.GetValue(c);
-                if (value == null) continue;
-                foreach (var name in new[] { d.Name, d.ColumnName, d.DisplayName })
-                    if (name != null && custom.Property(name, StringComparison.OrdinalIgnoreCase) == null) custom[name] = JToken.FromObject(value);
-            }
+            // Names come first, as the SDK looks a field up by its name before its other names.
+            foreach (var names in new Func<MutableEntityFieldDescriptor, string>[] { d => d.Name, d => d.ColumnName, d => d.DisplayName })
+                foreach (var d in descriptors)
+                {
+                    var value = d.GetValue(c);
+                    if (value != null && names(d) != null && custom.Property(names(d), StringComparison.OrdinalIgnoreCase) == null)
+                        custom[names(d)] = JToken.FromObject(value);
+                }
 
             return new JObject
             {

@@ -152,7 +152,7 @@ namespace IxviVex
                 var nonSyncdContacts = act.GetNonSyncdActContacts(syncUser);
                 if (nonSyncdContacts != null)
                 {
-                    Logging.WriteLine($"Found {((ContactList)nonSyncdContacts).Count} Act! contacts not yet synced.");
+                    Logging.WriteLine($"Found {(nonSyncdContacts as ContactList)?.Count ?? ((List<WebApi.Contact>)nonSyncdContacts).Count} Act! contacts not yet synced.");
                 }
                 else
                 {
@@ -165,7 +165,7 @@ namespace IxviVex
                     actContacts = act.GetActContacts(syncUser.lastRun, user.SyncGroupName);
                     if (actContacts != null)
                     {
-                        Logging.WriteLine($"Found {((ContactList)actContacts).Count} Act! contacts to sync since last run date.");
+                        Logging.WriteLine($"Found {(actContacts as ContactList)?.Count ?? ((List<WebApi.Contact>)actContacts).Count} Act! contacts to sync since last run date.");
                     }
 
                     if (actContacts is ContactList)
@@ -178,8 +178,8 @@ namespace IxviVex
                     }
                 }
 
-                // The merged result goes to UploadContacts, which sends only a ContactList. A null
-                // result uploads nothing.
+                // The merged result goes to UploadContacts, which sends a ContactList or a Web API
+                // list. A null result uploads nothing.
                 var contactsToSync = act.MergeContactLists(nonSyncdContacts, actContacts);
                 if (contactsToSync != null)
                 {
@@ -255,7 +255,7 @@ namespace IxviVex
                     int countActContacts = 0;
 
                     // The result may be a ContactList or a List<WebApi.Contact>. Both cases are
-                    // counted below, but UploadContacts sends only a ContactList.
+                    // counted below, and UploadContacts sends either.
                     actContacts = act.GetActContacts(null, syncUser.SyncGroupName);
                     if (actContacts is ContactList)
                     {
@@ -300,8 +300,8 @@ namespace IxviVex
 
         /// <summary>
         /// Sends Act! contacts to the mailbox as Graph batch requests of two create steps each.
-        /// Returns true only when no contact id was recorded as failed. A null input or a
-        /// non-ContactList input counts as nothing to do and returns true.
+        /// Returns true only when no contact id was recorded as failed. A Web API list goes to
+        /// UploadContacts_FromActWebApi; a null or other input counts as nothing to do.
         /// </summary>
         private async Task<bool> UploadContacts(object actContacts, DateTimeOffset? lastSync)
         {
@@ -310,6 +310,9 @@ namespace IxviVex
             var updatedContacts = new List<string>();
 
             var retryWaitTime = 0;
+
+            if (actContacts is List<WebApi.Contact> webApiContacts)
+                return await UploadContacts_FromActWebApi(webApiContacts, lastSync);
 
             if (actContacts == null || actContacts is ContactList == false)
             {

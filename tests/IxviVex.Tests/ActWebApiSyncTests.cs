@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 using static IxviVex.Tests.ActSdkTests;
@@ -61,6 +62,23 @@ namespace IxviVex.Tests
             var merged = WebNames(api.MergeContactLists(api.GetActContacts(new DateTimeOffset(2024, 4, 1, 0, 0, 0, TimeSpan.Zero), "Newsletter"), api.GetActContacts(null, "Newsletter")));
             Assert.Equal(new[] { "Mary Jones", "John Smith", "Jane Citizen" }, merged);
             Assert.Null(api.MergeContactLists(null, new List<WebContact>()));
+        }
+
+        [Fact]
+        public async Task TheMailboxSyncUploadsTheWebApiContacts()
+        {
+            using (GraphTestServer.Start(out _))
+            {
+                Logging.StartLogging(Path.Combine(Path.GetTempPath(), "webapi-sync-" + Guid.NewGuid().ToString("N") + ".log"));
+                var sync = new ContactSync_MSGRAPH(api);
+                await sync.SyncContactsAsync(new ContactSync_UserCredentials { emailAddress = "ann@contoso.example", SyncGroupName = "Newsletter", SyncEmailContacts = true, direction = SyncDirection.toEmail });
+                Logging.EndLogging();
+
+                var log = Logging.CurrentLog.ToString();
+                Assert.Contains("Found 3 Act! contacts not yet synced.", log);
+                Assert.Contains("Found 3 Act! contacts to sync since last run date.", log);
+                Assert.Contains("Processing 3 Act! Web API Contacts to email server", log);
+            }
         }
 
         [Fact]

@@ -102,10 +102,14 @@ namespace IxviVex.Tests
             var api = Client();
             Assert.Equal("OK", api.AuthoriseAsync().Result);
             Assert.False(string.IsNullOrEmpty(api.BearerToken));
+            // The basic-credentials sign-in answers null when it succeeds.
+            Assert.Null(api.Authorise(true).Result);
+            Assert.Equal("OK", api.AuthoriseAsync(true).Result);
 
             var refused = Client(password: "wrong");
             Assert.StartsWith("Error: ", refused.AuthoriseAsync().Result);
             Assert.Null(refused.BearerToken);
+            Assert.Equal("Could not log in to the IxviVex server, check the user name and password", refused.Authorise().Result);
             Assert.Throws<AggregateException>(() => refused.GetGroupsAsync("name eq 'Customers'").Result);
         }
 

@@ -1,6 +1,5 @@
 using System;
 using IxviVex.UI;
-using IxviVex.UI.ContactSync;
 
 namespace IxviVex.UI
 {

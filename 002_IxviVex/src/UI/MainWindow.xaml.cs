@@ -1,11 +1,8 @@
 using Act.Shared.Collections;
-using ContactSync;
-using ContactSync.Resources;
-using ContactSyncLib;
+using IxviVex;
 using EmailSync_UI;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;
-using Releases;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,7 +15,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using static ContactSyncLib.ContactSyncSettings;
+using static IxviVex.ContactSyncSettings;
 
 namespace IxviVex.UI
 {
@@ -37,7 +34,7 @@ namespace IxviVex.UI
         /// </summary>
         IPublicClientApplication app = EmailSync_UI.App.PublicClientApp;
 
-        string settingsFilename;
+        string settingsFilename = Resources.ServerSettingsFilename;
 
         public MainWindow()
         {
@@ -93,7 +90,8 @@ namespace IxviVex.UI
                     backDateFirstRunDays = loadedSettings.backDateFirstRunDays,
                     ScheduledTaskName = loadedSettings.ScheduledTaskName,
                     supportEmail = loadedSettings.supportEmail,
-                    users = new ObservableCollection<UserCredentials>()
+                    users = new ObservableCollection<UserCredentials>(),
+                    fieldMap = new ObservableCollection<FieldMapViewModel>()
                 };
 
                 if (loadedSettings.userCredentials != null && loadedSettings.userCredentials.Count > 0)

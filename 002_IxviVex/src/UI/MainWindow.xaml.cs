@@ -34,7 +34,7 @@ namespace IxviVex.UI
         /// </summary>
         IPublicClientApplication app = EmailSync_UI.App.PublicClientApp;
 
-        string settingsFilename = Resources.ServerSettingsFilename;
+        string settingsFilename = IxviVex.Resources.ServerSettingsFilename;
 
         public MainWindow()
         {
@@ -876,7 +876,7 @@ namespace IxviVex.UI
 
                 // ContactSync.exe is expected in the same folder as this assembly and also runs
                 // from that folder.
-                string folder = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName;
+                string folder = Directory.GetParent(System.Reflection.Assembly.GetExecutingAssembly().Location).FullName;
 
                 var a = new Microsoft.Win32.TaskScheduler.ExecAction(string.Concat(folder, @"\ContactSync.exe"), null, folder);
 

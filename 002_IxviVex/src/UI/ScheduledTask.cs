@@ -8,7 +8,7 @@ namespace IxviVex.UI
     /// </summary>
     public static class ScheduledTask
     {
-        public static void OpenTaskScheduler() => TaskService.StartSystemTaskSchedulerManager();
+        public static void OpenTaskScheduler() => TaskService.Instance.StartSystemTaskSchedulerManager();
 
         /// <summary>
         /// Creates the task in the named folder, or replaces the task of that name. It runs as the

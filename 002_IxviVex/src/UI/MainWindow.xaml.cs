@@ -106,12 +106,13 @@ namespace IxviVex.UI
                             accessToken = c.accessToken,
                             registrationToken = c.registrationToken,
                             useDefaultCredentials = c.useDefaultCredentials,
-                            date = c.lastRun.HasValue ? c.lastRun.Value.LocalDateTime.ToString() : DateTimeOffset.Now.ToString(),
+                            date = c.lastRun.HasValue ? c.lastRun.Value.LocalDateTime.ToString() : null,
                             emailPassword = c.emailPassword,
                             syncGroup = c.SyncGroupName,
                             clearEmailContact = c.InitialiseEmailContacts,
                             syncEmailContact = c.SyncEmailContacts,
-                            lastActDbSyncDate = c.lastActDbSyncDate
+                            lastActDbSyncDate = c.lastActDbSyncDate,
+                            syncDirection = c.direction.ToString()
 
                         });
                     }
@@ -207,6 +208,23 @@ namespace IxviVex.UI
 
             }
 
+        }
+
+        /// <summary>
+        /// A mailbox's PasswordBox is filled from its row when shown, and each edit goes back to
+        /// the row, so the password is saved with the row.
+        /// </summary>
+        private void MailboxPassword_Loaded(object sender, RoutedEventArgs e)
+        {
+            PasswordBox pwd = (PasswordBox)sender;
+            pwd.Password = (pwd.DataContext as UserCredentials)?.emailPassword ?? "";
+        }
+
+        private void MailboxPassword_Changed(object sender, RoutedEventArgs e)
+        {
+            PasswordBox pwd = (PasswordBox)sender;
+            if (pwd.DataContext is UserCredentials row)
+                row.emailPassword = pwd.Password;
         }
 
         /// <summary>
@@ -336,6 +354,7 @@ namespace IxviVex.UI
             loadedSettings.actUsername = s.actUsername;
             loadedSettings.actPassword = pwdActPassword.Password;
             loadedSettings.sqlConnection = s.sqlConnection;
+            loadedSettings.supportEmail = s.supportEmail;
 
             loadedSettings.backDateMinutes = s.backDateMinutes;
             loadedSettings.backDateFirstRunDays = s.backDateFirstRunDays;
@@ -355,7 +374,7 @@ namespace IxviVex.UI
                         DateTimeOffset? lastRun;
 
                         // A blank or unparsable Last Run becomes null. A mailbox loaded without a
-                        // last run was shown the load time, and saving writes that time back.
+                        // last run is shown blank, so it is saved without one.
                         if (string.IsNullOrWhiteSpace(uc.date))
                             lastRun = null;
                         else
@@ -385,7 +404,9 @@ namespace IxviVex.UI
                             useDefaultCredentials = uc.useDefaultCredentials,
                             SyncGroupName = uc.syncGroup,
                             InitialiseEmailContacts = uc.clearEmailContact,
-                            SyncEmailContacts = uc.syncEmailContact
+                            SyncEmailContacts = uc.syncEmailContact,
+                            lastActDbSyncDate = uc.lastActDbSyncDate,
+                            direction = Enum.TryParse(uc.syncDirection, out SyncDirection d) ? d : SyncDirection.twoWay
                         });
                     }
                 }
@@ -458,14 +479,13 @@ namespace IxviVex.UI
         }
 
         /// <summary>
-        /// Works on the selected row. With no row selected, the null reference error is reported by
-        /// the catch below.
+        /// Works on the row of the clicked button.
         /// </summary>
         private async void RegisterAccount_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                UserCredentials selected = dgUsers.SelectedItem as UserCredentials;
+                UserCredentials selected = ((FrameworkElement)sender).DataContext as UserCredentials;
 
                 RegisterViewModel vm = new RegisterViewModel()
                 {
@@ -505,7 +525,7 @@ namespace IxviVex.UI
         }
 
         /// <summary>
-        /// The cached MSAL account is looked up by the row's Email Address. A "Clear Login" button
+        /// The cached MSAL account is looked up by the row's Email Address. An "Unauthorise" button
         /// with a matching cached account removes it. Otherwise a silent token is tried first and
         /// an interactive sign-in follows.
         /// </summary>
@@ -515,7 +535,7 @@ namespace IxviVex.UI
 
             try
             {
-                UserCredentials mailbox = dgUsers.SelectedItem as UserCredentials;
+                UserCredentials mailbox = ((FrameworkElement)sender).DataContext as UserCredentials;
 
                 if (mailbox != null)
                 {
@@ -533,9 +553,9 @@ namespace IxviVex.UI
                     if (!string.IsNullOrWhiteSpace(emailAccount))
                         account = accounts.FirstOrDefault(x => x.Username.Equals(emailAccount, StringComparison.CurrentCultureIgnoreCase));
 
-                    // If no cached account matches, "Clear Login" falls through to the sign-in
+                    // If no cached account matches, "Unauthorise" falls through to the sign-in
                     // path below.
-                    if (((Button)sender).Content.ToString() == "Clear Login" && account != null)
+                    if (((Button)sender).Content.ToString() == "Unauthorise" && account != null)
                     {
                         if (MessageBox.Show(string.Concat("This action will remove access in the device to \r\nthe mailbox account of ", emailAccount, ".\r\n\r\nDo you want to continue?"), "Mailbox Clear Login", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                         {
@@ -624,7 +644,7 @@ namespace IxviVex.UI
         }
 
         /// <summary>
-        /// Returns an access token, or null after a confirmed Clear Login. It throws
+        /// Returns an access token, or null after a confirmed Unauthorise. It throws
         /// OperationCanceledException if the clear is declined, if the address is blank, and after
         /// any failure whose message has already been shown.
         /// </summary>
@@ -643,7 +663,7 @@ namespace IxviVex.UI
                     IAccount account = accounts.FirstOrDefault(x => x.Username.Equals(emailAccount, StringComparison.CurrentCultureIgnoreCase));
 
                     // The action is the button's label, compared without regard to case.
-                    if (action.Equals("Clear Login", StringComparison.CurrentCultureIgnoreCase))
+                    if (action.Equals("Unauthorise", StringComparison.CurrentCultureIgnoreCase))
                     {
                         if (MessageBox.Show(string.Concat("This action will remove access in the device to \r\nthe mailbox account of ", emailAccount, ".\r\n\r\nDo you want to continue?"), "Mailbox Clear Login", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                         {
@@ -723,6 +743,10 @@ namespace IxviVex.UI
                 // Hidden rather than Collapsed keeps the button's column width, so the master
                 // account row does not reflow.
                 btnTestMasterAccount.Visibility = Visibility.Hidden;
+
+                cmbExVerson.IsEnabled = true;
+
+                colServerUser.Visibility = Visibility.Visible;
             }
         }
 
@@ -734,7 +758,7 @@ namespace IxviVex.UI
 
                 colPassword.Visibility = lblPassword.Visibility = pwdMasterPassword.Visibility = Visibility.Collapsed;
 
-                colAuthorise.Visibility = Visibility.Visible;
+                colAuthorise.Visibility = btnTestMasterAccount.Visibility = Visibility.Visible;
 
                 cmbExVerson.IsEnabled = false;
 
@@ -795,7 +819,7 @@ namespace IxviVex.UI
 
                 // The existence of this custom entity marks the database as already initialised,
                 // so running this again does nothing.
-                var c = cc.getCustomEntity("Website Field Map");
+                var c = cc.getCustomEntity("ACT-CONTACT");
 
                 if (c == null)
                 {
@@ -811,11 +835,12 @@ namespace IxviVex.UI
                             // only after both fields are added.
                             act.actfwk.Database.LockDatabase(global::Act.Framework.DatabaseLockReason.SchemaChange);
 
-                            c = cc.createCustomEntity("Character", "Website Field Map", global::Act.Framework.CustomEntities.ParentEntity.Company, "Stores information used by MelroTor Today that is required for syncronisation.");
+                            c = cc.createCustomEntity("ACT-CONTACT", global::Act.Framework.CustomEntities.ParentEntity.Contact, "Stores information used by MelroTor Today that is required for syncronisation.");
 
-                            // These are character fields of at most 250 and 70 characters.
-                            cc.addFieldToCustomEntity_Character(c, "Act Fieldname", 250);
-                            cc.addFieldToCustomEntity_Character(c, "Source of Data", 70);
+                            // The mailbox and the mailbox contact's id of each linked contact, as
+                            // the sync reads them: character fields of at most 250 characters.
+                            cc.addFieldToCustomEntity_Character(c, "EmailCongregateLS_StringMemo", 250);
+                            cc.addFieldToCustomEntity_Character(c, "MicrosoftID_Key", 250);
 
                             act.actfwk.Database.UnlockDatabase();
 
@@ -855,10 +880,10 @@ namespace IxviVex.UI
                 return;
             }
 
-            // The action is chosen from the button's text: "Starts" creates the task, "Run Now"
-            // starts it and "Stop Schedule" stops it. Content is bound OneTime, so the text is
-            // refreshed by hand at the end.
-            if (((string)btnTask.Content).Contains("Starts"))
+            // The action is chosen from the button's text: "Not Scheduled" creates the task, "Not
+            // Active" starts it and the other "Scheduled" texts stop it. Content is bound OneTime,
+            // so the text is refreshed by hand at the end.
+            if (((string)btnTask.Content).Contains("Not Scheduled"))
             {
                 // The task name is built from the database name, so "Sales" gives
                 // "ContactSyncSales". The check above ensures the name is never "ContactSync"
@@ -883,11 +908,11 @@ namespace IxviVex.UI
                 ScheduledTask.CreateScheduledTask("ContactSync", s.ScheduledTaskName, "ContactSync scheduled synchronisation", r, a, false);
                 ((SettingsViewModel)this.DataContext).ScheduledTaskName = s.ScheduledTaskName;
             }
-            else if (((string)btnTask.Content).Contains("Run Now"))
+            else if (((string)btnTask.Content).Contains("Not Active"))
             {
                 ScheduledTask.StartScheduledTask(s.ScheduledTaskName);
             }
-            else if (((string)btnTask.Content).Contains("Stop Schedule"))
+            else if (((string)btnTask.Content).Contains("Scheduled"))
             {
                 ScheduledTask.StopScheduledTask(s.ScheduledTaskName);
             }

@@ -89,7 +89,7 @@ namespace IxviVex.Tests
             Assert.Null(cc.getCustomEntity("ACT-CONTACT"));
             Assert.True(act.actDB.CanLockImmediately);
             act.actfwk.Database.LockDatabase(DatabaseLockReason.SchemaChange);
-            var c = cc.createCustomEntity("ACT-CONTACT", ParentEntity.Contact, "Stores information used by MelroTor Today that is required for syncronisation.");
+            var c = cc.createCustomEntity("ACT-CONTACT", ParentEntity.Contact, "Links to mailbox contacts.");
             Assert.True(cc.addFieldToCustomEntity_Character(c, "EmailCongregateLS_StringMemo", 250));
             Assert.True(cc.addFieldToCustomEntity_Character(c, "MicrosoftID_Key", 250));
             act.actfwk.Database.UnlockDatabase();

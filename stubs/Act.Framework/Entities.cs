@@ -226,6 +226,7 @@ namespace Act.Framework.Contacts
                 LastName = parts.Length > 1 ? parts[parts.Length - 1] : "";
             }
         }
+        public string Company { get => Text("COMPANYNAME"); set => Prop("COMPANYNAME", FieldDataType.Character, value); }
         public DateTimeOffset LastModified => Prop("EditDate", FieldDataType.DateTime) is DateTime d ? new DateTimeOffset(d) : DateTimeOffset.MinValue;
         public Guid CompanyID => rec.company ?? Guid.Empty;
         public AccessType AccessType { get => rec.access == null ? AccessType.Public : (AccessType)Enum.Parse(typeof(AccessType), rec.access); set => rec.access = value.ToString(); }

@@ -31,11 +31,10 @@ namespace IxviVex.Tests
 
             foreach (var file in new[] { settingsFile, missingFile })
             {
-                var start = Logging.Filename == null ? 0 : new FileInfo(Logging.Filename).Length;
-                var log = RunProgram(file).Substring((int)start);
+                var log = RunProgram(file);
+                log = log.Substring(log.LastIndexOf(Resources.ServerStarting));
 
                 Assert.StartsWith(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs"), Path.GetDirectoryName(Logging.Filename.Replace('\\', '/')));
-                Assert.Contains(Resources.ServerStarting, log);
                 Assert.Contains("Using settings file: " + file, log);
                 Assert.Contains("Settings loaded from file: " + file, log);
                 Assert.Contains("Finished (", log);

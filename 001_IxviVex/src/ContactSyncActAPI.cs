@@ -244,7 +244,7 @@ namespace IxviVex
                         value = map.emailFieldname == "EmailAddresses" ? GetEmailAddresses(contact, map.actFieldname) : GetActFieldValue(contact, map.actFieldname);
 
                     if (value != null)
-                        SetEmailField(emailContact, map.emailFieldname, value);
+                        ContactSyncActSDK.SetEmailFieldObject(emailContact, map.emailFieldname, value);
                 }
                 catch (Exception)
                 {
@@ -266,7 +266,7 @@ namespace IxviVex
         {
             var addresses = new List<Microsoft.Graph.EmailAddress>();
 
-            foreach (var value in FieldNames(fieldName).Select(f => ActWebApi.getFieldValue(contact, f)).OfType<string>())
+            foreach (var value in FieldNames(fieldName).Select(f => ActWebApi.getFieldValue(contact, f)).OfType<string>().Where(v => !string.IsNullOrWhiteSpace(v)))
                 addresses.Add(new Microsoft.Graph.EmailAddress { Name = !string.IsNullOrWhiteSpace(contact.fullName) ? contact.fullName : value, Address = value });
 
             return addresses;
@@ -286,34 +286,11 @@ namespace IxviVex
 
                 if (value is DateTime date)
                     value = new DateTimeOffset(date);
-                else if (value is string s)
+                else if (value is string s && !string.IsNullOrWhiteSpace(s))
                     text.AppendLine(s);
             }
 
             return text.Length > 0 ? text.ToString().Trim() : value;
-        }
-
-        private static void SetEmailField(Microsoft.Graph.Contact emailContact, string fieldName, object value)
-        {
-            // List properties take the value as a one-item list. The names are those the SDK
-            // path recognises.
-            if (fieldName == "BusinesPhones")
-                emailContact.BusinessPhones = new string[] { (string)value };
-            else if (fieldName == "HomePhones")
-                emailContact.HomePhones = new string[] { (string)value };
-            else if (fieldName == "Categories")
-                emailContact.Categories = new string[] { (string)value };
-            else
-            {
-                object target = emailContact;
-                var names = fieldName.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-
-                // One level of nesting: "HomeAddress.Street".
-                if (names.Length > 1)
-                    target = target.GetType().GetProperty(names[0]).GetValue(target);
-
-                target.GetType().GetProperty(names[Math.Min(1, names.Length - 1)])?.SetValue(target, value);
-            }
         }
 
         #endregion

@@ -486,7 +486,7 @@ namespace IxviVex
 
         }
 
-        private Object SetEmailFieldObject(Microsoft.Graph.Contact emailContact, string fieldName, Object fieldValue)
+        internal static Object SetEmailFieldObject(Microsoft.Graph.Contact emailContact, string fieldName, Object fieldValue)
         {
             string[] fieldNames;
             PropertyInfo pi;

@@ -20,7 +20,7 @@ namespace IxviVex
         public GroupFieldDescriptor fdGroupName
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return (getGroupFieldDescriptor("GroupName")); }
+            get { return (getGroupFieldDescriptor("50GII9PBH3NF")); }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -95,8 +95,9 @@ namespace IxviVex
                     try
                     {
                         string value = base.getField_String(group, fieldName, null, "");
-                        // If every value fails to parse, the result is defaultValue + 1.
-                        if (int.TryParse(value, out int parsed)) { lastid = parsed; break; }
+                        // A failed TryParse sets lastid to 0. If every value fails, the result is
+                        // "1" padded rather than defaultValue + 1.
+                        if (int.TryParse(value, out lastid)) break;
                     }
                     catch
                     {
@@ -144,8 +145,9 @@ namespace IxviVex
         public Group getGroup(GroupFieldDescriptor fd, string fieldValue, OperatorEnum operater = OperatorEnum.Equals)
         {
             GroupList groups;
-            // Only the first match is returned.
-            groups = actfwk.Lookups.LookupGroupsReplace(fieldValue, operater, fd).GetGroups(null);
+            // The search always uses Equals, so the operater argument has no effect. Only the
+            // first match is returned.
+            groups = actfwk.Lookups.LookupGroupsReplace(fieldValue, OperatorEnum.Equals, fd).GetGroups(null);
 
             return ((groups != null && groups.Count > 0) ? groups[0] : null);
         }
@@ -270,7 +272,7 @@ namespace IxviVex
         {
             // Matches groups created on or after the given day, sorted by that same field
             // ascending, so the oldest come first.
-            return lookupGroups_DateRange("CreateDate", createDate, null, "CreateDate");
+            return lookupGroups_DateRange("37M9DO0A8CMR", createDate, null, "37M9DO0A8CMR");
         }
 
         /// <summary>
@@ -282,7 +284,7 @@ namespace IxviVex
         {
             // Matches groups edited on or after the given day, sorted by that same field
             // ascending.
-            return lookupGroups_DateRange("EditDate", editDate, null, "EditDate");
+            return lookupGroups_DateRange("4NFVJNK3O92N", editDate, null, "4NFVJNK3O92N");
         }
 
         /// <summary>
@@ -316,12 +318,12 @@ namespace IxviVex
         /// <summary>
         /// Sort by the internal name
         /// </summary>
-        public SortCriteria[] SortBy_Name { [MethodImpl(MethodImplOptions.NoInlining)] get { return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor("GroupName"), ListSortDirection.Ascending)}; } }
+        public SortCriteria[] SortBy_Name { [MethodImpl(MethodImplOptions.NoInlining)] get { return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor("50GII9PBH3NF"), ListSortDirection.Ascending)}; } }
 
         /// <summary>
         /// Sort by the Created date
         /// </summary>
-        public SortCriteria[] SortBy_CreateDate { [MethodImpl(MethodImplOptions.NoInlining)] get { return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor("CreateDate"), ListSortDirection.Ascending)}; } }
+        public SortCriteria[] SortBy_CreateDate { [MethodImpl(MethodImplOptions.NoInlining)] get { return new SortCriteria[] { new SortCriteria(this.getFieldDescriptor("37M9DO0A8CMR"), ListSortDirection.Ascending)}; } }
         
         /// <summary>
         /// Returns a SortCriteria to sort Groups by the specified field name.

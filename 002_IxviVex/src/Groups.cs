@@ -10,12 +10,18 @@ using Act.Framework.Groups;
 using Act.Framework.Lookups;
 using Act.Framework.MutableEntities;
 using Act.Framework.Companies;
+using Group = Act.Framework.Groups.Group;
 
 namespace IxviVex
 {
     public class Groups : MutableEntities
     {
         public Groups(ActLibrary actLibrary) : base(actLibrary, RecordType.Group) { }
+
+        private const string _Dialog_Group = "Groups";
+        private const string _Entity_Group_f_GroupName = "GroupName";
+        private const string _Entity_Group_f_CreateDate = "CreateDate";
+        private const string _Entity_Group_f_EditDate = "EditDate";
 
         public Act.Framework.Groups.GroupFieldDescriptor getGroupFieldDescriptor(string fieldName)
         {

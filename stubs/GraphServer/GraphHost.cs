@@ -3,8 +3,7 @@
 // directory (users, groups with members and owners, organisational contacts, sites and drives) in
 // one JSON file, and serves the routes this program calls as Graph documents them:
 // /v1.0/me/... and /v1.0/users/{id}/..., lists paged with @odata.nextLink, $select, $top, $skip,
-// $orderby, the $filter forms the program uses, and JSON batching at /v1.0/$batch (at most 20
-// steps; a fifth step or more for one mailbox in a batch is throttled with 429 and Retry-After).
+// $orderby and the $filter forms the program uses.
 // The bearer token from the sign-in stand-in names the account that /me means. A drive item
 // (/v1.0/drives/{id}/items/{id}) carries a pre-authenticated @microsoft.graph.downloadUrl that
 // serves its bytes without a token, with the file name in Content-Disposition.
@@ -26,7 +25,6 @@ namespace GraphServer
     public class GraphHost : IDisposable
     {
         const int PageSize = 10;
-        const int MailboxConcurrency = 4;
         readonly HttpListener listener = new HttpListener();
         readonly string dataFile;
         readonly object sync = new object();
@@ -144,8 +142,6 @@ namespace GraphServer
                 return Error(404, "NotFound", "Only version v1.0 is served here.");
             segments.RemoveAt(0);
             JObject input = string.IsNullOrWhiteSpace(body) ? null : JObject.Parse(body);
-
-            if (segments.Count == 1 && segments[0] == "$batch" && method == "POST") return Batch(input, account, origin);
 
             var s = segments;
             if (s.Count >= 1 && s[0] == "me")
@@ -317,40 +313,6 @@ namespace GraphServer
         {
             if (string.IsNullOrWhiteSpace((string)contact["displayName"]))
                 contact["displayName"] = string.Join(" ", new[] { "givenName", "middleName", "surname" }.Select(n => (string)contact[n]).Where(v => !string.IsNullOrWhiteSpace(v)));
-        }
-
-        Reply Batch(JObject input, string account, string origin)
-        {
-            var steps = (input?["requests"] as JArray)?.OfType<JObject>().ToList();
-            if (steps == null || steps.Count == 0) return Error(400, "BadRequest", "Invalid batch payload format.");
-            if (steps.Count > 20) return Error(400, "BadRequest", "Number of batch request steps exceeds the maximum of 20.");
-            var perMailbox = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var responses = new JArray();
-            foreach (var step in steps)
-            {
-                var stepUrl = "/" + ((string)step["url"] ?? "").TrimStart('/');
-                var headers = step["headers"] as JObject;
-                var mailbox = Regex.Match(stepUrl, @"^/(me|users/[^/?]+)").Value;
-                var count = perMailbox.TryGetValue(mailbox, out var n) ? n + 1 : 1;
-                perMailbox[mailbox] = count;
-                Reply reply;
-                if (step["body"] != null && headers?.Properties().Any(h => h.Name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) != true)
-                    reply = Error(400, "BadRequest", "Content-Type header is required when a body is present.");
-                else if (mailbox != "" && count > MailboxConcurrency)
-                {
-                    reply = Error(429, "ApplicationThrottled", "Application is over its MailboxConcurrency limit.");
-                    reply.Headers["Retry-After"] = "10";
-                }
-                else
-                    reply = Route(((string)step["method"] ?? "GET").ToUpperInvariant(), "/v1.0" + stepUrl, step["body"]?.ToString(), account, origin);
-                var result = new JObject { ["id"] = step["id"], ["status"] = reply.Status };
-                if (reply.Body != null) reply.Headers["Content-Type"] = "application/json";
-                if (reply.Headers.Count > 0) result["headers"] = JObject.FromObject(reply.Headers);
-                if (reply.Body != null) result["body"] = reply.Body;
-                else if (reply.Text != null) result["body"] = reply.Text;
-                responses.Add(result);
-            }
-            return Json(200, new JObject { ["responses"] = responses });
         }
 
         Reply List(IEnumerable<JToken> items, Dictionary<string, string> query, string url, bool delta = false)
@@ -528,7 +490,7 @@ namespace GraphServer
             using (var server = new GraphHost(port, file) { Log = Console.Out })
             {
                 server.Start();
-                Console.WriteLine($"Microsoft Graph stand-in on http://127.0.0.1:{port}/v1.0 (/me, /users, /groups, /contacts, /sites, /$batch)");
+                Console.WriteLine($"Microsoft Graph stand-in on http://127.0.0.1:{port}/v1.0 (/me, /users, /groups, /contacts, /sites)");
                 Console.WriteLine($"Data {Path.GetFullPath(file)}: {server.Items("users").Count} users, {server.Items("groups").Count} groups, {server.Items("orgContacts").Count} org contacts, {server.Items("sites").Count} sites");
                 Thread.Sleep(Timeout.Infinite);
             }

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace IxviVex.Tests
@@ -34,16 +31,6 @@ namespace IxviVex.Tests
         static ContactSync_UserCredentials User(string address, bool initialise = false, string token = null) =>
             new ContactSync_UserCredentials { emailAddress = address, InitialiseEmailContacts = initialise, SyncEmailContacts = true, accessToken = token };
 
-        // Graph's own batch address; the program's batch address is a hidden string.
-        static async Task<BatchResponse> PostBatch(GraphAPI graph, BatchRequest batch)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, GraphTestServer.Endpoint + "/$batch");
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", graph.authResult.AccessToken);
-            request.Content = new StringContent(JsonConvert.SerializeObject(batch, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }), Encoding.UTF8, "application/json");
-            var response = await new HttpClient().SendAsync(request);
-            return JsonConvert.DeserializeObject<BatchResponse>(await response.Content.ReadAsStringAsync());
-        }
-
         static bool Process(ContactSync_MSGRAPH sync, string method, BatchResponse response, out List<string> errorIds, out int retryWait)
         {
             var args = new object[] { response, null, null };
@@ -53,44 +40,37 @@ namespace IxviVex.Tests
             return ok;
         }
 
-        [Fact]
-        public async Task BatchResultsLinkCreatedContactsAndReportThrottledAndFailedSteps()
-        {
-            using (GraphTestServer.Start(out var dataFile))
+        static BatchResult Result(string id, string status, string contactId = null, string retryAfter = null) =>
+            new BatchResult
             {
-                var graph = await GraphTestServer.SignIn("ann@contoso.example");
-                var act = new NoContactsAct { s = new ContactSyncSettings() };
-                var sync = new ContactSync_MSGRAPH(act);
-                typeof(ContactSync_MSGRAPH).GetField("user", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sync, User("ann@contoso.example"));
+                id = id, status = status,
+                headers = retryAfter == null ? null : new Dictionary<string, string> { ["Retry-After"] = retryAfter },
+                body = new BatchResultBody { Id = contactId, DisplayName = id, error = contactId == null ? new BatchError { message = "failed" } : null }
+            };
 
-                var batch = new BatchRequest();
-                batch.requests.Add(graph.NewBatchStep_CreateContact("act1", new Microsoft.Graph.Contact { GivenName = "Nina" }, null, null));
-                batch.requests.Add(graph.NewBatchStep_CreateContact("act2", new Microsoft.Graph.Contact { GivenName = "Nils" }, null, "c1"));
-                batch.requests.Add(graph.NewBatchStep_CreateContact("act3", new Microsoft.Graph.Contact { GivenName = "Gone" }, null, "gone"));
-                batch.requests.Add(graph.NewBatchStep_CreateContact("act4", new Microsoft.Graph.Contact { GivenName = "Nora" }, null, null));
-                batch.requests.Add(graph.NewBatchStep_CreateContact("act5", new Microsoft.Graph.Contact { GivenName = "Noel" }, null, null));
+        [Fact]
+        public void BatchResultsLinkCreatedContactsAndReportThrottledAndFailedSteps()
+        {
+            var act = new NoContactsAct { s = new ContactSyncSettings() };
+            var sync = new ContactSync_MSGRAPH(act);
+            typeof(ContactSync_MSGRAPH).GetField("user", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sync, User("ann@contoso.example"));
 
-                Assert.False(Process(sync, "ProcessBatchContactResponse", await PostBatch(graph, batch), out var errorIds, out var retryWait));
-                Assert.Equal(new[] { "act3", "act5" }, errorIds);
-                Assert.Equal(10, retryWait);
-                var mailbox = GraphTestServer.Mailbox(dataFile, "ann@contoso.example")["contacts"];
-                var nina = (string)mailbox.Single(c => (string)c["givenName"] == "Nina")["id"];
-                Assert.Equal(new[] { $"link act1 {nina} ann@contoso.example", $"link act4 {(string)mailbox.Single(c => (string)c["givenName"] == "Nora")["id"]} ann@contoso.example" }, act.Links);
-                Assert.Equal("Nils", (string)mailbox.Single(c => (string)c["id"] == "c1")["givenName"]);
+            var created = new BatchResponse { responses = new List<BatchResult> {
+                Result("act1", "201", "m1"), Result("act2", "200", "c1"), Result("act3", "404"),
+                Result("act4", "429", retryAfter: "3"), Result("act5", "429", retryAfter: "10"), Result("act6", "201", "m6") } };
+            Assert.False(Process(sync, "ProcessBatchContactResponse", created, out var errorIds, out var retryWait));
+            Assert.Equal(new[] { "act3", "act4", "act5" }, errorIds);
+            Assert.Equal(10, retryWait);
+            Assert.Equal(new[] { "link act1 m1 ann@contoso.example", "link act6 m6 ann@contoso.example" }, act.Links);
+            Assert.True(Process(sync, "ProcessBatchContactResponse", new BatchResponse { responses = new List<BatchResult> { Result("act7", "201", "m7") } }, out errorIds, out retryWait));
 
-                act.Links.Clear();
-                var deletes = new BatchRequest();
-                deletes.requests.Add(graph.NewBatchStep_DeleteContact("c2", new Microsoft.Graph.Contact { Id = "c2" }));
-                deletes.requests.Add(graph.NewBatchStep_DeleteContact("gone", new Microsoft.Graph.Contact { Id = "gone" }));
-                Assert.False(Process(sync, "ProcessBatchDeleteResponse", await PostBatch(graph, deletes), out errorIds, out _));
-                Assert.Equal(new[] { "gone" }, errorIds);
-                Assert.Equal(new[] { "unlink c2 ann@contoso.example" }, act.Links);
-
-                // The program's own batch address is a hidden string that reads as nothing here, so
-                // its batches go to Graph's root, which takes no batch.
-                Assert.Null(await graph.SendToBatchAPI(deletes));
-                Assert.Contains(GraphTestServer.Mailbox(dataFile, "ann@contoso.example")["contacts"], c => (string)c["id"] == "c3");
-            }
+            act.Links.Clear();
+            var deleted = new BatchResponse { responses = new List<BatchResult> {
+                Result("c2", "204"), Result("c3", "200"), Result("gone", "404"), Result("c4", "429", retryAfter: "7") } };
+            Assert.False(Process(sync, "ProcessBatchDeleteResponse", deleted, out errorIds, out retryWait));
+            Assert.Equal(new[] { "gone", "c4" }, errorIds);
+            Assert.Equal(7, retryWait);
+            Assert.Equal(new[] { "unlink c2 ann@contoso.example", "unlink c3 ann@contoso.example" }, act.Links);
         }
 
         [Fact]

@@ -271,6 +271,19 @@ namespace IxviVex.UI
 
         private void ConnectToAct_Click(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                // Uses the values currently typed on the form, not the saved settings.
+                ActLibrary act = new ActLibrary(txtDBName.Text, txtDBHost.Text, txtActUsername.Text, pwdActPassword.Password, false);
+
+                txtResults.Text = $"Connected to {txtDBName.Text} as {act.actfwk.CurrentUser.UserLogOn}.";
+
+                act.actfwk.LogOff();
+            }
+            catch (Exception ex)
+            {
+                txtResults.Text = ex.Message;
+            }
         }
 
         /// <summary>
@@ -803,9 +816,20 @@ namespace IxviVex.UI
             }
         }
 
-        private void btnTesAPI_Click(object sender, RoutedEventArgs e)
+        private async void btnTesAPI_Click(object sender, RoutedEventArgs e)
         {
             s = this.DataContext as SettingsViewModel;
+
+            try
+            {
+                ActWebApi api = new ActWebApi(txtActWebApiUrl.Text, txtDBName.Text, txtActUsername.Text, pwdActPassword.Password);
+
+                txtResults.Text = await api.AuthoriseAsync();
+            }
+            catch (Exception ex)
+            {
+                txtResults.Text = ex.Message;
+            }
         }
 
         private void InitButton_Click(object sender, RoutedEventArgs e)

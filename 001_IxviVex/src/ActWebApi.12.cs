@@ -26,8 +26,7 @@ namespace IxviVex
                 if (!string.IsNullOrWhiteSpace(contactId))
                     requestUri = $"{BaseUrl}{BaseEndPoint}{ContactEndPoint}({contactId})/{NotesEndPoint}?";
                 string query = $"$top={pageSize}&$skip={skip}";
-                // The filter goes into the query unescaped, so callers pass it already escaped, as
-                // the DateTime overload does.
+                // The filter goes into the query unescaped, so callers pass it already escaped.
                 if (!string.IsNullOrWhiteSpace(filter))
                     requestUri = $"{requestUri}$filter={filter}&{query}";
                 else

@@ -45,9 +45,8 @@ namespace IxviVex
                 if (jsonSettings.masterAccount != null)
                     jsonSettings.masterAccount.emailPassword = Encryption.Decrypt(jsonSettings.masterAccount.emailPassword, "j4mc.pw.com");
 
-                if (jsonSettings.userCredentials != null)
-                    foreach (ContactSync_UserCredentials u in jsonSettings.userCredentials)
-                        u.emailPassword = Encryption.Decrypt(u.emailPassword, "j4mc.pw.com");
+                foreach (ContactSync_UserCredentials u in jsonSettings.userCredentials)
+                    u.emailPassword = Encryption.Decrypt(u.emailPassword, "j4mc.pw.com");
             }
 
             if (jsonSettings.fieldMap == null)

@@ -292,7 +292,7 @@ namespace IxviVex
         /// This overload creates a Currency field, not a Decimal one. Its leftDigits and
         /// rightDigits reach no attribute because only the Decimal case applies precision.
         /// </summary>
-        public void addFieldToCustomEntity_Decimal(CustomEntityDescriptor ed, string fieldname, int leftDigits, int rightDigits) => addFieldToCustomEntity_Decimal(ed, fieldname, FieldDataType.Decimal, true, false, false, default(decimal),leftDigits, rightDigits, null);
+        public void addFieldToCustomEntity_Decimal(CustomEntityDescriptor ed, string fieldname, int leftDigits, int rightDigits) => addFieldToCustomEntity_Decimal(ed, fieldname, FieldDataType.Currency, true, false, false, default(decimal),leftDigits, rightDigits, null);
         /// <summary>
         /// A Decimal field with 16 digits left and 9 right of the point, for example
         /// 1234567890123456.123456789. The default value passed is 0, so a zero default attribute

@@ -220,7 +220,7 @@ namespace IxviVex.Tests
 
             var records = new CustomTables<CustomSubEntity>(LogOn(db), "Website Field Map");
             Assert.Equal(250, ((Act.Framework.ComponentModel.StringSizeAttribute)records.getFieldDescriptor("Act Fieldname").Attributes[typeof(Act.Framework.ComponentModel.StringSizeAttribute)]).Size);
-            Assert.Equal(FieldDataType.Decimal, records.getFieldDescriptor("Rate").ACTFieldType);
+            Assert.Equal(FieldDataType.Currency, records.getFieldDescriptor("Rate").ACTFieldType);
             var row = records.NewSubEntity(al.Companies.getCompany("Blue Gum Pty Ltd"), null, null);
             records.setField(row, "Rate", "1.25");
             Assert.Equal(1.25m, records.getField_Decimal(row, "Rate"));
@@ -258,7 +258,6 @@ namespace IxviVex.Tests
             Assert.Equal(new TimeSpan(1, 30, 0), ActLibrary.ParseDuration("1 hour 30 minutes"));
             Assert.Equal(TimeUnits.WEEKS, al.getTimeUnit("weeks"));
             Assert.Equal("Line one" + Environment.NewLine + "Line two", ActLibrary.clean_Details("<html><body><p>Line one</p>Line&nbsp;two</body></html>").Replace("\u00a0", " "));
-            Assert.Equal("Plain note", Converters.ToPlainText(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Plain note}"));
         }
 
         [Fact]

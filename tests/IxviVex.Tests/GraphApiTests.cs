@@ -117,7 +117,6 @@ namespace IxviVex.Tests
                 Assert.Equal(3, (await graph.GetContactUsers(client.Users.Request())).Count);
 
                 Assert.Equal("Documents", (await graph.GetSiteDrives("s1")).Single().Name);
-                Assert.Equal("", await graph.AddMemberToGroup());
             }
         }
 

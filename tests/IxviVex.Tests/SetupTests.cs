@@ -50,6 +50,7 @@ namespace IxviVex.Tests
                 },
             };
             saved.Save(file);
+            Assert.DoesNotContain("secret", File.ReadAllText(file));
 
             var loaded = ContactSyncSettings.Load(file);
 

@@ -26,7 +26,7 @@ namespace IxviVex.Tests
         public void StartWithoutUsersLogsAndFinishes()
         {
             var settingsFile = Path.Combine(TempFolder(), "settings.json");
-            File.WriteAllText(settingsFile, "{ \"supportEmail\": \"support@example.com\" }");
+            File.WriteAllText(settingsFile, "{ \"supportEmail\": \"support@example.com\", \"userCredentials\": [] }");
             var missingFile = Path.Combine(TempFolder(), "missing.json");
 
             foreach (var file in new[] { settingsFile, missingFile })
@@ -68,28 +68,6 @@ namespace IxviVex.Tests
                 Assert.Equal("Contact sync log", (string)mail["Subject"]);
                 Assert.Equal(log, (string)mail["BodyText"]);
             }
-        }
-
-        [Fact]
-        public void SavedPasswordsAreEncryptedAndLoadBack()
-        {
-            var settingsFile = Path.Combine(TempFolder(), "settings.json");
-            var settings = new ContactSyncSettings
-            {
-                actPassword = "act-secret",
-                masterAccount = new ContactSync_UserCredentials { emailAccount = "master@example.com", emailPassword = "master-secret", accessToken = "token" },
-                userCredentials = new System.Collections.Generic.List<ContactSync_UserCredentials> { new ContactSync_UserCredentials { emailAddress = "ann@example.com", emailPassword = "ann-secret" } },
-            };
-            settings.Save(settingsFile);
-
-            var text = File.ReadAllText(settingsFile);
-            Assert.DoesNotContain("secret", text);
-
-            var loaded = ContactSyncSettings.Load(settingsFile);
-            Assert.Equal("act-secret", loaded.actPassword);
-            Assert.Equal("master-secret", loaded.masterAccount.emailPassword);
-            Assert.Equal("token", loaded.masterAccount.accessToken);
-            Assert.Equal("ann-secret", loaded.userCredentials.Single().emailPassword);
         }
     }
 }

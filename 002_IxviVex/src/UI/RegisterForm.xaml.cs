@@ -53,7 +53,7 @@ namespace IxviVex.UI
 			}
 			else
 			{
-				MessageBox.Show(result?.error ?? "", eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(16972), MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show(result.error ?? "", eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(16972), MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
@@ -74,7 +74,7 @@ namespace IxviVex.UI
 			}
 			else
 			{
-				MessageBox.Show(result?.error ?? "", eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(17008), MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show(result.error ?? "", eibMRcQ0Ks0IoRspGg.e4C95TCrIaf4yGe7oL.e6ehhpDAp(17008), MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 	}

@@ -249,7 +249,8 @@ namespace ActWebApiServer
         /// </summary>
         static void SetFields(MutableEntity e, MutableEntityFieldDescriptor[] descriptors, JObject body)
         {
-            foreach (var p in body.Properties())
+            // customFields first: a record read back carries every old value there, and the changed properties win.
+            foreach (var p in body.Properties().OrderBy(q => q.Name != "customFields"))
             {
                 if (p.Value is JObject custom && p.Name == "customFields")
                 {

@@ -124,8 +124,10 @@ namespace IxviVex.Tests
             Assert.Equal("dan@example.com", read.emailAddress);
 
             read.company = "Dale & Co";
+            read.emailAddress = "dan@dale.example";
             Assert.Equal("Dale & Co", api.UpdateContactAsync(read).Result.company);
             Assert.Equal("Dale & Co", api.GetContactAsync(created.id).Result.company);
+            Assert.Equal("dan@dale.example", api.GetContactAsync(created.id).Result.emailAddress);
 
             // Only contacts edited since the date; all without one.
             Assert.Equal(new[] { created.id, Ann.ToString() }, api.GetContactsAsync(DateTime.Now.AddDays(-5)).Result.Select(c => c.id));

@@ -1,6 +1,6 @@
 // Stand-in for the Microsoft Graph service (v1.0): a small HTTP server on 127.0.0.1 that keeps
 // mailboxes (contacts, contact folders, mail folders, messages, attachments, categories) and the
-// directory (users, groups with members and owners, organisational contacts, sites and drives) in
+// directory (users, groups with members, organisational contacts, sites and drives) in
 // one JSON file, and serves the routes this program calls as Graph documents them:
 // /v1.0/me/... and /v1.0/users/{id}/..., lists paged with @odata.nextLink, $select, $top, $skip,
 // $orderby and the $filter forms the program uses.
@@ -164,15 +164,13 @@ namespace GraphServer
                 var item = ById(Items(s[0] == "groups" ? "groups" : "orgContacts"), s[1]);
                 if (item == null) return Error(404, "Request_ResourceNotFound", $"Resource '{s[1]}' does not exist.");
                 if (s.Count == 2) return Json(200, Strip(item));
-                if (s.Count == 3 && s[0] == "groups" && (s[2] == "members" || s[2] == "owners"))
-                    return List(((item[s[2]] as JArray) ?? new JArray()).Select(id => DirectoryObject((string)id)).Where(o => o != null), query, url);
                 if (s.Count == 3 && s[2] == "memberOf") return List(MemberOf((string)item["id"]), query, url);
             }
             if (s.Count == 1 && s[0] == "contacts") return List(Items("orgContacts").Select(Strip), query, url);
             if (s.Count >= 1 && s[0] == "sites")
             {
                 if (s.Count == 1) return List(Items("sites").Select(Strip), query, url);
-                var site = s[1] == "root" ? Items("sites").FirstOrDefault() as JObject : ById(Items("sites"), s[1]);
+                var site = ById(Items("sites"), s[1]);
                 if (site == null) return Error(404, "itemNotFound", "Requested site could not be found");
                 if (s.Count == 2) return Json(200, Strip(site));
                 if (s.Count == 3 && s[2] == "drives") return List(Items(site, "drives").Select(Strip), query, url);
@@ -442,26 +440,15 @@ namespace GraphServer
             return result;
         }
 
-        JObject DirectoryObject(string id)
-        {
-            var user = ById(Items("users"), id);
-            var item = user ?? ById(Items("orgContacts"), id) ?? ById(Items("groups"), id);
-            if (item == null) return null;
-            var result = Strip(item);
-            var type = user != null ? "user" : item.Parent == Items("groups") ? "group" : "orgContact";
-            result.AddFirst(new JProperty("@odata.type", "#microsoft.graph." + type));
-            return result;
-        }
-
         IEnumerable<JToken> MemberOf(string id) => Items("groups").OfType<JObject>()
             .Where(g => ((g["members"] as JArray) ?? new JArray()).Any(m => string.Equals((string)m, id, StringComparison.OrdinalIgnoreCase)))
-            .Select(g => DirectoryObject((string)g["id"]));
+            .Select(g => { var group = Strip(g); group.AddFirst(new JProperty("@odata.type", "#microsoft.graph.group")); return group; });
 
-        /// <summary>A copy without what this store keeps inside an item (mailbox, members, owners, drives, drive items and their bytes, attachments, well-known name).</summary>
+        /// <summary>A copy without what this store keeps inside an item (mailbox, members, drives, drive items and their bytes, attachments, well-known name).</summary>
         static JObject Strip(JToken item)
         {
             var copy = (JObject)item.DeepClone();
-            foreach (var name in new[] { "mailbox", "members", "owners", "drives", "items", "contentBytes", "attachments", "wellKnownName", "password" }) copy.Remove(name);
+            foreach (var name in new[] { "mailbox", "members", "drives", "items", "contentBytes", "attachments", "wellKnownName", "password" }) copy.Remove(name);
             return copy;
         }
 

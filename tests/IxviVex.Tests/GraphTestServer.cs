@@ -75,7 +75,7 @@ namespace IxviVex.Tests
                 },
                 new { id = "u3", userPrincipalName = "john@contoso.example", displayName = "John Brown", mailbox = new { } },
             },
-            groups = new[] { new { id = "g1", displayName = "Sales", mail = "sales@contoso.example", members = new[] { "u2", "oc1" }, owners = new[] { "u1" } } },
+            groups = new[] { new { id = "g1", displayName = "Sales", mail = "sales@contoso.example", members = new[] { "u2", "oc1" } } },
             orgContacts = new[] { new { id = "oc1", displayName = "Olga Outside", mail = "olga@partner.example", companyName = "Partner" } },
             sites = new[] { new { id = "s1", name = "team", displayName = "Team Site", drives = new[] { new { id = "d1", name = "Documents", driveType = "documentLibrary" } } } },
         });

@@ -27,7 +27,6 @@ namespace Microsoft.Identity.Client
     public interface IAccount
     {
         string Username { get; }
-        string Environment { get; }
     }
 
     public interface IPublicClientApplication
@@ -42,35 +41,26 @@ namespace Microsoft.Identity.Client
     public class PublicClientApplicationBuilder
     {
         string clientId;
-        string tenantId;
 
         public static PublicClientApplicationBuilder Create(string clientId) => new PublicClientApplicationBuilder { clientId = clientId };
 
-        public PublicClientApplicationBuilder WithTenantId(string tenantId)
-        {
-            this.tenantId = tenantId;
-            return this;
-        }
+        public PublicClientApplicationBuilder WithTenantId(string tenantId) => this;
 
         public IPublicClientApplication Build()
         {
             if (string.IsNullOrWhiteSpace(clientId)) throw new MsalClientException("no_client_id", "A client id is required.");
-            return new PublicClientApplication(tenantId);
+            return new PublicClientApplication();
         }
     }
 
     class Account : IAccount
     {
         public string Username { get; set; }
-        public string Environment => "login.microsoftonline.com";
     }
 
     class PublicClientApplication : IPublicClientApplication
     {
         static readonly object fileLock = new object();
-        readonly string tenantId;
-
-        internal PublicClientApplication(string tenantId) { this.tenantId = tenantId; }
 
         internal static string AccountsFile
         {
@@ -175,7 +165,7 @@ namespace Microsoft.Identity.Client
         {
             var token = "at." + Convert.ToBase64String(Encoding.UTF8.GetBytes(username)) + "." + Guid.NewGuid().ToString("N");
             var now = DateTimeOffset.Now;
-            return new AuthenticationResult(token, false, username, now.AddHours(1), now.AddHours(1), tenantId, new Account { Username = username }, null, scopes, Guid.NewGuid());
+            return new AuthenticationResult(token, false, username, now.AddHours(1), now.AddHours(1), null, new Account { Username = username }, null, scopes, Guid.NewGuid());
         }
     }
 
@@ -226,33 +216,18 @@ namespace Microsoft.Identity.Client
             string tenantId, IAccount account, string idToken, IEnumerable<string> scopes, Guid correlationId)
         {
             AccessToken = accessToken;
-            IsExtendedLifeTimeToken = isExtendedLifeTimeToken;
-            UniqueId = uniqueId;
             ExpiresOn = expiresOn;
-            ExtendedExpiresOn = extendedExpiresOn;
-            TenantId = tenantId;
             Account = account;
-            IdToken = idToken;
-            Scopes = scopes;
-            CorrelationId = correlationId;
         }
 
         public string AccessToken { get; }
-        public bool IsExtendedLifeTimeToken { get; }
-        public string UniqueId { get; }
         public DateTimeOffset ExpiresOn { get; }
-        public DateTimeOffset ExtendedExpiresOn { get; }
-        public string TenantId { get; }
         public IAccount Account { get; }
-        public string IdToken { get; }
-        public IEnumerable<string> Scopes { get; }
-        public Guid CorrelationId { get; }
     }
 
     public class MsalException : Exception
     {
-        public MsalException(string errorCode, string errorMessage) : base(errorMessage) { ErrorCode = errorCode; }
-        public string ErrorCode { get; }
+        public MsalException(string errorCode, string errorMessage) : base(errorMessage) { }
     }
 
     public class MsalClientException : MsalException

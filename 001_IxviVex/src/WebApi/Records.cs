@@ -41,7 +41,6 @@ namespace IxviVex.WebApi
     {
         public string id { get; set; }
         public string name { get; set; }
-        public string description { get; set; }
     }
 
     public class History
@@ -67,20 +66,11 @@ namespace IxviVex.WebApi
     public class Activity
     {
         public string id { get; set; }
-        public string regarding { get; set; }
-        public string details { get; set; }
-        public string activityTypeName { get; set; }
-        public DateTime? startTime { get; set; }
-        public DateTime? endTime { get; set; }
-        public List<LinkedRecord> contacts { get; set; }
     }
 
     public class Attachment
     {
         public string fileName { get; set; }
-        public string displayName { get; set; }
-        public string fileExtension { get; set; }
-        public long fileSize { get; set; }
     }
 
     /// <summary>
@@ -104,9 +94,6 @@ namespace IxviVex.WebApi
     public class Field
     {
         public string name { get; set; }
-        public string displayName { get; set; }
-        public string recordType { get; set; }
-        public string fieldType { get; set; }
         public Picklist picklist { get; set; }
     }
 

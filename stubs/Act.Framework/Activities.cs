@@ -151,7 +151,7 @@ namespace Act.Framework.Activities
         public string ScheduledFor => UserName(OrganizeUserId);
         public string ScheduledWith => string.Join(", ", Contacts.Cast<Contact>().Select(c => c.FullName));
         public string ScheduledWithCompany => Contacts.Count > 0 ? fw.Contacts.GetLinkedCompany(Contacts[0])?.Name ?? "" : "";
-        public string ScheduledWithPhone => "";
+        public string ScheduledWithPhone => Contacts.Count > 0 ? Contacts[0].Text("PHONEOFFICE") ?? "" : "";
         public string TimeAndDurationString => IsTimeless ? "Timeless" : OccurTime.ToShortTimeString() + " (" + Duration + ")";
         public ActivityContactCollection ActivityContacts => new ActivityContactCollection(this);
         public Guid OrganizeUserId => G("ScheduledFor");

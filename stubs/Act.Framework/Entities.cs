@@ -259,9 +259,9 @@ namespace Act.Framework.Contacts
         public ContactFieldDescriptor GetContactFieldDescriptor(string name, bool byColumn) => Desc<ContactFieldDescriptor>(name);
         public ContactFieldDescriptor[] GetContactFieldDescriptors() => Descs<ContactFieldDescriptor>();
         public ContactFieldDescriptor[] GetContactFieldDescriptors(FieldDataType[] types) => Descs<ContactFieldDescriptor>(types);
-        public ContactFieldDescriptor[] GetSecondaryContactFieldDescriptors() => new ContactFieldDescriptor[0];
+        public ContactFieldDescriptor[] GetSecondaryContactFieldDescriptors() => fw.Check().Fields("SecondaryContact").Select(d => new ContactFieldDescriptor(fw, "SecondaryContact", d)).ToArray();
         public Company GetLinkedCompany(Contact contact) { CompanyList l = contact.GetLinkedCompany(); return l.Count > 0 ? l[0] : null; }
-        public void SetAccessors(Contact contact, Accessor[] accessors) { }
+        public void SetAccessors(Contact contact, Accessor[] accessors) { contact.rec.accessors = accessors?.Select(a => a.Id).ToList(); contact.Update(); }
     }
 }
 
@@ -289,7 +289,7 @@ namespace Act.Framework.Companies
     public class CompanyManager : MutableEntityManager
     {
         internal CompanyManager(ActFramework fw) : base(fw, "Company") { }
-        public bool Enabled => true;
+        public bool Enabled => fw.Check().companiesEnabled;
         public Company CreateCompany() => Create<Company>();
         public CompanyList GetCompanies(SortCriteria[] sort) => fw.List<CompanyList, Company>(kind, fw.Recs(kind), sort);
         public CompanyList GetCompanies(SortCriteria[] sort, Guid[] ids) => GetCompaniesByID(sort, ids);
@@ -380,7 +380,7 @@ namespace Act.Framework.Opportunities
     public class OpportunityManager : MutableEntityManager
     {
         internal OpportunityManager(ActFramework fw) : base(fw, "Opportunity") { }
-        public bool Enabled => true;
+        public bool Enabled => fw.Check().opportunitiesEnabled;
         public OpportunityList GetOpportunitiesByID(SortCriteria[] sort, Guid[] ids) => fw.ById<OpportunityList, Opportunity>(kind, sort, ids);
         public object GetByFilter(SortCriteria[] sort, Guid[] ids) => GetOpportunitiesByID(sort, ids);
         public OpportunityList GetOpportunityAsOpportunityList(Opportunity opportunity) => ActFramework.ListOf<OpportunityList>(opportunity == null ? null : new[] { opportunity });
@@ -423,7 +423,7 @@ namespace Act.Framework.Opportunities
     {
         readonly ActFramework fw;
         internal ProductManager(ActFramework framework) { fw = framework; OpportunityProductManager = new OpportunityProductManager(fw); }
-        public bool Enabled => true;
+        public bool Enabled => fw.Check().productsEnabled;
         public OpportunityProductManager OpportunityProductManager { get; }
         public DBFieldDescriptor[] GetFieldDescriptors() => OpportunityProductManager.GetFieldDescriptors();
         public Product GetProductByName(string name) => Wrap(fw.Check().products.FirstOrDefault(p => string.Equals(p.name, name, StringComparison.OrdinalIgnoreCase)));

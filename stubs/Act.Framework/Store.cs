@@ -43,7 +43,7 @@ namespace Act.Framework
     {
         public Guid id;
         public JObject f = new JObject();
-        public List<Guid> contacts, companies, groups, opportunities;
+        public List<Guid> contacts, companies, groups, opportunities, accessors;
         public Guid? parent, company;
         public string access;
 
@@ -85,6 +85,7 @@ namespace Act.Framework
     {
         public string version = "22.0";
         public string workgroup;
+        [System.ComponentModel.DefaultValue(true)] public bool companiesEnabled = true, opportunitiesEnabled = true, productsEnabled = true;
         public List<UserDef> users = new List<UserDef>();
         public List<TeamDef> teams = new List<TeamDef>();
         public Dictionary<string, List<FieldDef>> fields = new Dictionary<string, List<FieldDef>>();

@@ -31,7 +31,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Act.Framework
 {
-    public enum RecordType { Contact, Company, Group, Opportunity, OpportunityProduct, ACT_RECORD_TYPE_CONTACT = Contact, clsCompanies = Company }
+    public enum RecordType { Contact, Company, Group, Opportunity, OpportunityProduct, clsCompanies = Company }
     public enum DatabaseLockReason { SchemaChange }
     public enum LogonTrack { Lite }
 
@@ -123,7 +123,7 @@ namespace Act.Framework
         public FieldDescriptorCollection GetDescriptors(RecordType type) =>
             new FieldDescriptorCollection(Check().Fields(Kind(type)).Select(d => new FieldDescriptor(this, d, Kind(type))));
 
-        internal static string Kind(RecordType t) => t.ToString() == "ACT_RECORD_TYPE_CONTACT" ? "Contact" : t == RecordType.Company ? "Company" : t.ToString();
+        internal static string Kind(RecordType t) => t == RecordType.Company ? "Company" : t.ToString();
 
         internal Db Check() => db == null ? throw new NotLoggedOnException() : (db = Store.Open(path));
 
@@ -277,7 +277,7 @@ namespace Act.Framework
 
     public class ComparisonFilterCriteria : IFilterCriteria
     {
-        public enum Operation { EqualTo = 0, Equals = 0, opEqualTo = 0, NotEqualTo = 1, GreaterThan = 2, LessThan = 4, Contains = 6 }
+        public enum Operation { EqualTo = 0, opEqualTo = 0, NotEqualTo = 1, GreaterThan = 2, LessThan = 4, Contains = 6 }
         internal object Descriptor, Value;
         internal Operation Op;
         public ComparisonFilterCriteria(object fieldDescriptor, Operation operation, object value) { Descriptor = fieldDescriptor; Op = operation; Value = value; }

@@ -54,7 +54,7 @@ namespace Act.Framework.ActivityAccessors
 
 namespace Act.Framework.Activities
 {
-    public enum StandardActivityType { Call = 1, Meeting = 2, ToDo = 3, MeetingInPerson = Meeting }
+    public enum StandardActivityType { Call = 1, MeetingInPerson = 2, ToDo = 3 }
     public enum FirstInstanceRestriction { None, FirstInstanceOnly }
     public enum ActivityField { StartTime = 0, ScheduledTime = 0, EndTime = 1, Regarding = 2, ActivityTypeID = 3, IsCleared = 4 }
 
@@ -413,8 +413,8 @@ namespace Act.Framework.Histories
 
     public enum HistoryClearType
     {
-        ClearNothing = 0, DoesNotCompleteActivity = 0,
-        ClearCompleteActivity = 1, CompletesActivity = 1, HistoryClearCompleted = 1,
+        ClearNothing = 0,
+        ClearCompleteActivity = 1, HistoryClearCompleted = 1,
         HistoryClearCancelled = 2, HistoryClearAll = 3,
     }
 

@@ -19,7 +19,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Act.Framework.MutableEntities
 {
-    public enum AccessType { Public, Private, Limited, Modify = Limited }
+    public enum AccessType { Public, Private, Limited }
     public enum AccessorType { User, Team }
 
     public class Accessor
@@ -342,7 +342,7 @@ namespace Act.Framework.Opportunities
 {
     using Act.Framework.MutableEntities;
 
-    public enum OpportunityStatus { Open = 0, Lost = 1, ClosedLost = 1, Pending = 2, Inactive = 2, Won = 3, ClosedWon = 3 }
+    public enum OpportunityStatus { Open = 0, Lost = 1, Pending = 2, Won = 3 }
 
     public class Opportunity : MutableEntity
     {

@@ -78,7 +78,7 @@ namespace Act.Framework.Teams
 
 namespace Act.Framework.PickLists
 {
-    public enum PickListType { Character, Standard = Character, GenericDescriptionSingleSelect, UserDefined, CC }
+    public enum PickListType { Character, GenericDescriptionSingleSelect, UserDefined, CC }
 
     public class PickListItem
     {
@@ -172,7 +172,7 @@ namespace Act.Framework.PickLists
 
 namespace Act.Framework.Associations
 {
-    public enum StandardField { RoleNameOne, RoleNameTwo, RelationToContactTwo = RoleNameTwo }
+    public enum StandardField { RoleNameOne, RoleNameTwo }
 
     /// <summary>A relationship seen from one contact: EntityTwo is the other contact, RoleNameTwo its role.</summary>
     public class Association

@@ -182,20 +182,20 @@ namespace Act.Framework.Lookups
     // equal, 4 less, 5 less or equal, 6 contains, 7 begins with, 8 ends with, 9 has a value, 10 has none.
     public enum OperatorEnum
     {
-        EqualTo = 0, Equal = 0, Equals = 0, IsEqualTo = 0,
+        EqualTo = 0, Equal = 0,
         NotEqualTo = 1,
         GreaterThan = 2,
-        GreaterThanOrEqualTo = 3, GreaterThan_OrEqualTo = 3, IsGreaterThanOrEqualTo = 3, GreaterThanOrEquals = 3, opGreaterThanOrEquals = 3, Date_GreaterOrEqual = 3,
+        GreaterThanOrEqualTo = 3, GreaterThan_OrEqualTo = 3, opGreaterThanOrEquals = 3, Date_GreaterOrEqual = 3,
         LessThan = 4,
-        LessThanOrEqualTo = 5, LessThan_OrEqualTo = 5, IsLessThanOrEqualTo = 5, LessThanOrEquals = 5, Date_LessOrEqual = 5,
+        LessThanOrEqualTo = 5, LessThan_OrEqualTo = 5, Date_LessOrEqual = 5,
         Contains = 6,
-        BeginsWith = 7, BeginWith = 7,
+        BeginsWith = 7,
         EndsWith = 8,
-        HasValue = 9, Value = 9,
+        HasValue = 9,
         NoValue = 10,
     }
 
-    public enum ValueEnum { Value, I_NotNull = Value }
+    public enum ValueEnum { I_NotNull }
 
     public class CriteriaColumn
     {

@@ -3,10 +3,14 @@ using Act.Framework.Opportunities;
 
 namespace IxviVex
 {
-    /// <summary>Opportunity actions used by the field writers.</summary>
+    /// <summary>
+    /// Opportunity actions used by the field writers.
+    /// </summary>
     public static class Actions
     {
-        /// <summary>Moves the opportunity to the stage; the record is saved by its Update.</summary>
+        /// <summary>
+        /// Moves the opportunity to the stage; the record is saved by its Update.
+        /// </summary>
         public static void MoveToStage(Opportunity opportunity, Stage stage) => opportunity.Stage = stage;
     }
 

@@ -15,7 +15,9 @@ namespace IxviVex
     {
         static readonly string[] TrueValues = { "t", "true", "on", "1", "checked", "yes", "y" };
 
-        /// <summary>RTF text to plain text: paragraphs become new lines, escaped characters are kept, control words and hidden groups are dropped.</summary>
+        /// <summary>
+        /// RTF text to plain text: paragraphs become new lines, escaped characters are kept, control words and hidden groups are dropped.
+        /// </summary>
         public static string RTFToPlainText(string rtf)
         {
             if (string.IsNullOrEmpty(rtf)) return rtf;
@@ -39,7 +41,9 @@ namespace IxviVex
             return sb.ToString().Trim();
         }
 
-        /// <summary>HTML to plain text: line breaks and block ends become new lines, tags are dropped and entities decoded.</summary>
+        /// <summary>
+        /// HTML to plain text: line breaks and block ends become new lines, tags are dropped and entities decoded.
+        /// </summary>
         public static string HTMLToPlainText(string html)
         {
             if (string.IsNullOrEmpty(html)) return html;
@@ -50,7 +54,9 @@ namespace IxviVex
             return string.Join(Environment.NewLine, s.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Select(l => l.Trim())).Trim();
         }
 
-        /// <summary>RTF or HTML text as plain text; other text as it is.</summary>
+        /// <summary>
+        /// RTF or HTML text as plain text; other text as it is.
+        /// </summary>
         public static string ToPlainText(string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return text;
@@ -59,15 +65,21 @@ namespace IxviVex
             return text;
         }
 
-        /// <summary>The time as the clock reads it in the given time zone; unchanged when no zone is given.</summary>
+        /// <summary>
+        /// The time as the clock reads it in the given time zone; unchanged when no zone is given.
+        /// </summary>
         public static DateTime ChangeTimezone(DateTime time, TimeZoneInfo timeZone) =>
             timeZone == null ? time : TimeZoneInfo.ConvertTime(time, timeZone);
 
-        /// <summary>The first letter of each word, in capitals: "Australian Eastern Standard Time" gives "AEST".</summary>
+        /// <summary>
+        /// The first letter of each word, in capitals: "Australian Eastern Standard Time" gives "AEST".
+        /// </summary>
         public static string ToInitials(string text) =>
             string.IsNullOrWhiteSpace(text) ? string.Empty : new string(text.Split(new[] { ' ', '-' }, StringSplitOptions.RemoveEmptyEntries).Select(w => char.ToUpperInvariant(w[0])).ToArray());
 
-        /// <summary>True for "t", "true", "on", "1", "checked", "yes" and "y", in any case.</summary>
+        /// <summary>
+        /// True for "t", "true", "on", "1", "checked", "yes" and "y", in any case.
+        /// </summary>
         public static bool StringToBoolean(string text) => text != null && TrueValues.Contains(text.Trim().ToLowerInvariant());
     }
 }

@@ -29,7 +29,9 @@ namespace IxviVex
         private ActFramework actfwk;
         private List<string> TrueValues = new List<string> { "true", "yes", "Ano", "yep", "tak", "jao", "taip" };
 
-        /// <summary>Opens the custom table of that name or display name in the logged-on database.</summary>
+        /// <summary>
+        /// Opens the custom table of that name or display name in the logged-on database.
+        /// </summary>
         public CustomTables(ActLibrary actLibrary, string entityName)
         {
             al = actLibrary;

@@ -12,7 +12,9 @@ namespace IxviVex
         public char OpenBracket { get; set; }
         public char CloseBracket { get; set; }
 
-        /// <summary>Merges over the library's database; fields are written as record.field, e.g. contact.first.</summary>
+        /// <summary>
+        /// Merges over the library's database; fields are written as record.field, e.g. contact.first.
+        /// </summary>
         public TextMerge(ActLibrary actLibrary)
         {
             ac = actLibrary;

@@ -1,6 +1,8 @@
 namespace IxviVex
 {
-    /// <summary>The units ActLibrary.getTimeUnit reads from their names, such as "weeks".</summary>
+    /// <summary>
+    /// The units ActLibrary.getTimeUnit reads from their names, such as "weeks".
+    /// </summary>
     public enum TimeUnits
     {
         SECONDS,

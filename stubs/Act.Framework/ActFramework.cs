@@ -263,7 +263,9 @@ namespace Act.Framework
         }
     }
 
-    /// <summary>The open database: its version and who else has it open in this process.</summary>
+    /// <summary>
+    /// The open database: its version and who else has it open in this process.
+    /// </summary>
     public class ActDatabase
     {
         readonly ActFramework fw;
@@ -302,7 +304,9 @@ namespace Act.Framework
         public FilterClause(IFilterCriteria[] criteria, LogicalConnector connector) { Items = criteria ?? new IFilterCriteria[0]; Connector = connector; }
     }
 
-    /// <summary>A descriptor of a fixed field of histories, activities and notes.</summary>
+    /// <summary>
+    /// A descriptor of a fixed field of histories, activities and notes.
+    /// </summary>
     public abstract class KeyFieldDescriptor
     {
         internal string Key; internal FieldDataType Type;

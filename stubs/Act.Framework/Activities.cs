@@ -22,7 +22,9 @@ using Act.Shared.Collections;
 
 namespace Act.Framework
 {
-    /// <summary>Histories, activities and notes: records with fixed fields, linked to contacts, companies, groups and opportunities.</summary>
+    /// <summary>
+    /// Histories, activities and notes: records with fixed fields, linked to contacts, companies, groups and opportunities.
+    /// </summary>
     public abstract class LinkedRecord : MutableEntity
     {
         internal string S(string key) => (string)Prop(key, FieldDataType.Character);
@@ -44,7 +46,9 @@ namespace Act.Framework
 
 namespace Act.Framework.ActivityAccessors
 {
-    /// <summary>The user whose calendar an activity is on.</summary>
+    /// <summary>
+    /// The user whose calendar an activity is on.
+    /// </summary>
     public class ActivityAccessor
     {
         internal Guid UserId;
@@ -136,7 +140,9 @@ namespace Act.Framework.Activities
         Guid OrganizeUserId { get; }
     }
 
-    /// <summary>What an activity and an activity being scheduled share: the fields of one "Activity" record.</summary>
+    /// <summary>
+    /// What an activity and an activity being scheduled share: the fields of one "Activity" record.
+    /// </summary>
     public abstract class ActivityRecord : LinkedRecord, IActivity
     {
         public ActivityType Type => fw.Activities.GetActivityTypes().FirstOrDefault(t => t.ActivityTypeId == I("ActivityTypeID"));
@@ -211,7 +217,9 @@ namespace Act.Framework.Activities
             return string.Join(" ", parts);
         }
 
-        /// <summary>Reads "1:30", or numbers with units such as "1 hour 30 minutes", "2 days", "45 min".</summary>
+        /// <summary>
+        /// Reads "1:30", or numbers with units such as "1 hour 30 minutes", "2 days", "45 min".
+        /// </summary>
         public static TimeSpan ParseDurationString(string text)
         {
             if (TimeSpan.TryParse(text, out TimeSpan t)) return t;
@@ -251,7 +259,9 @@ namespace Act.Framework.Activities
         public PickList GetRegardingPicklist(ActivityType type) =>
             new PickList(fw, new PickDef { name = type.Name, items = (type.def.regarding ?? new List<string>()).Select(r => new PickItemDef { value = r }).ToList() });
 
-        /// <summary>A new activity of the given type and time on a user's calendar; saved by Update.</summary>
+        /// <summary>
+        /// A new activity of the given type and time on a user's calendar; saved by Update.
+        /// </summary>
         public ActivityTemplate CreateActivity(ActivityType type, DateTime start, DateTime end, Guid scheduledFor)
         {
             var a = (ActivityTemplate)Activator.CreateInstance(typeof(ActivityTemplate), true);
@@ -277,7 +287,9 @@ namespace Act.Framework.Activities
         public ActivityList GetActivitiesForContact(ActivitySortCriteria sort, IActivityFilterCriteria[] filters, Contact contact, FirstInstanceRestriction restriction) =>
             List(Find(fw.Recs("Activity").Where(r => contact == null || r.Links("Contact").Contains(contact.ID)), sort, filters));
 
-        /// <summary>Activities on the given users' calendars (all when none are given) that overlap the period.</summary>
+        /// <summary>
+        /// Activities on the given users' calendars (all when none are given) that overlap the period.
+        /// </summary>
         public Activity[] GetActivitiesForCalendar(IActivityFilterCriteria[] filters, ActivityAccessor[] accessors, bool includePrivate, DateTime from, DateTime to)
         {
             var users = accessors?.Where(a => a != null).Select(a => a.UserId.ToString()).ToList();
@@ -342,7 +354,9 @@ namespace Act.Framework.ActivitySeries
             return l;
         }
 
-        /// <summary>Schedules each step on its day after the anchor date, tagged with the series.</summary>
+        /// <summary>
+        /// Schedules each step on its day after the anchor date, tagged with the series.
+        /// </summary>
         public void ScheduleActivitySeries(ActivitySeries series, DateTime anchor)
         {
             foreach (ActivityTemplate a in series.Items)
@@ -386,7 +400,9 @@ namespace Act.Framework.CalendarDelegates
         public CalendarDelegateGrantor GetCalendarDelegateGrantorByAccessorId(Guid userId) => new CalendarDelegateGrantor(fw, userId);
         public CalendarDelegateGrantor UserAsDelegationGrantor() => new CalendarDelegateGrantor(fw, fw.Check() == null ? Guid.Empty : fw.user.id);
 
-        /// <summary>The users and the access each has to the current user's calendar.</summary>
+        /// <summary>
+        /// The users and the access each has to the current user's calendar.
+        /// </summary>
         public UserCalendarDelegate[] UserDelegateList()
         {
             Db db = fw.Check();
@@ -478,7 +494,9 @@ namespace Act.Framework.Histories
         public PickList GetPicklistForHistoryType(HistoryType type) =>
             fw.PickLists.GetPickList(type.Name) ?? new PickList(fw, new PickDef { name = type.Name });
 
-        /// <summary>Records a history on the contact; it is saved at once.</summary>
+        /// <summary>
+        /// Records a history on the contact; it is saved at once.
+        /// </summary>
         public History CreateHistory(Contact contact, Guid activityClearedId, HistoryType type, bool isPrivate, DateTime start, DateTime end, string regarding, string details) =>
             CreateHistory(fw.Contacts.GetContactAsContactList(contact), null, null, null, activityClearedId, type, isPrivate, start, end, regarding, details, null, fw.user.id, fw.user.id);
 
@@ -508,7 +526,9 @@ namespace Act.Framework.Histories
         public HistoryList GetHistories(HistorySortCriteria[] sort, Contact contact, IFilterCriteria[] filters, bool includePrivate) => Find(r => r.Links("Contact").Contains(contact.ID), sort, filters);
         public HistoryList GetHistories(HistorySortCriteria[] sort, Opportunity opportunity, IFilterCriteria[] filters, bool includePrivate) => Find(r => r.Links("Opportunity").Contains(opportunity.ID), sort, filters);
 
-        /// <summary>A company's or group's histories; Full also takes those of its contacts.</summary>
+        /// <summary>
+        /// A company's or group's histories; Full also takes those of its contacts.
+        /// </summary>
         public HistoryList GetHistories(HistorySortCriteria[] sort, Company company, ComponentModel.AggregationType aggregation, IFilterCriteria[] filters, bool includePrivate)
         {
             var contacts = aggregation == ComponentModel.AggregationType.Full ? company.GetContacts(null).Cast<Contact>().Select(c => c.ID).ToList() : new List<Guid>();
@@ -615,7 +635,9 @@ namespace Act.Framework.SupplementalFiles
             }
         }
 
-        /// <summary>Copies the file into the database's Attachments folder.</summary>
+        /// <summary>
+        /// Copies the file into the database's Attachments folder.
+        /// </summary>
         public Attachment CreateAttachment(AttachmentMate mate, string file, string displayName, bool deleteOriginal)
         {
             string dir = System.IO.Path.Combine(Workgroup.Path, "Attachments");

@@ -31,7 +31,9 @@ namespace Act.Framework.MutableEntities
         public string Name { get; }
     }
 
-    /// <summary>The text values read as "true" by yes/no fields.</summary>
+    /// <summary>
+    /// The text values read as "true" by yes/no fields.
+    /// </summary>
     public static class EmailValidation
     {
         public const string TRUE_LOWER = "true", TRUE_MIXED = "True", TRUE_UPPER = "TRUE", TRUE_CAPS = "Yes", TRUE_1 = "1", TRUE_2 = "yes", TRUE_3 = "y";
@@ -164,7 +166,9 @@ namespace Act.Framework.ComponentModel
         public int Size { get; }
     }
 
-    /// <summary>A field of a record type, read and written on its records.</summary>
+    /// <summary>
+    /// A field of a record type, read and written on its records.
+    /// </summary>
     public class DBFieldDescriptor : PropertyDescriptor
     {
         internal readonly ActFramework fw;
@@ -261,7 +265,7 @@ namespace Act.Framework.Contacts
         public ContactFieldDescriptor[] GetContactFieldDescriptors(FieldDataType[] types) => Descs<ContactFieldDescriptor>(types);
         public ContactFieldDescriptor[] GetSecondaryContactFieldDescriptors() => fw.Check().Fields("SecondaryContact").Select(d => new ContactFieldDescriptor(fw, "SecondaryContact", d)).ToArray();
         public Company GetLinkedCompany(Contact contact) { CompanyList l = contact.GetLinkedCompany(); return l.Count > 0 ? l[0] : null; }
-        public void SetAccessors(Contact contact, Accessor[] accessors) { contact.rec.accessors = accessors?.Select(a => a.Id).ToList(); contact.Update(); }
+        public void SetAccessors(Contact contact, Accessor[] accessors) { contact.rec.accessors = accessors?.Select(a => a.Id).ToList(); contact.AccessType = AccessType.Limited; contact.Update(); }
     }
 }
 
@@ -387,7 +391,9 @@ namespace Act.Framework.Opportunities
         public MutableEntityFieldDescriptor GetOpportunityFieldDescriptor(string name, FieldNameType nameType) => Desc<MutableEntityFieldDescriptor>(name);
     }
 
-    /// <summary>A product line of an opportunity: a record of the "OpportunityProduct" table.</summary>
+    /// <summary>
+    /// A product line of an opportunity: a record of the "OpportunityProduct" table.
+    /// </summary>
     public class OpportunityProduct : CustomEntities.CustomSubEntity
     {
         internal OpportunityProduct() { }
@@ -396,7 +402,9 @@ namespace Act.Framework.Opportunities
         public decimal Cost { get => Dec("COST"); set => Prop("COST", FieldDataType.Currency, value); }
         public decimal Price { get => Dec("PRICE"); set => Prop("PRICE", FieldDataType.Currency, value); }
         public decimal Quantity { get => Dec("QUANTITY"); set => Prop("QUANTITY", FieldDataType.Decimal, value); }
-        /// <summary>The discount in percent; the discounted price follows from it.</summary>
+        /// <summary>
+        /// The discount in percent; the discounted price follows from it.
+        /// </summary>
         public decimal Discount { get => Dec("DISCOUNT"); set => Prop("DISCOUNT", FieldDataType.Decimal, value); }
         public decimal DiscountPrice => Math.Round(Price * (100m - Discount) / 100m, 2);
         public DateTime CreateDate => Prop("CreateDate", FieldDataType.DateTime) as DateTime? ?? DateTime.MinValue;
@@ -532,7 +540,9 @@ namespace Act.Framework.CustomEntities
         CustomEntityList<T> Children(string other, MutableEntity parent, SortCriteria[] sort, IFilterCriteria[] filter) =>
             fw.List<CustomEntityList<T>, T>(kind, fw.Recs(kind).Where(r => r.Links(other).Contains(parent.ID) && ActFramework.TestAll(filter, r)), sort);
 
-        /// <summary>Finds a field by any of its names; throws when there is none.</summary>
+        /// <summary>
+        /// Finds a field by any of its names; throws when there is none.
+        /// </summary>
         public CustomEntityFieldDescriptor GetCustomEntityFieldDescriptor(string name, FieldNameType nameType) =>
             Desc<CustomEntityFieldDescriptor>(name) ?? throw new ArgumentException("Field '" + name + "' not found in " + kind + ".");
         public CustomEntityFieldDescriptor[] GetCustomEntityFieldDescriptors() => Descs<CustomEntityFieldDescriptor>();
@@ -579,7 +589,9 @@ namespace Act.Framework.Phones
         public override string ToString() => Pattern;
     }
 
-    /// <summary>A phone number: the number as entered, shown through the country's mask when its digits fit.</summary>
+    /// <summary>
+    /// A phone number: the number as entered, shown through the country's mask when its digits fit.
+    /// </summary>
     public class PhoneNumber
     {
         readonly string number;
@@ -625,13 +637,17 @@ namespace Act.Framework.Phones
         public int GetCountryCodeFromCountry(string country) => codes.TryGetValue(country ?? "", out int c) ? c : 0;
         public string GetCountryFromCountryCode(int code) => codes.FirstOrDefault(x => x.Value == code).Key ?? "";
         public Mask GetDefaultMask(string country, bool useDefault) => new Mask(masks.TryGetValue(country ?? "", out string m) ? m : "");
-        /// <summary>The country of a record: the first of its fields whose column starts with "COUNTRY" that holds a value.</summary>
+        /// <summary>
+        /// The country of a record: the first of its fields whose column starts with "COUNTRY" that holds a value.
+        /// </summary>
         public string CountryNameFromEntity(MutableEntity entity) =>
             fw.Check().Fields(entity.kind).Where(d => d.Column.StartsWith("COUNTRY", StringComparison.OrdinalIgnoreCase))
               .Select(d => entity.Get(d) as string).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "";
         public string GetCountryCode(MutableEntity entity) { int c = GetCountryCodeFromCountry(CountryNameFromEntity(entity)); return c == 0 ? "" : c.ToString(); }
 
-        /// <summary>The phone field named "Table.Column", "Table:Column", "PhoneNumberField.Name.Type" or by its bare name.</summary>
+        /// <summary>
+        /// The phone field named "Table.Column", "Table:Column", "PhoneNumberField.Name.Type" or by its bare name.
+        /// </summary>
         public PhoneNumberFieldDescriptor GetPhoneNumberFieldDescriptor(string key)
         {
             string[] parts = (key ?? "").Split('.', ':');

@@ -16,7 +16,9 @@ namespace Act.Framework.Roles
         Role(string name) { Name = name; RoleID = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes("role:" + name.ToLowerInvariant()))); }
         public string Name { get; }
         public Guid RoleID { get; }
-        /// <summary>One object per role name, so roles compare with ==.</summary>
+        /// <summary>
+        /// One object per role name, so roles compare with ==.
+        /// </summary>
         internal static Role Get(string name) { name = string.IsNullOrEmpty(name) ? "Standard" : name; lock (roles) return roles.TryGetValue(name, out Role r) ? r : roles[name] = new Role(name); }
     }
 
@@ -142,7 +144,9 @@ namespace Act.Framework.PickLists
 
         PickDef Def(string name) => fw.Check().pickLists.FirstOrDefault(p => string.Equals(p.name, name, StringComparison.OrdinalIgnoreCase));
         public PickList GetPickList(string name) { PickDef d = Def(name); return d == null ? null : new PickList(fw, d); }
-        /// <summary>The pick list a field is bound to, or null.</summary>
+        /// <summary>
+        /// The pick list a field is bound to, or null.
+        /// </summary>
         public PickList GetPickList(DBFieldDescriptor fd) => fd?.def.pickList == null ? null : GetPickList(fd.def.pickList);
         public PickListCollection GetPickLists() => new PickListCollection(fw.Check().pickLists.Select(p => new PickList(fw, p)));
         public PickList CreatePickList(PickListType type, string name) => CreatePickList(type, name, null);
@@ -156,7 +160,9 @@ namespace Act.Framework.PickLists
             return new PickList(fw, d);
         }
 
-        /// <summary>Saves the list's items.</summary>
+        /// <summary>
+        /// Saves the list's items.
+        /// </summary>
         public void UpdatePickList(PickList list)
         {
             PickDef d = Def(list.Name) ?? list.def;
@@ -174,7 +180,9 @@ namespace Act.Framework.Associations
 {
     public enum StandardField { RoleNameOne, RoleNameTwo }
 
-    /// <summary>A relationship seen from one contact: EntityTwo is the other contact, RoleNameTwo its role.</summary>
+    /// <summary>
+    /// A relationship seen from one contact: EntityTwo is the other contact, RoleNameTwo its role.
+    /// </summary>
     public class Association
     {
         readonly string one, two;

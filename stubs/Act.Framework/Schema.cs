@@ -78,7 +78,9 @@ namespace Act.Framework.Database
         internal override void Apply(FieldDef d) { d.pickList = list?.Name; d.limitToList = limit; d.multiSelect = multi; }
     }
 
-    /// <summary>A field definition as the schema sees it: made, changed and saved through Fields.</summary>
+    /// <summary>
+    /// A field definition as the schema sees it: made, changed and saved through Fields.
+    /// </summary>
     public class FieldDescriptor
     {
         internal FieldDef def;
@@ -140,7 +142,9 @@ namespace Act.Framework.Database
         readonly ActFramework fw;
         internal FieldDescriptorManager(ActFramework framework) { fw = framework; }
 
-        /// <summary>Adds the field to its record type or table, or replaces the field of that name.</summary>
+        /// <summary>
+        /// Adds the field to its record type or table, or replaces the field of that name.
+        /// </summary>
         public void Save(FieldDescriptor fd)
         {
             List<FieldDef> defs = fw.Check().Fields(fd.kind);
@@ -162,7 +166,9 @@ namespace Act.Framework.Database
         public void SecuritySetTeams(FieldDescriptor fd, FieldSecurityAccessListItem[] teams) => fd.def.teams = teams.Select(t => t.TeamName).ToList();
     }
 
-    /// <summary>Locks the database for a schema change; no other session logs on while it is locked.</summary>
+    /// <summary>
+    /// Locks the database for a schema change; no other session logs on while it is locked.
+    /// </summary>
     public class DatabaseManager
     {
         internal static readonly HashSet<string> locked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -216,7 +222,9 @@ namespace Act.Framework.Lookups
         public LogicalOperator LogicalOperator { get; set; }
     }
 
-    /// <summary>The records a lookup found, read as a list of one record type.</summary>
+    /// <summary>
+    /// The records a lookup found, read as a list of one record type.
+    /// </summary>
     public class Lookup
     {
         readonly ActFramework fw; readonly string kind; readonly Func<Rec, bool> match;
@@ -236,7 +244,9 @@ namespace Act.Framework.Lookups
         public CriteriaColumn GetCriteriaColumn(DBFieldDescriptor fd) => fd == null ? throw new ArgumentNullException(nameof(fd)) : new CriteriaColumn(fd);
         public object GetCompatibleColumn(DBFieldDescriptor fd) => GetCriteriaColumn(fd);
 
-        /// <summary>Contacts matching the criteria; users' own contact records only when includeUsers.</summary>
+        /// <summary>
+        /// Contacts matching the criteria; users' own contact records only when includeUsers.
+        /// </summary>
         public Lookup LookupContactsReplace(Criteria[] criteria, bool suppressPartyCheck, bool includeUsers)
         {
             var users = new HashSet<Guid>(fw.Check().users.Where(u => u.contactId.HasValue).Select(u => u.contactId.Value));

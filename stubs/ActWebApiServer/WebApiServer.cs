@@ -25,7 +25,9 @@ namespace ActWebApiServer
 
         class Session { public string database, user, password; }
 
-        /// <summary>One request as the handlers see it.</summary>
+        /// <summary>
+        /// One request as the handlers see it.
+        /// </summary>
         internal class Call
         {
             public string Method, Query;
@@ -36,7 +38,9 @@ namespace ActWebApiServer
             public JToken Json => JToken.Parse(Encoding.UTF8.GetString(Body));
         }
 
-        /// <summary>An answer: a status and a JSON value, or raw bytes.</summary>
+        /// <summary>
+        /// An answer: a status and a JSON value, or raw bytes.
+        /// </summary>
         internal class Reply
         {
             public int Status = 200;
@@ -219,7 +223,9 @@ namespace ActWebApiServer
             listener.Close();
         }
 
-        /// <summary>ActWebApiServer.exe port databaseFolder: serves until stopped.</summary>
+        /// <summary>
+        /// ActWebApiServer.exe port databaseFolder: serves until stopped.
+        /// </summary>
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 18104;

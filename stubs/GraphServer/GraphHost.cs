@@ -38,7 +38,9 @@ namespace GraphServer
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
-        /// <summary>Where each request served is written, e.g. Console.Out; null writes nothing.</summary>
+        /// <summary>
+        /// Where each request served is written, e.g. Console.Out; null writes nothing.
+        /// </summary>
         public TextWriter Log { get; set; }
 
         public void Start()
@@ -121,7 +123,9 @@ namespace GraphServer
             response.Close();
         }
 
-        /// <summary>The account a token from the sign-in stand-in names: at.{base64 user name}.{random}.</summary>
+        /// <summary>
+        /// The account a token from the sign-in stand-in names: at.{base64 user name}.{random}.
+        /// </summary>
         static string Account(string authorization)
         {
             if (authorization == null || !authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
@@ -306,7 +310,9 @@ namespace GraphServer
             return item;
         }
 
-        /// <summary>Outlook fills in a contact's display name from its name parts when none is given.</summary>
+        /// <summary>
+        /// Outlook fills in a contact's display name from its name parts when none is given.
+        /// </summary>
         static void ContactName(JObject contact)
         {
             if (string.IsNullOrWhiteSpace((string)contact["displayName"]))
@@ -347,7 +353,9 @@ namespace GraphServer
         static JToken Prop(JObject item, string name) =>
             item.Properties().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
 
-        /// <summary>The $filter forms the program sends: eq, startswith, a date comparison, and "not x/any(c:c eq 'v')", joined by "and".</summary>
+        /// <summary>
+        /// The $filter forms the program sends: eq, startswith, a date comparison, and "not x/any(c:c eq 'v')", joined by "and".
+        /// </summary>
         static Func<JObject, bool> Filter(string filter)
         {
             var tests = new List<Func<JObject, bool>>();
@@ -399,7 +407,9 @@ namespace GraphServer
             return result;
         }
 
-        /// <summary>The bytes behind a pre-authenticated download URL, named in Content-Disposition.</summary>
+        /// <summary>
+        /// The bytes behind a pre-authenticated download URL, named in Content-Disposition.
+        /// </summary>
         Reply Download(string token)
         {
             if (token == null || !downloads.TryGetValue(token, out var file)) return Error(401, "unauthenticated", "The download URL is not valid.");
@@ -421,7 +431,9 @@ namespace GraphServer
         static JObject MailFolder(JObject box, string key) => Items(box, "mailFolders").OfType<JObject>().FirstOrDefault(f =>
             string.Equals((string)f["id"], key, StringComparison.OrdinalIgnoreCase) || string.Equals((string)f["wellKnownName"], key, StringComparison.OrdinalIgnoreCase));
 
-        /// <summary>A mail folder as Graph shows it, with its counts; msgfolderroot when folder is null.</summary>
+        /// <summary>
+        /// A mail folder as Graph shows it, with its counts; msgfolderroot when folder is null.
+        /// </summary>
         static JObject Folder(JObject box, JToken folder)
         {
             var id = (string)folder?["id"];
@@ -444,7 +456,9 @@ namespace GraphServer
             .Where(g => ((g["members"] as JArray) ?? new JArray()).Any(m => string.Equals((string)m, id, StringComparison.OrdinalIgnoreCase)))
             .Select(g => { var group = Strip(g); group.AddFirst(new JProperty("@odata.type", "#microsoft.graph.group")); return group; });
 
-        /// <summary>A copy without what this store keeps inside an item (mailbox, members, drives, drive items and their bytes, attachments, well-known name).</summary>
+        /// <summary>
+        /// A copy without what this store keeps inside an item (mailbox, members, drives, drive items and their bytes, attachments, well-known name).
+        /// </summary>
         static JObject Strip(JToken item)
         {
             var copy = (JObject)item.DeepClone();
@@ -469,7 +483,9 @@ namespace GraphServer
             return text.ToString();
         }
 
-        /// <summary>GraphServer.exe port dataFile: serves the data file until stopped.</summary>
+        /// <summary>
+        /// GraphServer.exe port dataFile: serves the data file until stopped.
+        /// </summary>
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 18102;

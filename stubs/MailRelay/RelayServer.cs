@@ -78,7 +78,9 @@ namespace MailRelay
             listener.Close();
         }
 
-        /// <summary>MailRelay.exe port outboxFolder: serves until stopped.</summary>
+        /// <summary>
+        /// MailRelay.exe port outboxFolder: serves until stopped.
+        /// </summary>
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 18101;

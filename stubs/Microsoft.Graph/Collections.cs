@@ -17,7 +17,9 @@ namespace Microsoft.Graph
     {
         public IList<T> CurrentPage => this;
         public IDictionary<string, object> AdditionalData { get; set; }
-        /// <summary>The request for the next page, or null on the last page.</summary>
+        /// <summary>
+        /// The request for the next page, or null on the last page.
+        /// </summary>
         public CollectionRequest<T> NextPageRequest { get; set; }
     }
 

@@ -141,7 +141,9 @@ namespace Microsoft.Graph
         public CategoryColor? Color { get; set; }
     }
 
-    /// <summary>A file attached to a message, as the message's attachments list gives it.</summary>
+    /// <summary>
+    /// A file attached to a message, as the message's attachments list gives it.
+    /// </summary>
     public class MessageAttachment : Entity
     {
         public string Name { get; set; }

@@ -32,7 +32,9 @@ namespace Microsoft.Graph
         Task<HttpResponseMessage> SendAsync(HttpRequestMessage request);
     }
 
-    /// <summary>Sends a request after the client's authentication provider has signed it.</summary>
+    /// <summary>
+    /// Sends a request after the client's authentication provider has signed it.
+    /// </summary>
     public class HttpProvider : IHttpProvider
     {
         static readonly HttpClient httpClient = new HttpClient();
@@ -170,7 +172,9 @@ namespace Microsoft.Graph
         public string RequestUrl { get; }
         public GraphServiceClient Client { get; }
         public IList<HeaderOption> Headers { get; } = new List<HeaderOption>();
-        /// <summary>Per-request settings handed to the authentication provider (in the HTTP request's Properties).</summary>
+        /// <summary>
+        /// Per-request settings handed to the authentication provider (in the HTTP request's Properties).
+        /// </summary>
         public IDictionary<string, object> MiddlewareOptions { get; } = new Dictionary<string, object>();
 
         protected async Task<HttpResponseMessage> SendRequestAsync(HttpMethod method, object body)
@@ -276,7 +280,9 @@ namespace Microsoft.Graph
         public string SerializeObject(object serializeableObject) => JsonConvert.SerializeObject(serializeableObject, settings);
     }
 
-    /// <summary>Reads a response's JSON body into the type asked for, whatever its status.</summary>
+    /// <summary>
+    /// Reads a response's JSON body into the type asked for, whatever its status.
+    /// </summary>
     public class ResponseHandler
     {
         readonly ISerializer serializer;

@@ -89,7 +89,9 @@ namespace RegistrationServer
             listener.Close();
         }
 
-        /// <summary>RegistrationServer.exe port: serves until stopped.</summary>
+        /// <summary>
+        /// RegistrationServer.exe port: serves until stopped.
+        /// </summary>
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 18103;

@@ -8,7 +8,9 @@ using Contact = Act.Framework.Contacts.Contact;
 
 namespace IxviVex.Tests
 {
-    /// <summary>The sync program's CRM side over the SDK (ContactSyncActSDK) on a copy of the sample database.</summary>
+    /// <summary>
+    /// The sync program's CRM side over the SDK (ContactSyncActSDK) on a copy of the sample database.
+    /// </summary>
     public class ActSdkSyncTests
     {
         readonly ContactSyncActSDK sync = new ContactSyncActSDK(new ContactSyncSettings { actDatabase = CopySample(), actHost = "localhost", actUsername = "Chris", actPassword = "Chris#2024" });

@@ -14,7 +14,9 @@ using Contact = Act.Framework.Contacts.Contact;
 
 namespace IxviVex.Tests
 {
-    /// <summary>The helper layer over the CRM SDK, as ActLibrary joins it, on a copy of the sample database.</summary>
+    /// <summary>
+    /// The helper layer over the CRM SDK, as ActLibrary joins it, on a copy of the sample database.
+    /// </summary>
     public class ActSdkTests
     {
         // A copy of stubs/sample/crm.json in a folder of its own.

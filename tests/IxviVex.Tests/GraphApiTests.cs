@@ -9,7 +9,9 @@ using Xunit;
 
 namespace IxviVex.Tests
 {
-    /// <summary>The Graph client's public calls against the Graph stand-in.</summary>
+    /// <summary>
+    /// The Graph client's public calls against the Graph stand-in.
+    /// </summary>
     public class GraphApiTests
     {
         [Fact]

@@ -8,10 +8,14 @@ using Xunit;
 
 namespace IxviVex.Tests
 {
-    /// <summary>The rules the mailbox sync rests on, against the Graph stand-in.</summary>
+    /// <summary>
+    /// The rules the mailbox sync rests on, against the Graph stand-in.
+    /// </summary>
     public class GraphSyncTests
     {
-        /// <summary>A CRM side with nothing to send, which records the link changes asked of it.</summary>
+        /// <summary>
+        /// A CRM side with nothing to send, which records the link changes asked of it.
+        /// </summary>
         class NoContactsAct : ContactSyncAct
         {
             public ContactSyncSettings s { get; set; }

@@ -8,7 +8,9 @@ using Xunit;
 
 namespace IxviVex.Tests
 {
-    /// <summary>Starts the Graph stand-in on the tests' port over a fresh copy of a small tenant.</summary>
+    /// <summary>
+    /// Starts the Graph stand-in on the tests' port over a fresh copy of a small tenant.
+    /// </summary>
     static class GraphTestServer
     {
         public static string Endpoint => ConfigurationManager.AppSettings["GraphApiEndpoint"];
@@ -23,7 +25,9 @@ namespace IxviVex.Tests
             return server;
         }
 
-        /// <summary>Writes the sign-in stand-in's accounts file: these accounts have signed in on this machine.</summary>
+        /// <summary>
+        /// Writes the sign-in stand-in's accounts file: these accounts have signed in on this machine.
+        /// </summary>
         public static void SignedIn(params string[] accounts)
         {
             var accountsFile = ConfigurationManager.AppSettings["MsalAccountsFile"];

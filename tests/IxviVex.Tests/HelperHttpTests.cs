@@ -13,13 +13,17 @@ using Xunit;
 
 namespace IxviVex.Tests
 {
-    /// <summary>RestAPI, DownloadFile and the ContactSync class against the stand-in servers, on ports of their own.</summary>
+    /// <summary>
+    /// RestAPI, DownloadFile and the ContactSync class against the stand-in servers, on ports of their own.
+    /// </summary>
     public class HelperHttpTests
     {
         const int GraphPort = 18111, WebApiPort = 18112, RelayPort = 18113;
         const string Graph = "http://127.0.0.1:18111/v1.0", WebApi = "http://127.0.0.1:18112/";
 
-        /// <summary>The Graph stand-in over a mailbox for Ann and a drive holding a text file and a 3x2 image; a token for Ann from the sign-in stand-in.</summary>
+        /// <summary>
+        /// The Graph stand-in over a mailbox for Ann and a drive holding a text file and a 3x2 image; a token for Ann from the sign-in stand-in.
+        /// </summary>
         static GraphServer.GraphHost StartGraph(out string token)
         {
             var png = new MemoryStream();

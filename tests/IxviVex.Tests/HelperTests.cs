@@ -14,13 +14,17 @@ using Xunit;
 
 namespace IxviVex.Tests
 {
-    /// <summary>Runs only on Windows, where the Win32 calls it needs exist.</summary>
+    /// <summary>
+    /// Runs only on Windows, where the Win32 calls it needs exist.
+    /// </summary>
     public sealed class WindowsFactAttribute : FactAttribute
     {
         public WindowsFactAttribute() { if (Environment.OSVersion.Platform != PlatformID.Win32NT) Skip = "Calls advapi32 and kernel32, which only Windows has."; }
     }
 
-    /// <summary>The small helpers: zip files, the sort classes, the service settings file, reflection, assembly versions, the registry.</summary>
+    /// <summary>
+    /// The small helpers: zip files, the sort classes, the service settings file, reflection, assembly versions, the registry.
+    /// </summary>
     public class HelperTests
     {
         static string NewFolder()

@@ -36,9 +36,13 @@ namespace IxviVex
         public string graphAPIEndpoint_Drives => graphAPIEndpoint + "/sites/{0}/drives";
         public string graphAPIEndpoint_Groups => graphAPIEndpoint + "/groups";
         public string graphAPIEndpoint_OrgContacts => graphAPIEndpoint + "/contacts";
-        /// <summary>Appended to an org contact's address: the groups it belongs to.</summary>
+        /// <summary>
+        /// Appended to an org contact's address: the groups it belongs to.
+        /// </summary>
         public string graphAPIEndpoint_Owners => "/{0}/memberOf";
-        /// <summary>{0} is the address of a user or org contact, e.g. graphAPIEndpoint + "/me".</summary>
+        /// <summary>
+        /// {0} is the address of a user or org contact, e.g. graphAPIEndpoint + "/me".
+        /// </summary>
         public string graphAPIEndpoint_MemberOfGroup => "{0}/memberOf";
 
         /// <summary>
@@ -56,7 +60,9 @@ namespace IxviVex
 
         static readonly HttpClient httpClient = new HttpClient();
 
-        /// <summary>A client for the request builders, signing each request with this instance's token.</summary>
+        /// <summary>
+        /// A client for the request builders, signing each request with this instance's token.
+        /// </summary>
         GraphServiceClient graphServiceClient => new GraphServiceClient(graphAPIEndpoint, new DelegateAuthenticationProvider(async request =>
         {
             await ValidateAccessToken();
@@ -81,10 +87,14 @@ namespace IxviVex
             return url;
         }
 
-        /// <summary>An address under graphAPIEndpoint as a batch step writes it, e.g. "/me/contacts".</summary>
+        /// <summary>
+        /// An address under graphAPIEndpoint as a batch step writes it, e.g. "/me/contacts".
+        /// </summary>
         string BatchStepUrl(string url) => url.Substring(graphAPIEndpoint.Length);
 
-        /// <summary>Refreshes the token when it is about to expire.</summary>
+        /// <summary>
+        /// Refreshes the token when it is about to expire.
+        /// </summary>
         public Task<bool> ValidateAccessToken() => ForceMSGraphSync();
 
         /// <summary>
@@ -113,7 +123,9 @@ namespace IxviVex
             return null;
         }
 
-        /// <summary>PATCHes json to url with the token; a failed send gives null.</summary>
+        /// <summary>
+        /// PATCHes json to url with the token; a failed send gives null.
+        /// </summary>
         async Task<HttpResponseMessage> PatchHttpResponseWithToken(string url, string json)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -167,7 +179,9 @@ namespace IxviVex
             };
         }
 
-        /// <summary>The next page's address kept in a response's additional data, or null.</summary>
+        /// <summary>
+        /// The next page's address kept in a response's additional data, or null.
+        /// </summary>
         public string GetNextPageUrl(IDictionary<string, object> additionalData)
         {
             if (additionalData != null && additionalData.TryGetValue("@odata.nextLink", out object nextLink))

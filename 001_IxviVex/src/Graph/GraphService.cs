@@ -6,13 +6,17 @@ using System.Threading.Tasks;
 
 namespace IxviVex
 {
-    /// <summary>What a Make_API_Call writes about its reply.</summary>
+    /// <summary>
+    /// What a Make_API_Call writes about its reply.
+    /// </summary>
     public enum MsGraphReturnObjectDebugMode
     {
         None
     }
 
-    /// <summary>Calls Graph with a GraphAPI's token; paths are relative to its graphAPIEndpoint.</summary>
+    /// <summary>
+    /// Calls Graph with a GraphAPI's token; paths are relative to its graphAPIEndpoint.
+    /// </summary>
     public class GraphService
     {
         static readonly HttpClient httpClient = new HttpClient();
@@ -35,17 +39,23 @@ namespace IxviVex
         }
     }
 
-    /// <summary>One step's result in a batch response.</summary>
+    /// <summary>
+    /// One step's result in a batch response.
+    /// </summary>
     public class BatchResult
     {
         public string id { get; set; }
-        /// <summary>The HTTP status, e.g. "201".</summary>
+        /// <summary>
+        /// The HTTP status, e.g. "201".
+        /// </summary>
         public string status { get; set; }
         public Dictionary<string, string> headers { get; set; }
         public BatchResultBody body { get; set; }
     }
 
-    /// <summary>A step's body: the contact it wrote, or the error it failed with.</summary>
+    /// <summary>
+    /// A step's body: the contact it wrote, or the error it failed with.
+    /// </summary>
     public class BatchResultBody : Microsoft.Graph.Contact
     {
         public BatchError error { get; set; }

@@ -3,7 +3,9 @@ using Newtonsoft.Json;
 
 namespace IxviVex.Graph
 {
-    /// <summary>One page of a Graph list, read from its JSON text.</summary>
+    /// <summary>
+    /// One page of a Graph list, read from its JSON text.
+    /// </summary>
     public class GraphCollectionResponse<T>
     {
         public GraphCollectionResponse(string json)

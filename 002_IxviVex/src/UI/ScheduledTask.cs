@@ -26,7 +26,9 @@ namespace IxviVex.UI
                 runWhetherLoggedOnOrNot ? TaskLogonType.S4U : TaskLogonType.InteractiveToken);
         }
 
-        /// <summary>Enables the task and runs it now.</summary>
+        /// <summary>
+        /// Enables the task and runs it now.
+        /// </summary>
         public static void StartScheduledTask(string taskName)
         {
             Task task = TaskService.Instance.FindTask(taskName);
@@ -34,7 +36,9 @@ namespace IxviVex.UI
             task.Run();
         }
 
-        /// <summary>Stops a running instance and disables the schedule.</summary>
+        /// <summary>
+        /// Stops a running instance and disables the schedule.
+        /// </summary>
         public static void StopScheduledTask(string taskName)
         {
             Task task = TaskService.Instance.FindTask(taskName);
@@ -42,7 +46,9 @@ namespace IxviVex.UI
             task.Enabled = false;
         }
 
-        /// <summary>The task's state, or null when there is no task of that name.</summary>
+        /// <summary>
+        /// The task's state, or null when there is no task of that name.
+        /// </summary>
         public static TaskState? GetScheduledTask(string taskName) => TaskService.Instance.FindTask(taskName)?.State;
     }
 }

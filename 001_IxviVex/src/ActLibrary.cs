@@ -533,7 +533,7 @@ namespace IxviVex
                 IFormatProvider provider = new CultureInfo("en-AU", true);
 
                 string[] formats = {"yyyy/MM/dd", "yyyy/MM/d", "yyyy/M/dd", "yyyy/M/d",
-                                                "yyyyMMdd", "yyyyMd", "yymMd", "yymdd", "yyMMdd", "yyMd",
+                                                "yyyyMMdd", "yyyyMd", "yyMMd", "yyMdd", "yyMMdd", "yyMd",
                                                 "yy/M/d" };
 
                 DateTime d = DateTime.ParseExact(dateStr, formats, provider, DateTimeStyles.AllowWhiteSpaces);
@@ -588,7 +588,11 @@ namespace IxviVex
                 IFormatProvider provider = new CultureInfo("en-AU", true);
                 string[] formats = { "HH:mm", "Hmm", "htt", "hmmtt" };
 
-                DateTime d = DateTime.ParseExact(dateStr, formats, provider, DateTimeStyles.AllowWhiteSpaces);
+                string timeStr = dateStr.Trim();
+                if (timeStr.Length == 3 && timeStr.All(char.IsDigit))
+                    timeStr = "0" + timeStr;
+
+                DateTime d = DateTime.ParseExact(timeStr, formats, provider, DateTimeStyles.AllowWhiteSpaces);
                 return d;
             }
             catch
@@ -1229,7 +1233,7 @@ namespace IxviVex
             if (_EmailAddress == null || _EmailAddress.ToString() == String.Empty)
                 return true;
 
-            strPattern = "^\\s*([-a-zA-Z0-9._%+]+((\\.|\\')[-a-zA-Z0-9._%+]+)"
+            strPattern = "^\\s*([-a-zA-Z0-9._%+]+((\\.|\\')[-a-zA-Z0-9._%+]+)*"
                         + "(@|[\\s]+at[\\s]+)[-a-zA-Z0-9._%+]+(\\.|[\\s]+dot[\\s]+)[a-zA-Z]{2,}?)\\s*$";
             rReg = new Regex(strPattern);
             return rReg.IsMatch(_EmailAddress.ToString());

@@ -257,6 +257,9 @@ namespace IxviVex.Tests
             Assert.Equal("(02) 1234 5678", al.formatPhone("0212345678", "Australia", false).ToString());
             Assert.Equal(new DateTime(2024, 3, 5), al.parseDate("2024/03/05"));
             Assert.Null(al.parseDate("05/03/2024"));
+            Assert.Equal(new DateTime(2024, 5, 15), al.parseDate("240515"));
+            Assert.Equal(new TimeSpan(9, 30, 0), al.parseTime("930").Value.TimeOfDay);
+            Assert.True(ActLibrary.validate_EmailAddress("john@example.com"));
             Assert.Equal(new TimeSpan(1, 30, 0), ActLibrary.ParseDuration("1 hour 30 minutes"));
             Assert.Equal(TimeUnits.WEEKS, al.getTimeUnit("weeks"));
             Assert.Equal("Line one" + Environment.NewLine + "Line two", ActLibrary.clean_Details("<html><body><p>Line one</p>Line&nbsp;two</body></html>").Replace("\u00a0", " "));

@@ -62,6 +62,7 @@ namespace IxviVex
 
                     httpClient.DefaultRequestHeaders.Accept.Clear();
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    httpClient.DefaultRequestHeaders.Remove("X-ActDataBaseName");
                     httpClient.DefaultRequestHeaders.Add("X-ActDataBaseName",ActDatabaseName);
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
 

@@ -20,6 +20,7 @@ namespace IxviVex
             using (HttpClient httpClient = new HttpClient())
             {
                 List<WebApi.History> histories = null;
+                bool reauthorised = false;
 
                 // Pages are zero-based, so page 2 with size 50 skips 100 rows.
                 int skip = requestPage * pageSize;
@@ -48,6 +49,7 @@ namespace IxviVex
                     // bearer token would replace the old one.
                     httpClient.DefaultRequestHeaders.Accept.Clear();
                     httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+                    httpClient.DefaultRequestHeaders.Remove("ACT-Database");
                     httpClient.DefaultRequestHeaders.Add("ACT-Database", this.ActDatabaseName);
                     httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", this.BearerToken);
 
@@ -74,12 +76,12 @@ namespace IxviVex
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
-                        // On 401 it forces a fresh sign-in and retries the whole call once more by
-                        // recursion. This repeats for as long as the service keeps rejecting the
-                        // token.
+                        // On 401 it forces a fresh sign-in and retries the request once more in the
+                        // loop. A second rejection is reported as an error.
+                        if (reauthorised) throw new Exception($"Error: {response.StatusCode} {json}");
                         await AuthoriseAsync(true);
-                        histories = await GetContactHistoriesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
-                        break;
+                        reauthorised = true;
+                        continue;
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                     {
@@ -106,6 +108,7 @@ namespace IxviVex
             using (HttpClient httpClient = new HttpClient())
             {
                 List<WebApi.Note> notes = null;
+                bool reauthorised = false;
 
                 int skip = requestPage * pageSize;
 
@@ -125,9 +128,11 @@ namespace IxviVex
 
                 while (true)
                 {
-                    // Unlike the histories loop, the Accept header is not cleared first, so each
-                    // pass adds another value.
+                    // As in the histories loop, the headers are set again on each pass so that a
+                    // new bearer token replaces the old one.
+                    httpClient.DefaultRequestHeaders.Accept.Clear();
                     httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+                    httpClient.DefaultRequestHeaders.Remove("ACT-Database");
                     httpClient.DefaultRequestHeaders.Add("ACT-Database", this.ActDatabaseName);
                     httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", this.BearerToken);
 
@@ -150,9 +155,11 @@ namespace IxviVex
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
+                        // A second rejection after a fresh sign-in is reported as an error.
+                        if (reauthorised) throw new Exception($"Error: {response.StatusCode} {json}");
                         await AuthoriseAsync(true);
-                        notes = await GetContactNotesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
-                        break;
+                        reauthorised = true;
+                        continue;
                     }
                     else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                     {

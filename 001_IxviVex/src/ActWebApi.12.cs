@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
@@ -10,6 +11,7 @@ namespace IxviVex
 {
     public partial class ActWebApi
     {
+        private static readonly AsyncLocal<bool> notesRetryAfterSignIn = new AsyncLocal<bool>();
 
         public async Task<List<WebApi.Note>> GetContactNoteSinglePageAsync(string contactId = "", string filter = "", string orderBy = "", string select = "", int pageSize = 30, int requestPage = 0)
         {
@@ -53,10 +55,20 @@ namespace IxviVex
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
+                    if (notesRetryAfterSignIn.Value)
+                        throw new Exception(string.Format("Get ContactNotes Failed due to {0} {1}", response.StatusCode, responseString));
                     await this.AuthoriseAsync(true);
                     // Access was refused, so sign-in is refreshed with force and the same page is
                     // requested again with the same arguments.
-                    return await GetContactNoteSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
+                    notesRetryAfterSignIn.Value = true;
+                    try
+                    {
+                        return await GetContactNoteSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
+                    }
+                    finally
+                    {
+                        notesRetryAfterSignIn.Value = false;
+                    }
                 }
                 else if (response.StatusCode == HttpStatusCode.NotFound)
                     return default;

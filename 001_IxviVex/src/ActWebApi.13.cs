@@ -25,8 +25,8 @@ namespace IxviVex
                     var url = $"{BaseUrl}{BaseEndPoint}{CustomTableEndPoint}{entityName}";
                     if (!string.IsNullOrWhiteSpace(filter))
                     {
-                        // The filter is appended as an extra path segment, not as a query string.
-                        url = $"{url}/{filter}";
+                        // The filter is appended as an OData $filter query parameter.
+                        url = $"{url}?$filter={filter}";
                     }
 
                     client.DefaultRequestHeaders.Accept.Clear();

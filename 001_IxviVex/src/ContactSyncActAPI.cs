@@ -165,7 +165,7 @@ namespace IxviVex
         {
             if (actContact is Contact contact)
             {
-                return actApi.GetEntitiesAsync<LinkRecord>(LinkTable, contact.id).Result
+                return actApi.GetEntitiesAsync<LinkRecord>(LinkTable, $"parentId eq '{contact.id}'").Result
                     .FirstOrDefault(r => r.EmailCongregateLS_StringMemo == mailboxName);
             }
 

@@ -459,7 +459,7 @@ namespace ActWebApiServer
         #region Custom tables
 
         /// <summary>
-        /// GET customtables/&lt;table&gt;[/&lt;filter, or a parent or record id&gt;]; PUT
+        /// GET customtables/&lt;table&gt;[?$filter=&lt;filter&gt;]; PUT
         /// customtables/&lt;table&gt;(&lt;id&gt;) writes the record, adding it when there is none with that
         /// id. A record is its id, its parent contact's id and its fields by name.
         /// </summary>
@@ -480,8 +480,6 @@ namespace ActWebApiServer
             if (call.Method == "GET")
             {
                 var records = manager.GetCustomEntities(null).Cast<CustomSubEntity>().Select(json);
-                if (key != null)
-                    records = key.Contains(" eq ") ? records.Where(r => Filter.Matches(r, key)) : records.Where(r => (string)r["parentId"] == key || (string)r["id"] == key);
                 return Reply.Of(WebApiServer.Query(records, call.Options));
             }
 

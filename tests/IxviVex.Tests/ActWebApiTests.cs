@@ -247,10 +247,11 @@ namespace IxviVex.Tests
             Assert.Equal("Baker Bros", api.GetContactAsync(Bob.ToString()).Result.company);
 
             var link = api.UpdateRecordAsync("ACT-CONTACT", Guid.NewGuid(), new Link { parentId = Bob.ToString(), MicrosoftID_Key = "m-1" }).Result;
-            Assert.Equal("m-1", Assert.Single(api.GetEntitiesAsync<Link>("ACT-CONTACT", Bob.ToString()).Result).MicrosoftID_Key);
+            Assert.Equal("m-1", Assert.Single(api.GetEntitiesAsync<Link>("ACT-CONTACT", $"parentId eq '{Bob}'").Result).MicrosoftID_Key);
             link.MicrosoftID_Key = "m-2";
             api.UpdateRecordAsync("ACT-CONTACT", Guid.Parse(link.id), link).Wait();
             Assert.Equal(link.id, Assert.Single(api.GetEntitiesAsync<Link>("ACT-CONTACT", "MicrosoftID_Key eq 'm-2'").Result).id);
+            Assert.Empty(api.GetEntitiesAsync<Link>("ACT-CONTACT", "MicrosoftID_Key eq 'm-1'").Result);
         }
 
         [Fact]

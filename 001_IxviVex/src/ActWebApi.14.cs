@@ -79,13 +79,16 @@ namespace IxviVex
 				httpClient.DefaultRequestHeaders.Accept.Clear();
 				httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(Constants.ApplicationJsonMimeType));
 
-				// The status code is not checked, so an error body is deserialized as if it were a
-				// DropDown.
+				// A non-success status leaves the result null rather than deserializing the error
+				// body.
 				HttpResponseMessage response = await httpClient.GetAsync(url);
 
-				string jsonString = await response.Content.ReadAsStringAsync();
+				if (response.IsSuccessStatusCode)
+				{
+					string jsonString = await response.Content.ReadAsStringAsync();
 
-				value = JsonConvert.DeserializeObject<DropDown>(jsonString);
+					value = JsonConvert.DeserializeObject<DropDown>(jsonString);
+				}
 			}
 
 			return value;
@@ -109,8 +112,7 @@ namespace IxviVex
 				httpClient.DefaultRequestHeaders.Accept.Clear();
 				httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(Constants.ApplicationJsonMimeType));
 
-				// As with the drop-down request, a non-success response still reaches
-				// deserialization.
+				// A non-success response still reaches deserialization.
 				using (HttpResponseMessage response = await httpClient.GetAsync(url))
 				{
 					string jsonString = await response.Content.ReadAsStringAsync();

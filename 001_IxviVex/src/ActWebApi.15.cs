@@ -141,6 +141,7 @@ namespace IxviVex
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     // Set Act! database header
+                    httpClient.DefaultRequestHeaders.Remove("actDatabaseName");
                     httpClient.DefaultRequestHeaders.Add("actDatabaseName", ActDatabaseName);
 
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);

@@ -39,8 +39,9 @@ namespace IxviVex
                         url = $"{url}?{query}";
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(ACT_MIME_TYPE));
-                    // The database header is added on every page; it is only safe because each
-                    // call builds its own client and the header list starts empty.
+                    // The database header is replaced on every page so the shared client sends
+                    // the database name only once.
+                    client.DefaultRequestHeaders.Remove(ACT_DATABASE_NAME_HEADER);
                     client.DefaultRequestHeaders.Add(ACT_DATABASE_NAME_HEADER, ActDatabaseName);
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
                     // Blocks on .Result inside an async method, so the calling thread waits for

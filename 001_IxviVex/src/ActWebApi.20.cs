@@ -20,7 +20,7 @@ namespace IxviVex
 
         /// Internal function to patch (PATCH verb) a record to the Act! Today! web service, and return success.
         /// We cannot recover the original payload to the Act! Today! web api, at this point, in our return.
-        /// Note that this function is complicated slightly by the random HTTP 401 we get back, out of the blue. In these instances we just re-authorise and try again. Hence you will see some recursion on this call in those error paths.
+        /// Note that this function is complicated slightly by the random HTTP 401 we get back, out of the blue. In these instances we just re-authorise and try again. Hence you will see a single retry on this call in those error paths.
         /// 
         /// Record type, e.g. company or contact
         /// The Act! Today! record id.
@@ -53,7 +53,8 @@ namespace IxviVex
                                             {
                                                 NullValueHandling = NullValueHandling.Ignore,
                                                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
-                                                DateFormatString = "yyyy-MM-dd" + (datesUTC ? "Z" : "")
+                                                DateTimeZoneHandling = datesUTC ? DateTimeZoneHandling.Utc : DateTimeZoneHandling.RoundtripKind,
+                                                DateFormatString = "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK"
                                             }
                                            );
 
@@ -77,9 +78,17 @@ namespace IxviVex
             {
                 // Handle 'Your token is expired' and 'Your token has been revoked'.
                 await AuthoriseAsync(true);
-                // A 401 after a fresh sign-in retries again with no limit, so a token that is
-                // refused every time keeps the method calling itself.
-                return await PatchRecordAsync(recordType, recordId, recordChanges, datesUTC);
+                // Retry once after a fresh sign-in; a second refusal falls through to the error
+                // handling below.
+                response = await
+                    RestAPI.PatchHttpResponseWithBearerToken(apiUrl,
+                                                            this.BearerToken,
+                                                            recordJsonSerialised,
+                                                            "application/json"
+                                                           );
+                responseContentAsString = await response.Content.ReadAsStringAsync();
+                if (response.IsSuccessStatusCode)
+                    return true;
             }
 
             // A body that isn't JSON, or that is empty, can make this fail or return null. A null

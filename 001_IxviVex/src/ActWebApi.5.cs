@@ -15,9 +15,14 @@ namespace IxviVex
     {
         /// <summary>
         /// Posts NewHistory and returns the record the service sends back; any failure other than
-        /// 401 throws, with a message only for the duplicate and 404 cases.
+        /// a first 401 throws, with a message only for the duplicate and 404 cases.
         /// </summary>
         public async Task<WebApi.History> CreateHistoryAsync(WebApi.History NewHistory, bool datesUTC)
+        {
+            return await CreateHistoryAsync(NewHistory, datesUTC, true);
+        }
+
+        private async Task<WebApi.History> CreateHistoryAsync(WebApi.History NewHistory, bool datesUTC, bool retryOnUnauthorized)
         {
             using (var client = new HttpClient())
             {
@@ -76,13 +81,13 @@ namespace IxviVex
                 {
                     errMessage = "No endpoint found to send the message";
                 }
-                else if (response.StatusCode == HttpStatusCode.Unauthorized)
+                else if (response.StatusCode == HttpStatusCode.Unauthorized && retryOnUnauthorized)
                 {
                     // fudge replace the bearer token with a new one if it's been 401, then try again
                     await AuthoriseAsync(true);
-                    // Recursion has no retry limit: if the refreshed token is also rejected, this
-                    // keeps signing in and posting.
-                    return await CreateHistoryAsync(NewHistory, datesUTC);
+                    // Only one retry is made: if the refreshed token is also rejected, the call
+                    // throws.
+                    return await CreateHistoryAsync(NewHistory, datesUTC, false);
                 }
                 throw new Exception(errMessage);
             }

@@ -13,7 +13,7 @@ namespace IxviVex
 
 	/// <summary>
 	/// Downloads a record's attachment and writes it to fileName, overwriting any file there.
-	/// Returns fileName, or null when the request fails with any status but 401.
+	/// Returns fileName, or null when the request fails, including a 401 that persists after one retry.
 	/// </summary>
 	public async Task<string> GetAttachmentAsync(string parentRecordType, string recordId, string fileName)
 	{
@@ -36,11 +36,13 @@ namespace IxviVex
 			{
 				if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
 				{
-					// A 401 leads to a fresh sign-in and a full new attempt. There is no retry
-					// count, so a server that keeps answering 401 keeps this recursing.
+					// A 401 leads to a fresh sign-in and one new attempt; a second 401 is
+					// treated as a failure.
 					await AuthoriseAsync(true);
 
-					return await GetAttachmentAsync(parentRecordType, recordId, fileName);
+					client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
+					response = await client.GetAsync(requestUrl);
+					success = response.IsSuccessStatusCode;
 				}
 			}
 

@@ -24,9 +24,8 @@ namespace IxviVex
             if (contactId == Guid.Empty)
                 throw new Exception("A valid Act! id for the contact (" + contactId  + ")");
 
-            // Blocks on the string overload's result instead of awaiting it, so this call finishes
-            // synchronously on the caller's thread.
-            Contact contact = GetContactAsync(contactId.ToString()).Result;
+            // Awaits the string overload, which does the request.
+            Contact contact = await GetContactAsync(contactId.ToString());
 
             return contact;
         }
@@ -85,6 +84,16 @@ namespace IxviVex
                 // include the server's reply.
                 var responseJson = await response.Content.ReadAsStringAsync();
 
+                // On 401 the request is sent once more after a forced sign-in; a second refusal is
+                // reported below.
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                {
+                    await AuthoriseAsync(true);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", BearerToken);
+                    response = await client.GetAsync(requestUrl);
+                    responseJson = await response.Content.ReadAsStringAsync();
+                }
+
                 if (response.IsSuccessStatusCode)
                 {
                     activities = JsonConvert.DeserializeObject<List<Activity>>(responseJson);
@@ -98,10 +107,9 @@ namespace IxviVex
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
-                    await AuthoriseAsync(true);
-                    // Retries the same page after a forced sign-in; each further 401 recurses
-                    // again, so repeated refusals never stop on their own.
-                    return await GetContactActivitiesSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
+                    throw new Exception(string.Format(
+                        "Unable to retrieve activity. The Web API service is unauthorised. - {0}",
+                        responseJson));
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {

@@ -312,7 +312,7 @@ namespace IxviVex {
                 // the text follows the current culture. Only one bound given means an open range
                 // on that side.
                 if (fromDate != null && toDate == null)
-                    criteria = new Act.Framework.Lookups.Criteria[]{new Act.Framework.Lookups.Criteria(Act.Framework.Lookups.LogicalOperator.And, 0, 0, fdCC, Act.Framework.Lookups.OperatorEnum.GreaterThanOrEquals, fromDate.Value.ToString("D"))};
+                    criteria = new Act.Framework.Lookups.Criteria[]{new Act.Framework.Lookups.Criteria(Act.Framework.Lookups.LogicalOperator.End, 0, 0, fdCC, Act.Framework.Lookups.OperatorEnum.GreaterThanOrEquals, fromDate.Value.ToString("D"))};
                 else if (fromDate == null && toDate != null)
                     criteria = new Act.Framework.Lookups.Criteria[]{new Act.Framework.Lookups.Criteria(Act.Framework.Lookups.LogicalOperator.End, 0, 0, fdCC, Act.Framework.Lookups.OperatorEnum.LessThanOrEquals, toDate.Value.ToString("D"))}; else {
                     // When both dates are null, criteria stays null and the method returns null.

@@ -578,7 +578,7 @@ namespace IxviVex
                 object o = getField(entity, fd);
                 if (o != null)
                 {
-                    if (o is string)
+                    if (o is string && !(fd.ACTFieldType == FieldDataType.Phone && stringFormat == "number"))
                         return (string)o;
                     else if (o is DateTime)
                     {
@@ -919,13 +919,15 @@ namespace IxviVex
                             // Handle float values sent to a Numeric property
                             var part = "";
                             // The fallback collects digits up to the first '.', dropping
-                            // everything else. "1,234.56" gives 1234, and "-5.2" gives 5 because
-                            // the sign is dropped. If no digits are found, the part is empty,
+                            // everything else except a '-' before the first digit. "1,234.56" gives
+                            // 1234, and "-5.2" gives -5. If no digits are found, the part is empty,
                             // Convert.ToInt32 throws, and the exception leaves this method.
                             for (int i = 0; i < strValue.Length; i++)
                             {
                                 char c = strValue[i];
                                 if (char.IsDigit(c))
+                                    part += c.ToString();
+                                else if (c == '-' && part.Length == 0)
                                     part += c.ToString();
                                 else if (c == '.')
                                     break;
@@ -1116,9 +1118,10 @@ namespace IxviVex
                         // highest stored number of 42, the result is 1000.
                         if (number >= counter)
                             counter = number + 1;
-                        // Stops at the first parsable value, so the result relies on the
-                        // descending sort putting the highest number first.
-                        break;
+                        // Only an integer field sorts numerically, so only there does the scan
+                        // stop at the first parsable value; other fields are scanned in full.
+                        if (_Field.ACTFieldType == FieldDataType.Integer)
+                            break;
                     }
                 }
             }

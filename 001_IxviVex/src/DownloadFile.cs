@@ -43,7 +43,8 @@ namespace IxviVex
                 response = httpClient.GetAsync(Uri).Result;
             }
 
-            string name = Path.GetFileName(response.Content.Headers.ContentDisposition.FileName.Replace("\"", ""));
+            string headerName = response.Content.Headers.ContentDisposition?.FileName;
+            string name = Path.GetFileName((headerName ?? response.RequestMessage.RequestUri.AbsolutePath).Replace("\"", ""));
             string filename = saveToFolder + name;
 
             string fullFolder = Path.GetFullPath(saveToFolder);
@@ -74,10 +75,9 @@ namespace IxviVex
             response = httpClient.GetAsync(Uri).Result;
             var content = response.Content.ReadAsByteArrayAsync().Result;
 
-            using (var imageStream = new System.IO.MemoryStream(content))
-            {
-                return Image.FromStream(imageStream);
-            }
+            // The stream must stay open for the lifetime of the image.
+            var imageStream = new System.IO.MemoryStream(content);
+            return Image.FromStream(imageStream);
         }
 
         public Bitmap GetBitmap(string Uri)
@@ -91,10 +91,9 @@ namespace IxviVex
             
             var content = response.Content.ReadAsByteArrayAsync().Result;
 
-            using (var imageStream = new System.IO.MemoryStream(content))
-            {
-                return new Bitmap(imageStream);
-            }
+            // The stream must stay open for the lifetime of the bitmap.
+            var imageStream = new System.IO.MemoryStream(content);
+            return new Bitmap(imageStream);
         }
 
 

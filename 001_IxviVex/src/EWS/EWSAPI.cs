@@ -59,13 +59,13 @@ namespace IxviVex.EWS
                 service.UseDefaultCredentials = false;
             }
 
-            // Autodiscover is given the full login text, including any domain prefix.
+            // Autodiscover is given the login text without any domain prefix.
             if (string.IsNullOrWhiteSpace(ewsURL))
             {
                 // Redirect for EWS using AutoDiscover
                 Logging.WriteLine("Using autodiscover service to get EWS URL ... ");
                 // Autodiscover follows a redirect only when the callback below accepts it.
-                service.AutodiscoverUrl(email, RedirectionUrlValidationCallBack);
+                service.AutodiscoverUrl(password_Username ?? email, RedirectionUrlValidationCallBack);
             }
             else
                 service.Url = new Uri(ewsURL);

@@ -29,6 +29,12 @@ namespace IxviVex
 				}
 				catch (MsalUiRequiredException ex)
 				{
+					if (prompt)
+					{
+						authResult = await publicClientApp.AcquireTokenInteractive(sendScope ? scopes : null).WithLoginHint(userAccount).ExecuteAsync();
+						Logging.WriteLine("Success!");
+						return true;
+					}
 					Logging.WriteLine("Token: Error getting access token, logging user out..." + nl + Logging.InnerExceptionMessage(ex));
 					return false;
 				}

@@ -6,9 +6,9 @@
 //         else <LocalApplicationData>/IxviVex/msal-accounts.json
 //   format: { "accounts": [ { "username": "ann@contoso.example", "password": "optional" } ] }
 // Silent sign-in succeeds only for an account in the file; any other gets MsalUiRequiredException.
-// Interactive sign-in opens no window: it signs in the account given with WithAccount and records
-// it; without one it fails with MsalClientException. Username/password sign-in succeeds for an
-// account in the file whose password (when one is recorded) matches.
+// Interactive sign-in opens no window: it signs in the account given with WithAccount or
+// WithLoginHint and records it; without one it fails with MsalClientException. Username/password
+// sign-in succeeds for an account in the file whose password (when one is recorded) matches.
 // Each access token names its account: "at." + base64(UTF-8 user name) + "." + a random part.
 using System;
 using System.Collections.Generic;
@@ -194,6 +194,12 @@ namespace Microsoft.Identity.Client
         public AcquireTokenInteractiveParameterBuilder WithAccount(IAccount account)
         {
             this.account = account;
+            return this;
+        }
+
+        public AcquireTokenInteractiveParameterBuilder WithLoginHint(string loginHint)
+        {
+            account = account ?? new Account { Username = loginHint };
             return this;
         }
 

@@ -99,10 +99,18 @@ namespace IxviVex
                 // 2024-03-05T14:30:00+00:00.
                 json = JsonConvert.SerializeObject(emailContact, Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateFormatHandling = DateFormatHandling.IsoDateFormat, DateFormatString = "yyyy-MM-ddTHH:mm:sszzz" });
                 responseHandler = new ResponseHandler(new Microsoft.Graph.Serializer());
-                httpResponse = await PostHttpResponseWithToken(url, json);
+                if (string.IsNullOrEmpty(emailContact.Id))
+                {
+                    httpResponse = await PostHttpResponseWithToken(url, json);
+                }
+                else
+                {
+                    httpResponse = await PatchHttpResponseWithToken(url + @"/" + emailContact.Id, json);
+                }
 
-                // If the request throws, PostHttpResponseWithToken may return null, like the
-                // delete helper does, so this line can then throw a NullReferenceException.
+                // If the request throws, the helper returns null, like the delete helper does.
+                if (httpResponse == null)
+                    return null;
                 if (!httpResponse.IsSuccessStatusCode)
                 {
                     string errorMessage = await httpResponse.Content.ReadAsStringAsync();

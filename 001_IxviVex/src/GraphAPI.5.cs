@@ -26,7 +26,7 @@ namespace IxviVex
 
             var graphAPIResponse = await GetHttpResponseWithToken(endpoint);
 
-            if (graphAPIResponse != null)
+            if (graphAPIResponse != null && graphAPIResponse.IsSuccessStatusCode)
             { 
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
@@ -83,6 +83,9 @@ namespace IxviVex
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
                 var graphAPIResponse = await GetHttpResponseWithToken(endpoint);
+
+                if (graphAPIResponse == null)
+                    break;
 
                 string jsonResponse = await graphAPIResponse.Content.ReadAsStringAsync();
 

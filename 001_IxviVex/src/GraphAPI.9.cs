@@ -18,6 +18,8 @@ namespace IxviVex
 			MailFolder? mailFolder = null;
 			ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 			HttpResponseMessage response = await this.GetHttpResponseWithToken(url, doNotWriteToLogOnHttpTimeout: false, doNotWriteToLogOnHttpConnectionError: false);
+			if (response == null)
+				return null;
 			string respString = await response.Content.ReadAsStringAsync();
 			// Logging here checks for exactly 200, so another success code such as 204 is still
 			// parsed below but not reported.
@@ -57,11 +59,11 @@ namespace IxviVex
 			HttpResponseMessage response = await this.PostHttpResponseWithToken(string.Format(GetEndPointURL(graphAPIEndpoint_MoveMessageValue, true), message.Id), json);
 			string respString;
 			// A failed move returns null, and the response body is read but not logged.
-			if (response.IsSuccessStatusCode)
+			if (response != null && response.IsSuccessStatusCode)
 			{
 				responseValue = await responseHandler.HandleResponse<Message>(response);
 			}
-			else
+			else if (response != null)
 			{
 				respString = await response.Content.ReadAsStringAsync();
 			}
@@ -100,6 +102,7 @@ namespace IxviVex
 			catch (Exception ex)
 			{
 				ex1 = ex;
+				Logging.WriteLine(ex.Message, null, true, true, false, null);
 				// A failed send returns null instead of throwing, so callers reading the response
 				// must handle null.
 				response = null;

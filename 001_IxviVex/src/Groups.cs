@@ -237,7 +237,7 @@ namespace IxviVex
                 // Dates are passed as "MM/dd/yyyy" strings, so any time of day is dropped and
                 // comparisons work on whole days.
                 if (fromDate.HasValue && !toDate.HasValue)
-                    myCriteria = new Criteria[] { new Criteria(LogicalOperator.And, 0, 0, column, OperatorEnum.IsGreaterThanOrEqualTo, fromDate.Value.ToString("MM/dd/yyyy")) };
+                    myCriteria = new Criteria[] { new Criteria(LogicalOperator.End, 0, 0, column, OperatorEnum.IsGreaterThanOrEqualTo, fromDate.Value.ToString("MM/dd/yyyy")) };
                 else if (!fromDate.HasValue && toDate.HasValue)
                     myCriteria = new Criteria[] { new Criteria(LogicalOperator.End, 0, 0, column, OperatorEnum.IsLessThanOrEqualTo, toDate.Value.ToString("MM/dd/yyyy")) };
                 else if (fromDate.HasValue && toDate.HasValue)

@@ -56,8 +56,8 @@ namespace IxviVex
                     + " for " + fd.DisplayName + " field.");
             }
 
-            // Descending order puts the largest stored value first, so the loop can stop at the
-            // first usable one.
+            // Descending order is by the field's text, so a number longer than valueLength may
+            // come after smaller ones; every usable value is examined.
             sortDesc = new Act.Shared.Collections.SortCriteria[] { new Act.Shared.Collections.SortCriteria(fd, ListSortDirection.Descending) };
 
             GroupList groups;
@@ -104,11 +104,8 @@ namespace IxviVex
                             int num2 = num + 1;
 
                             nextId = num2.ToString().PadLeft(valueLength, padChar);
+                            initialNumber = num2;
                         }
-
-                        // The first value that parses decides the result; later rows are never
-                        // examined, even if this one was below initialNumber.
-                        break;
                     }
                 }
             }
@@ -267,7 +264,7 @@ namespace IxviVex
                 if (fromDate.HasValue && (!toDate.HasValue))
                     criteria = new Act.Framework.Lookups.Criteria[]{
                         new Act.Framework.Lookups.Criteria(
-                            Act.Framework.Lookups.LogicalOperator.And,
+                            Act.Framework.Lookups.LogicalOperator.None,
                             0, 0, column,
                             Act.Framework.Lookups.OperatorEnum.GreaterThan_OrEqualTo,
                             fromDate.Value.ToString("yyyy-MM-dd 00:00:00"))};

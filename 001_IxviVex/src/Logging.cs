@@ -51,6 +51,7 @@ namespace IxviVex
             var name = Path.GetFileNameWithoutExtension(filename);
             var ext = Path.GetExtension(filename);
             var outputFolder = Path.GetDirectoryName(filename);
+            if (String.IsNullOrEmpty(outputFolder)) { outputFolder = "."; }
 
             if (!Directory.Exists(outputFolder)) { Directory.CreateDirectory(outputFolder); }
             

@@ -152,6 +152,8 @@ namespace IxviVex
                             {
                                 if (char.IsDigit(c_fieldValue))
                                     fieldValue_Digits = fieldValue_Digits + c_fieldValue.ToString();
+                                else if (c_fieldValue == '-' && fieldValue_Digits.Length == 0)
+                                    fieldValue_Digits = "-";
                                 else if (c_fieldValue == '.')
                                     break;
                             }
@@ -270,7 +272,7 @@ namespace IxviVex
             // Blank input never clears the field through this overload; the existing value is
             // kept.
             if (ValueIsNotblank)
-                setvalue = setField_IfDifferent(entity, getFieldDescriptor(fieldName), value, formatString);
+                setvalue = setField_IfDifferent(entity, fieldName, value, true, formatString);
             else
                 setvalue = false;
 

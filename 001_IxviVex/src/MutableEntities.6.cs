@@ -93,10 +93,8 @@ namespace IxviVex
         private void addField_Decimal(string fieldName, string fieldAlias, FieldDataType fieldType, bool allowBlank, bool isPrimaryField, bool generateHistory, decimal defaultValue, int leftPrecision, int rightPrecision, PickListAttribute dropdownList)
         {
             FieldDescriptor fd = newFieldDescriptor(fieldName, fieldAlias, fieldType, allowBlank, isPrimaryField, generateHistory);
-            // Precision, default and picklist are applied only for Decimal. A Currency field from
-            // addField_Currency gets none of them, so its 16/2 precision and default value are
-            // ignored.
-            if (fieldType == FieldDataType.Decimal)
+            // Precision, default and picklist are applied only for Decimal and Currency.
+            if (fieldType == FieldDataType.Decimal || fieldType == FieldDataType.Currency)
             {
                 fd.Attributes[FieldProperty.DecimalPrecision] = new DecimalPrecisionAttribute(leftPrecision, rightPrecision);
                 fd.Attributes[FieldProperty.DefaultValue] = new DefaultValueAttribute(defaultValue);

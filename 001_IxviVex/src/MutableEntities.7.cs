@@ -46,7 +46,7 @@ namespace IxviVex
             }
             // The explicit cast throws InvalidCastException if the lookup returns a list of
             // another type; a null result passes through as null.
-            Act.Framework.Opportunities.OpportunityList opportunityList = (OpportunityList)actfwk.Opportunities.GetByFilter(null, opportunityIdList.ToArray());
+            Act.Framework.Opportunities.OpportunityList opportunityList = (OpportunityList)actfwk.Opportunities.GetOpportunitiesByID(null, opportunityIdList.ToArray());
 
             return opportunityList;
         }

@@ -386,7 +386,6 @@ namespace Act.Framework.Opportunities
         internal OpportunityManager(ActFramework fw) : base(fw, "Opportunity") { }
         public bool Enabled => fw.Check().opportunitiesEnabled;
         public OpportunityList GetOpportunitiesByID(SortCriteria[] sort, Guid[] ids) => fw.ById<OpportunityList, Opportunity>(kind, sort, ids);
-        public object GetByFilter(SortCriteria[] sort, Guid[] ids) => GetOpportunitiesByID(sort, ids);
         public OpportunityList GetOpportunityAsOpportunityList(Opportunity opportunity) => ActFramework.ListOf<OpportunityList>(opportunity == null ? null : new[] { opportunity });
         public MutableEntityFieldDescriptor GetOpportunityFieldDescriptor(string name, FieldNameType nameType) => Desc<MutableEntityFieldDescriptor>(name);
     }

@@ -265,10 +265,9 @@ namespace IxviVex
                 // use first 10 chars of variable name to determine contact fields
                 try
                 {
-                    // Substring(0, 10) throws for variable names shorter than ten characters; the
-                    // empty catch below turns that into skipping the field, so short names are
-                    // never returned.
-                    if (adr.VariableName.Substring(0, 10) != "associated")
+                    // Fields whose variable name begins with "associated" are skipped; shorter
+                    // names are kept.
+                    if (!adr.VariableName.StartsWith("associated", StringComparison.Ordinal))
                     {
                         // Only fields whose virtual type matches the template ID are kept, so the
                         // result holds just the parts of that one address template.
@@ -295,7 +294,7 @@ namespace IxviVex
                 // Function argument is made to skip associated fields, for example, ChildContact1.Birthday like fields.
                 try
                 {
-                    if (adr.VariableName.Substring(0, 10) != "associated")
+                    if (!adr.VariableName.StartsWith("associated", StringComparison.Ordinal))
                     {
                         bool matched = (adr.VirtualTypeID == addressTemplate.ID);
                         if (matched)

@@ -149,7 +149,7 @@ namespace IxviVex
                     addItem(ref pl, _Value, _Description);
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// Sorts the PickList items by their Description read as a number; items that are not numbers compare as equal
+        /// Sorts the PickList items by their Description read as a number; items that are not numbers sort after the numbers and compare as equal to each other
         /// </summary>
         /// <param name="_PickList"></param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -337,18 +337,22 @@ namespace IxviVex
                 int result;
                 try
                 {
-                    // Both descriptions must parse as Int16 (range -32768 to 32767); "12" vs "7"
+                    // Descriptions that parse as whole numbers compare numerically; "12" vs "7"
                     // gives 12 > 7, so numeric order rather than string order where "12" sorts
-                    // before "7".
-                    short sx = System.Convert.ToInt16(x.Description);
-                    short sy = System.Convert.ToInt16(y.Description);
-                    result = sx.CompareTo(sy);
+                    // before "7". Numbers sort before descriptions that are not numbers.
+                    decimal dx, dy;
+                    bool nx = decimal.TryParse(x.Description, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out dx);
+                    bool ny = decimal.TryParse(y.Description, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out dy);
+                    if (nx && ny)
+                        result = dx.CompareTo(dy);
+                    else if (nx != ny)
+                        result = nx ? -1 : 1;
+                    else
+                        result = 0;
                 }
                 catch
                 {
-                    // Any pair where either description is not a whole number in Int16 range, or
-                    // is null, counts as equal, so such items keep no defined position relative to
-                    // the numeric ones.
+                    // A pair involving a null item counts as equal.
                     result = 0;
                 }
                 return result;

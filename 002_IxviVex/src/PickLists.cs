@@ -112,8 +112,8 @@ namespace IxviVex
       /// <param name="_PickListName"></param>
       public void addItem(string _PickListName, object _Value, string _Description)
       {
-         // Any failure while looking up or adding is swallowed, so callers get no signal that the
-         // item was not added; a missing list is also skipped silently.
+         // A failure while looking up or adding is passed on to the caller; a missing list is
+         // skipped silently.
          try
          {
             PickList pl = getPickList(_PickListName, false);
@@ -123,6 +123,7 @@ namespace IxviVex
          }
          catch
          {
+            throw;
          }
       }
 

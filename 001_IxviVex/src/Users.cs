@@ -20,7 +20,7 @@ namespace IxviVex
         {
             if (user is null)
             {
-                return GetMyRecord(actfwk.CurrentUser);
+                return actfwk.CurrentUser?.Contact;
             }
             else
             {

@@ -331,12 +331,11 @@ namespace IxviVex
 
                 };
 
-            // Instances are fetched for the 24 hours starting at midnight of endDateStart's day,
-            // so activities outside that day are not returned even if they fall within the
-            // end-time filter.
+            // Instances are fetched from midnight of endDateStart's day to the end of endDateEnd's
+            // day; results must fall in that window and in the end-time filter both.
             return actfwk.Activities.GetActivitiesForCalendar(
                 crit, activityAccessors, false,
-                endDateStart.Date, endDateStart.Date.AddHours(24)
+                endDateStart.Date, endDateEnd.Date.AddHours(24)
                 );
 
         }
@@ -565,9 +564,7 @@ namespace IxviVex
             activityTemplate.SetCompanies(actfwk.Companies.GetCompanyAsCompanyList(_C));
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
-            // This overload always makes the activity timeless, whatever _isTimeless says. The
-            // same applies to the opportunity, location, priority and group overloads.
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;
@@ -598,7 +595,7 @@ namespace IxviVex
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
 
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;
@@ -615,7 +612,7 @@ namespace IxviVex
                _Type,
                _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
 
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
 
             activityTemplate.Regarding = _Regarding;
@@ -643,7 +640,7 @@ namespace IxviVex
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 activityTemplate.LeadMinutes = _AlarmLeadMinutes;
@@ -675,7 +672,7 @@ namespace IxviVex
             activityTemplate.ActivityContacts.Add(_C);
             activityTemplate.Regarding = _Regarding;
             activityTemplate.Details = _Details;
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
 
             activityTemplate.Update();
@@ -692,7 +689,7 @@ namespace IxviVex
                 _Type,
                 _StartDateTime, _StartDateTime.AddMinutes(_DurationMinutes), _ScheduleFor.ID);
 
-            activityTemplate.IsTimeless = true;
+            activityTemplate.IsTimeless = _isTimeless;
             activityTemplate.IsAlarmed = _hasAlarm;
             activityTemplate.SetGroups(actfwk.Groups.GetGroupAsGroupList(_G));
 

@@ -342,9 +342,9 @@ namespace IxviVex
                     }
                    : new IActivityFilterCriteria[] { new ActivityDateFilterCriteria(new ActivityFieldDescriptor(ActivityField.OccurEndTime), endDateStart, endDateEnd) };
 
-            // The calendar window is the 24 hours of endDateStart's calendar day. Results must
-            // fall in that day and in the end-time filter both.
-            return actfwk.Activities.GetActivitiesForCalendar(filters, activityAccessors, false, endDateStart.Date, endDateStart.Date.AddHours(24));
+            // The calendar window runs from endDateStart's calendar day to the end of endDateEnd's
+            // day. Results must fall in that window and in the end-time filter both.
+            return actfwk.Activities.GetActivitiesForCalendar(filters, activityAccessors, false, endDateStart.Date, endDateEnd.Date.AddHours(24));
         }
 
         /// <summary>
@@ -722,7 +722,7 @@ namespace IxviVex
 
             at.Regarding = _Regarding;
             at.Details = _Details;
-            at.IsTimeless = true;
+            at.IsTimeless = _isTimeless;
             at.IsAlarmed = _hasAlarm;
 
             if (_hasAlarm)
@@ -766,7 +766,7 @@ namespace IxviVex
 
             at.Regarding = _Regarding;
             at.Details = _Details;
-            at.IsTimeless = true;
+            at.IsTimeless = _isTimeless;
             at.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 at.LeadMinutes = _AlarmLeadMinutes;
@@ -798,7 +798,7 @@ namespace IxviVex
             at.Regarding = _Regarding;
             at.Details = _Details;
 
-            at.IsTimeless = true;
+            at.IsTimeless = _isTimeless;
             at.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 at.LeadMinutes = _AlarmLeadMinutes;
@@ -832,7 +832,7 @@ namespace IxviVex
             at.ActivityContacts.Add(_C);
             at.Regarding = _Regarding;
             at.Details = _Details;
-            at.IsTimeless = true;
+            at.IsTimeless = _isTimeless;
             at.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 at.LeadMinutes = _AlarmLeadMinutes;
@@ -874,7 +874,7 @@ namespace IxviVex
 
             at.Regarding = _Regarding;
             at.Details = _Details;
-            at.IsTimeless = true;
+            at.IsTimeless = _isTimeless;
             at.IsAlarmed = _hasAlarm;
             if (_hasAlarm)
                 at.LeadMinutes = _AlarmLeadMinutes;
@@ -908,7 +908,7 @@ namespace IxviVex
 
             at.Regarding = _Regarding;
             at.Details = _Details;
-            at.IsTimeless = true;
+            at.IsTimeless = _isTimeless;
             at.IsAlarmed = _hasAlarm;
 
             if (_hasAlarm)

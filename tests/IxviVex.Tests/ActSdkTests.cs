@@ -163,6 +163,7 @@ namespace IxviVex.Tests
             Assert.Equal(new DateTime(2030, 2, 8, 9, 0, 0), activities[2].StartTime);
             Assert.Equal("Chris Palmer", activities[0].ScheduledFor);
             Assert.Single(al.Activities.GetActivities(new DateTime(2030, 1, 1), new DateTime(2030, 1, 3), null).Cast<Activity>());
+            Assert.False(al.Activities.schedule_Activity(al.Companies.getCompany("Blue Gum Pty Ltd"), al.Activities.GetActivityType("Call"), new DateTime(2030, 1, 5, 9, 0, 0), 30, "Visit", "", al.actfwk.CurrentUser, false, false, 0).IsTimeless);
 
             al.Activities.clear_ActivitySeriesActivities(al.actfwk.Contacts.GetContactAsContactList(john), "S1");
             Assert.Equal("Check in", Assert.Single(al.actfwk.Activities.GetActivitiesForContact(null, open, john, Act.Framework.Activities.FirstInstanceRestriction.None).Cast<Activity>()).Regarding);

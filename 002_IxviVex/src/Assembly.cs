@@ -124,7 +124,7 @@ namespace IxviVex
 			Major = getVersion_Major(Version);
 			Minor = getVersion_Minor(Version);
 			Release = getVersion_Release(Version);
-			Revision = getVersion_Release(Version);
+			Revision = getVersion_Revision(Version);
 		}
 		
 		/// <summary>
@@ -174,6 +174,23 @@ namespace IxviVex
 			// Index 2 is read only when at least three segments exist. Otherwise the result is 0.
 			if ((strAry != null) && (strAry.Length > 2))
 				value = (int.Parse(strAry[2]));
+			else
+				value = (0);
+			return value;
+		}
+		
+		/// <summary>
+		/// Gets the version revision.
+		/// </summary>
+		/// <param name="versionStr">The version string.</param>
+		/// <returns></returns>
+		private int getVersion_Revision(string versionStr)
+		{
+			int value;
+			string[] strAry = versionStr.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+			// Index 3 is read only when at least four segments exist. Otherwise the result is 0.
+			if ((strAry != null) && (strAry.Length > 3))
+				value = (int.Parse(strAry[3]));
 			else
 				value = (0);
 			return value;

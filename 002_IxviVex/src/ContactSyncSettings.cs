@@ -85,7 +85,17 @@ namespace IxviVex
                 jsonSettings.masterAccount.emailAccount = this.masterAccount.emailAccount;
                 jsonSettings.masterAccount.useDefaultCredentials = this.masterAccount.useDefaultCredentials;
                 jsonSettings.masterAccount.emailPassword = Encryption.Encrypt(this.masterAccount.emailPassword, "j4mc.pw.com");
+                jsonSettings.masterAccount.actUsername = this.masterAccount.actUsername;
+                jsonSettings.masterAccount.emailAddress = this.masterAccount.emailAddress;
+                jsonSettings.masterAccount.lastRun = this.masterAccount.lastRun;
                 jsonSettings.masterAccount.accessToken = this.masterAccount.accessToken;
+                jsonSettings.masterAccount.date = this.masterAccount.date;
+                jsonSettings.masterAccount.registrationToken = this.masterAccount.registrationToken;
+                jsonSettings.masterAccount.SyncGroupName = this.masterAccount.SyncGroupName;
+                jsonSettings.masterAccount.direction = this.masterAccount.direction;
+                jsonSettings.masterAccount.InitialiseEmailContacts = this.masterAccount.InitialiseEmailContacts;
+                jsonSettings.masterAccount.SyncEmailContacts = this.masterAccount.SyncEmailContacts;
+                jsonSettings.masterAccount.lastActDbSyncDate = this.masterAccount.lastActDbSyncDate;
             }
 
             if (jsonSettings.userCredentials == null)

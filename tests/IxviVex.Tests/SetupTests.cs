@@ -31,7 +31,7 @@ namespace IxviVex.Tests
                 useActWebApi = true, actWebApiUrl = "http://127.0.0.1:18104/", actDatabase = "Sales", actHost = "SRV",
                 actUsername = "Chris", actPassword = "act-secret", sqlConnection = "Data Source=SRV;Initial Catalog=Sales;Integrated Security=True",
                 supportEmail = "support@example.com", backDateMinutes = 5, backDateFirstRunDays = 30, ScheduledTaskName = "ContactSyncSales",
-                masterAccount = new ContactSync_UserCredentials { emailAccount = "master@example.com", emailPassword = "master-secret", accessToken = "at.master" },
+                masterAccount = new ContactSync_UserCredentials { emailAccount = "master@example.com", emailPassword = "master-secret", accessToken = "at.master", actUsername = "Chris", date = "2024-05-01" },
                 userCredentials = new List<ContactSync_UserCredentials>
                 {
                     new ContactSync_UserCredentials
@@ -53,9 +53,6 @@ namespace IxviVex.Tests
             Assert.DoesNotContain("secret", File.ReadAllText(file));
 
             var loaded = ContactSyncSettings.Load(file);
-
-            // The master account's date is neither shown nor saved.
-            loaded.masterAccount.date = saved.masterAccount.date;
             Assert.Equal(JsonConvert.SerializeObject(saved), JsonConvert.SerializeObject(loaded));
         }
 

@@ -129,6 +129,7 @@ namespace IxviVex
             // If no contact holds a parseable value, counting starts from the default, so the
             // first ID is _Default + 1.
             int iCurrent = _Default;
+            bool bFound = false;
             ContactList contacts = (ContactList) actfwk.Contacts.GetContacts(new SortCriteria[1]
             {
                 new SortCriteria(getFieldDescriptor(_FieldName), ListSortDirection.Descending)
@@ -140,12 +141,12 @@ namespace IxviVex
                     try
                     {
                         string s = getField_String((MutableEntity) contact, _FieldName, null, "");
-                        // The sort is on the field's text, so "9" comes before "10"; the first
-                        // parseable value found may not be the largest number.
-                        if (int.TryParse(s, out int parsed))
+                        // The sort is on the field's text, so "9" comes before "10"; every
+                        // parseable value is checked to find the largest number.
+                        if (int.TryParse(s, out int parsed) && (!bFound || parsed > iCurrent))
                         {
                             iCurrent = parsed;
-                            break;
+                            bFound = true;
                         }
                     }
                     catch
@@ -255,10 +256,9 @@ namespace IxviVex
         {
             ContactList cl;
             Contact contact;
-            // Any null or blank value returns null without a lookup. A non-string value passes
-            // this check, because the 'as string' cast gives null and IsNullOrWhiteSpace treats
-            // null as blank.
-            if (searchValue == null || string.IsNullOrWhiteSpace(searchValue as string))
+            // Any null or blank value returns null without a lookup. A non-string value is
+            // looked up as given.
+            if (searchValue == null || (searchValue is string strValue && string.IsNullOrWhiteSpace(strValue)))
             {
                 contact = null;
             }
@@ -359,7 +359,7 @@ namespace IxviVex
                 // The range bounds are inclusive. Dates are compared as short-date text in the
                 // current culture.
                 if (fromDate != null && toDate == null)
-                    cr = new[] {new Criteria(LogicalOperator.And, 0, 0, column, OperatorEnum.GreaterThanOrEqualTo, fromDate.Value.ToString("d"))};
+                    cr = new[] {new Criteria(LogicalOperator.End, 0, 0, column, OperatorEnum.GreaterThanOrEqualTo, fromDate.Value.ToString("d"))};
                 else if (fromDate == null && toDate != null)
                     cr = new[] {new Criteria(LogicalOperator.End, 0, 0, column, OperatorEnum.LessThanOrEqualTo, toDate.Value.ToString("d"))};
                 else if (fromDate != null && toDate != null)

@@ -284,15 +284,14 @@ namespace IxviVex
         }
 
         /// <summary>
-        /// Currency uses 16 and 2 digits in the call, but they are not applied because only the
-        /// Decimal case reads left and right.
+        /// A Currency field with 16 digits left and 2 right of the point.
         /// </summary>
         public void addFieldToCustomEntity_Currency(CustomEntityDescriptor ed, string fieldname) => addFieldToCustomEntity_Decimal(ed, fieldname, FieldDataType.Currency, true, false, false, default(decimal), 16, 2, null);
         /// <summary>
-        /// This overload creates a Currency field, not a Decimal one. Its leftDigits and
-        /// rightDigits reach no attribute because only the Decimal case applies precision.
+        /// This overload creates a Decimal field whose precision is given by leftDigits and
+        /// rightDigits.
         /// </summary>
-        public void addFieldToCustomEntity_Decimal(CustomEntityDescriptor ed, string fieldname, int leftDigits, int rightDigits) => addFieldToCustomEntity_Decimal(ed, fieldname, FieldDataType.Currency, true, false, false, default(decimal),leftDigits, rightDigits, null);
+        public void addFieldToCustomEntity_Decimal(CustomEntityDescriptor ed, string fieldname, int leftDigits, int rightDigits) => addFieldToCustomEntity_Decimal(ed, fieldname, FieldDataType.Decimal, true, false, false, default(decimal),leftDigits, rightDigits, null);
         /// <summary>
         /// A Decimal field with 16 digits left and 9 right of the point, for example
         /// 1234567890123456.123456789. The default value passed is 0, so a zero default attribute
@@ -319,11 +318,10 @@ namespace IxviVex
                 fd.IsTracked = genHistory;
 
 
-                // Precision, default and pick list are set only for Decimal. The Currency
-                // overloads, including the one taking leftDigits and rightDigits, pass
-                // FieldDataType.Currency, so their digit counts are ignored.
+                // Precision, default and pick list are set only for Decimal and Currency.
                 switch (type)
                 {
+                    case FieldDataType.Currency:
                     case FieldDataType.Decimal:
                         fd.Attributes[FieldProperty.DecimalPrecision] = new DecimalPrecisionAttribute(left, right);
                         if (defaultvalue.HasValue) fd.Attributes[FieldProperty.DefaultValue] = new DefaultValueAttribute(defaultvalue.Value);
@@ -417,10 +415,8 @@ namespace IxviVex
 
         public void deleteFieldFromCustomEntity(CustomEntityFieldDescriptor FD, CustomEntityDescriptor ed)
         {
-            // Looks the field up by the descriptor's DisplayName while getFieldDescriptor matches
-            // on Name, so this only finds the field when the two are equal. Otherwise it throws
-            // before Delete runs.
-            FieldDescriptor fd = getFieldDescriptor(FD.DisplayName, ed);
+            // Looks the field up by the descriptor's Name, which getFieldDescriptor matches on.
+            FieldDescriptor fd = getFieldDescriptor(FD.Name, ed);
 
             ((FieldDescriptorManager) actLib.actfwk.Fields).Delete(fd);
         }

@@ -223,7 +223,7 @@ namespace IxviVex.Tests
 
             var records = new CustomTables<CustomSubEntity>(LogOn(db), "Website Field Map");
             Assert.Equal(250, ((Act.Framework.ComponentModel.StringSizeAttribute)records.getFieldDescriptor("Act Fieldname").Attributes[typeof(Act.Framework.ComponentModel.StringSizeAttribute)]).Size);
-            Assert.Equal(FieldDataType.Currency, records.getFieldDescriptor("Rate").ACTFieldType);
+            Assert.Equal(FieldDataType.Decimal, records.getFieldDescriptor("Rate").ACTFieldType);
             var row = records.NewSubEntity(al.Companies.getCompany("Blue Gum Pty Ltd"), null, null);
             records.setField(row, "Rate", "1.25");
             Assert.Equal(1.25m, records.getField_Decimal(row, "Rate"));

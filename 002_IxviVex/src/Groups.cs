@@ -140,8 +140,11 @@ namespace IxviVex
                     {
                         string fVal = this.getField_String(g, fieldName, null, string.Empty);
 
-                        if (int.TryParse(fVal, out sNo))
+                        if (int.TryParse(fVal, out hNo))
+                        {
+                            sNo = hNo;
                             break;
+                        }
                     }
                     catch
                     {

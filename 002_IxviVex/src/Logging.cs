@@ -86,7 +86,7 @@ namespace IxviVex
 
 			ext = Path.GetExtension(filename);
 			var fnwo = Path.GetFileNameWithoutExtension(filename);
-			dir = Path.GetDirectoryName(filename);
+			dir = Path.GetDirectoryName(Path.GetFullPath(filename));
 
 			// The directory has to exist before StartLogging opens a writer in it.
 			if (!Directory.Exists(dir))
@@ -99,7 +99,7 @@ namespace IxviVex
 			// The stamp sits between the name and the extension. With daily files, every run on
 			// the same day shares one file. Otherwise the file changes each minute.
 			Filename = dir + "\\" + fnwo + stamp + ext;
-			ErrorFilenameTemplate = fnwo + ".ERRORS.*";
+			ErrorFilenameTemplate = fnwo + ".*.ERRORS";
 			ErrorFilename = dir + "\\" + fnwo + stamp + ".ERRORS";
 
 			Console.WriteLine("Logging to " + Filename);
@@ -390,7 +390,7 @@ namespace IxviVex
 			{
 				// Deeper levels always get type labels, whatever the caller asked for at the top.
 				r = InnerExceptionRecursive(ex.InnerException, true);
-				if (!string.IsNullOrWhiteSpace(r) && ex.Message != "See inner exception for details.")
+				if (!string.IsNullOrWhiteSpace(r))
 				{
 					if (includeExceptionTypes)
 						sb.AppendLine("[" + ex.InnerException.GetType().ToString() + "] " + r);

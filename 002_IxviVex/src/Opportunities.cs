@@ -115,7 +115,7 @@ namespace IxviVex
                     {
                         return (CustomEntityFieldDescriptor)fd;
                     }
-                    else if ((fd.DisplayName.ToLower() == _FieldName.ToLower()))
+                    else if ((fd.DisplayName != null && fd.DisplayName.ToLower() == _FieldName.ToLower()))
                     {
                         return (CustomEntityFieldDescriptor)fd;
                     }
@@ -149,6 +149,14 @@ namespace IxviVex
             try
             {
                 DBFieldDescriptor[] fieldDescriptorsArray = (DBFieldDescriptor[])(actfwk.Products.GetFieldDescriptors());
+                for (int i = 0; i < fieldDescriptorsArray.Length; i++)
+                {
+                    DBFieldDescriptor fd = fieldDescriptorsArray[i];
+                    if ((fd.DisplayName != null && _FieldName.ToLower() == fd.DisplayName.ToLower()))
+                    {
+                        return (CustomEntityFieldDescriptor)fd;
+                    }
+                }
 
                 //Then we check the customized fields, matching on the display name
                 CustomEntityFieldDescriptor[] cfieldDescriptorsArray = ((Act.Framework.Opportunities.ProductManager)(actfwk.Products)).OpportunityProductManager.GetCustomEntityFieldDescriptors();

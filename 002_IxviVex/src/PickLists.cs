@@ -307,24 +307,38 @@ namespace IxviVex
          {
             int compareReturn;
 
-            try
-            {
-               // Descriptions that are not whole numbers in -32768..32767, such as "abc" or
-               // "40000", make the conversion throw.
-               Int16 compareX = Convert.ToInt16(x.Description);
-               Int16 compareY = Convert.ToInt16(y.Description);
+            // Descriptions that are not whole numbers in -32768..32767, such as "abc" or
+            // "40000", do not convert.
+            Int16 compareX;
+            Int16 compareY;
+            bool xIsNumber = tryToInt16(x.Description, out compareX);
+            bool yIsNumber = tryToInt16(y.Description, out compareY);
 
+            if (xIsNumber && yIsNumber)
                compareReturn = compareX.CompareTo(compareY);
-            }
-            catch
-            {
-               // Any conversion failure makes the pair compare as equal, so non-numeric items get
-               // no defined position relative to the others.
-               compareReturn = 0;
-            }
+            else if (xIsNumber != yIsNumber)
+               // Numeric items come before items that do not convert.
+               compareReturn = xIsNumber ? -1 : 1;
+            else
+               // Items that do not convert are ordered by their description text.
+               compareReturn = string.CompareOrdinal(x.Description, y.Description);
 
             return compareReturn;
 
+         }
+
+         private static bool tryToInt16(string _Text, out Int16 _Number)
+         {
+            try
+            {
+               _Number = Convert.ToInt16(_Text);
+               return true;
+            }
+            catch
+            {
+               _Number = 0;
+               return false;
+            }
          }
       }
 

@@ -15,7 +15,7 @@ namespace IxviVex {
 			}
 			// Retries with the current user, so a null argument returns the current user's own
 			// contact record.
-			return GetMyRecord(actfwk.CurrentUser);
+			return actfwk.CurrentUser != null ? GetMyRecord(actfwk.CurrentUser) : null;
 		}
 
 		/// <summary>

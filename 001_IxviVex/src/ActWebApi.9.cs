@@ -44,10 +44,13 @@ namespace IxviVex
                         //First try a reauth
                         await AuthoriseAsync(true);
 
-                        // After a forced reauthorisation the same request is sent again; this
-                        // repeats for as long as the server answers Unauthorized.
-                        var contact = await GetContactAsync(contactId);
-                        return contact;
+                        // After a forced reauthorisation the same request is sent once more; a
+                        // second refusal is reported below.
+                        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(@"Bearer", BearerToken);
+                        response = await client.GetAsync(requestUri);
+                        responseJson = await response.Content.ReadAsStringAsync();
+                        if (response.IsSuccessStatusCode)
+                            return JsonConvert.DeserializeObject<Contact>(responseJson);
                     }
 
                     throw new Exception(string.Format(@"Error {0}, {1}", response.StatusCode, responseJson));

@@ -12,8 +12,8 @@ namespace IxviVex
     public partial class ActWebApi
     {
         /// <summary>
-        /// Sends a history edit as a JSON PATCH and returns true on success; any other non-401
-        /// outcome throws, with an empty message unless a known failure is recognised.
+        /// Sends a history edit as a JSON PATCH and returns true on success; any other outcome
+        /// than a first 401 throws, with an empty message unless a known failure is recognised.
         /// </summary>
         public async Task<bool> PatchHistoryAsync(History historyChanges, bool datesUTC = false)
         {
@@ -52,8 +52,12 @@ namespace IxviVex
             {
                 // get a new bearer token
                 await AuthoriseAsync(true);
-                // redo this method with the new bearer token
-                return await PatchHistoryAsync(historyChanges, datesUTC);
+                // redo the request once with the new bearer token; a second refusal is reported
+                // below
+                response = await RestAPI.PatchHttpResponseWithBearerToken(requestUrl, BearerToken, requestContent);
+                responseContent = await response.Content.ReadAsStringAsync();
+                if (response.IsSuccessStatusCode)
+                    return true;
             }
 
             var responseError = JsonConvert.DeserializeObject<ErrorResponse>(responseContent);

@@ -44,6 +44,9 @@ namespace IxviVex
 
                 var response = await GetHttpResponseWithToken(url);
 
+                if (response == null)
+                    break;
+
                 string responseMessage = await response.Content.ReadAsStringAsync();
 
                 // Success codes other than 200 are logged here but still handled as success below.
@@ -105,6 +108,9 @@ namespace IxviVex
             string url = string.Format(GetEndPointURL(graphAPIEndpoint_SingleMessageValue), messageId);
 
             var response = await GetHttpResponseWithToken(url);
+
+            if (response == null)
+                return null;
 
             content = await response.Content.ReadAsStringAsync();
 
@@ -183,6 +189,9 @@ namespace IxviVex
                 if (url.IndexOf('?') < 0) url += "?" + filter.ToString().Substring(1);
 
                 var response = await GetHttpResponseWithToken(url);
+
+                if (response == null)
+                    break;
 
                 Logging.Write(string.Format("Response: [{0}]: [{1}]", response.IsSuccessStatusCode, response.StatusCode));
 

@@ -97,6 +97,8 @@ namespace IxviVex
                 var responseHandler = new Microsoft.Graph.ResponseHandler(new Serializer());
 
                 HttpResponseMessage response = await GetHttpResponseWithToken(url, false, false);
+                if (response == null)
+                    break;
                 string retString = await response.Content.ReadAsStringAsync();
 
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)

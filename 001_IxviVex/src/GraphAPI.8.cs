@@ -29,6 +29,9 @@ namespace IxviVex
                 // the while condition is always false.
                 HttpResponseMessage httpResponseMessage = await GetHttpResponseWithToken(getSiteURL);
 
+                if (httpResponseMessage == null)
+                    break;
+
                 string responseHandled = await httpResponseMessage.Content.ReadAsStringAsync();
 
                 site = await responseHandler.HandleResponse<Site>(httpResponseMessage);
@@ -64,6 +67,9 @@ namespace IxviVex
                 ResponseHandler responseHandler = new ResponseHandler(new Serializer());
 
                 HttpResponseMessage httpResponseMessage = await GetHttpResponseWithToken(getSitesURL);
+
+                if (httpResponseMessage == null)
+                    return sites;
 
                 string responseHandled = await httpResponseMessage.Content.ReadAsStringAsync();
 

@@ -18,6 +18,7 @@ namespace IxviVex {
 			int i = defaultValue;
 			int newID;
 			bool success;
+			bool found = false;
 			Act.Framework.Companies.CompanyList companies = null;
 
 			while(true) {
@@ -25,17 +26,17 @@ namespace IxviVex {
 				if(companies == null) {
 					// The sort is on the field's own type; for a text field the descending order
 					// is by characters, so the first parsable value is not always the numerically
-					// largest.
+					// largest, and every value is examined.
 					companies = actfwk.Companies.GetCompanies(new Act.Shared.Collections.SortCriteria[] { new Act.Shared.Collections.SortCriteria(ac.Companies.getCompanyFieldDescriptor(fieldName), System.ComponentModel.ListSortDirection.Descending) });
 					if(companies != null && companies.Count > 0) {
 						foreach(Act.Framework.Companies.Company c in companies) {
 							try {
 								string idStr = ac.Companies.getField_String(c, fieldName, null, "");
-								// Only a successful parse stops the scan; otherwise defaultValue stays.
+								// The largest parsed value wins; if none parses, defaultValue stays.
 								success = int.TryParse(idStr, out newID);
-								if(success) {
+								if(success && (!found || newID > i)) {
 									i = newID;
-									break;
+									found = true;
 								}
 							} catch { }	// this shuold not fail, but if it does, we skip it
 						}	//foreach

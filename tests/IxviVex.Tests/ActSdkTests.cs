@@ -163,6 +163,7 @@ namespace IxviVex.Tests
             Assert.Equal(new DateTime(2030, 2, 8, 9, 0, 0), activities[2].StartTime);
             Assert.Equal("Chris Palmer", activities[0].ScheduledFor);
             Assert.Single(al.Activities.GetActivities(new DateTime(2030, 1, 1), new DateTime(2030, 1, 3), null).Cast<Activity>());
+            Assert.False(al.Activities.schedule_Activity(al.Companies.getCompany("Blue Gum Pty Ltd"), al.Activities.GetActivityType("Call"), new DateTime(2030, 1, 5, 9, 0, 0), 30, "Visit", "", al.actfwk.CurrentUser, false, false, 0).IsTimeless);
 
             al.Activities.clear_ActivitySeriesActivities(al.actfwk.Contacts.GetContactAsContactList(john), "S1");
             Assert.Equal("Check in", Assert.Single(al.actfwk.Activities.GetActivitiesForContact(null, open, john, Act.Framework.Activities.FirstInstanceRestriction.None).Cast<Activity>()).Regarding);
@@ -222,7 +223,7 @@ namespace IxviVex.Tests
 
             var records = new CustomTables<CustomSubEntity>(LogOn(db), "Website Field Map");
             Assert.Equal(250, ((Act.Framework.ComponentModel.StringSizeAttribute)records.getFieldDescriptor("Act Fieldname").Attributes[typeof(Act.Framework.ComponentModel.StringSizeAttribute)]).Size);
-            Assert.Equal(FieldDataType.Currency, records.getFieldDescriptor("Rate").ACTFieldType);
+            Assert.Equal(FieldDataType.Decimal, records.getFieldDescriptor("Rate").ACTFieldType);
             var row = records.NewSubEntity(al.Companies.getCompany("Blue Gum Pty Ltd"), null, null);
             records.setField(row, "Rate", "1.25");
             Assert.Equal(1.25m, records.getField_Decimal(row, "Rate"));
@@ -257,6 +258,9 @@ namespace IxviVex.Tests
             Assert.Equal("(02) 1234 5678", al.formatPhone("0212345678", "Australia", false).ToString());
             Assert.Equal(new DateTime(2024, 3, 5), al.parseDate("2024/03/05"));
             Assert.Null(al.parseDate("05/03/2024"));
+            Assert.Equal(new DateTime(2024, 5, 15), al.parseDate("240515"));
+            Assert.Equal(new TimeSpan(9, 30, 0), al.parseTime("930").Value.TimeOfDay);
+            Assert.True(ActLibrary.validate_EmailAddress("john@example.com"));
             Assert.Equal(new TimeSpan(1, 30, 0), ActLibrary.ParseDuration("1 hour 30 minutes"));
             Assert.Equal(TimeUnits.WEEKS, al.getTimeUnit("weeks"));
             Assert.Equal("Line one" + Environment.NewLine + "Line two", ActLibrary.clean_Details("<html><body><p>Line one</p>Line&nbsp;two</body></html>").Replace("\u00a0", " "));

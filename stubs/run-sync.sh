@@ -13,7 +13,7 @@ graph_port=18102 webapi_port=18104 relay_port=18101
 
 dotnet build "$root/IxviVex.sln" -nologo -v q >/dev/null || { echo "Build failed"; exit 1; }
 
-cp -r "$root/001_IxviVex/bin/Debug/net48" "$work/app"
+cp -r "$root/IxviVex/bin/Debug/net48" "$work/app"
 cp "$root"/stubs/sample/{crm.json,graph.json,msal-accounts.json} "$work/"
 cp "$settings" "$work/settings.json"
 mkdir -p "$work/C:/temp"

@@ -13,7 +13,7 @@ namespace IxviVex
 {
     public partial class GraphAPI 
     {
-        // GetFolder(string) is written twice; the fuller copy, which follows a folder path, is in GraphAPI.7.cs.
+        // GetFolder(string) is written twice; the fuller copy, which follows a folder path, is in GraphAPI.FolderLookup.cs.
 
         /// <summary>
         /// Returns an empty list, never null, when nothing can be read.

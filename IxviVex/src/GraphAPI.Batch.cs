@@ -12,7 +12,7 @@ namespace IxviVex
 
     public partial class GraphAPI
     {
-        // PostHttpResponseWithToken(string, string) is written twice; the copy in GraphAPI.9.cs is kept.
+        // PostHttpResponseWithToken(string, string) is written twice; the copy in GraphAPI.MoveMessage.cs is kept.
 
         /// <summary>
         /// Callers must treat a null result as a skipped batch rather than an error.

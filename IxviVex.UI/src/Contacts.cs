@@ -130,7 +130,7 @@ namespace IxviVex
             // first ID is _Default + 1.
             int iCurrent = _Default;
             bool bFound = false;
-            ContactList contacts = (ContactList) actfwk.Contacts.GetContacts(new SortCriteria[1]
+            ContactList contacts = actfwk.Contacts.GetContacts(new SortCriteria[1]
             {
                 new SortCriteria(getFieldDescriptor(_FieldName), ListSortDirection.Descending)
             });
@@ -140,7 +140,7 @@ namespace IxviVex
                 {
                     try
                     {
-                        string s = getField_String((MutableEntity) contact, _FieldName, null, "");
+                        string s = getField_String(contact, _FieldName, null, "");
                         // The sort is on the field's text, so "9" comes before "10"; every
                         // parseable value is checked to find the largest number.
                         if (int.TryParse(s, out int parsed) && (!bFound || parsed > iCurrent))
@@ -221,7 +221,7 @@ namespace IxviVex
 
             // With a single criterion, LogicalOperator.End marks it as the last item in the chain.
             Criteria[] cr = new Criteria[] {new Criteria(LogicalOperator.End, 0, 0, cc, searchOperation, searchValue)};
-            return (ContactList) actfwk.Lookups.LookupContactsReplace(cr, true, includeUsers).GetContacts(sortCriterias);
+            return actfwk.Lookups.LookupContactsReplace(cr, true, includeUsers).GetContacts(sortCriterias);
         }
 
         public ContactList GetContacts(ContactFieldDescriptor searchField, object[] searchValues,

@@ -1467,7 +1467,7 @@ namespace IxviVex
                         };
 
                 // The lookup replaces the current opportunity lookup rather than adding to it.
-                returnList = (OpportunityList)actfwk.Lookups.LookupOpportunitiesReplace(lookupCriteria).GetOpportunities((SortCriteria[])null);
+                returnList = actfwk.Lookups.LookupOpportunitiesReplace(lookupCriteria).GetOpportunities((SortCriteria[])null);
             }
             else
             {
@@ -1512,7 +1512,7 @@ namespace IxviVex
                         };
 
                 //We pass the lookup criteria and sort the result by create date
-                rtnList = (OpportunityList)actfwk.Lookups.LookupOpportunitiesReplace(lookupCriteria).GetOpportunities(SortByCreateDate);
+                rtnList = actfwk.Lookups.LookupOpportunitiesReplace(lookupCriteria).GetOpportunities(SortByCreateDate);
             }
             else
             {

@@ -47,12 +47,9 @@ namespace IxviVex
                     // Blocks on .Result inside an async method, so the calling thread waits for
                     // the response headers.
                     HttpResponseMessage response = client.GetAsync(url).Result;
-                    var responseAsync = response.Content.ReadAsStringAsync();
-                    string responseContent = await responseAsync;
                     // The body is read before the status check so it can go into the error
                     // message.
-                    string responseRaw = responseContent ?? null;
-                    responseContent = null;  // dispose
+                    string responseRaw = await response.Content.ReadAsStringAsync();
                     if (response.IsSuccessStatusCode)
                     {
                         // The body is expected to be a bare JSON array of groups; a wrapped object
@@ -107,10 +104,7 @@ namespace IxviVex
 					client.DefaultRequestHeaders.Add(ACT_DATABASE_NAME_HEADER, ActDatabaseName);
 					client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
 					HttpResponseMessage response = client.GetAsync(url).Result;
-					var responseAsync = response.Content.ReadAsStringAsync();
-					string responseContent = await responseAsync;
-					string responseRaw = responseContent ?? null;
-					responseContent = null;  // dispose
+					string responseRaw = await response.Content.ReadAsStringAsync();
 					if (response.IsSuccessStatusCode)
 						return JsonConvert.DeserializeObject<History>(responseRaw);
 					else
@@ -143,10 +137,7 @@ namespace IxviVex
 				client.DefaultRequestHeaders.Add(ACT_DATABASE_NAME_HEADER, ActDatabaseName);
 				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", BearerToken);
 				HttpResponseMessage response = await client.GetAsync(url);
-				var responseAsync = response.Content.ReadAsStringAsync();
-				string responseContent = await responseAsync;
-				string responseRaw = responseContent ?? null;
-				responseContent = null;  // dispose
+				string responseRaw = await response.Content.ReadAsStringAsync();
 				if (response.IsSuccessStatusCode)
 				{
 					List<HistoryType> coll = JsonConvert.DeserializeObject<List<HistoryType>>(responseRaw);

@@ -44,9 +44,7 @@ namespace IxviVex
             {
                 opportunityIdList.Add(me.ID);
             }
-            // The explicit cast throws InvalidCastException if the lookup returns a list of
-            // another type; a null result passes through as null.
-            Act.Framework.Opportunities.OpportunityList opportunityList = (OpportunityList)actfwk.Opportunities.GetOpportunitiesByID(null, opportunityIdList.ToArray());
+            Act.Framework.Opportunities.OpportunityList opportunityList = actfwk.Opportunities.GetOpportunitiesByID(null, opportunityIdList.ToArray());
 
             return opportunityList;
         }

@@ -122,19 +122,19 @@ namespace IxviVex
         public string nextId(string fieldName, int defaultValue,
                     int paddingCount, char paddingCharacter)
         {
-            GroupList lstCompanies = null;
+            GroupList lstGroups = null;
 
             int sNo = defaultValue, hNo = 0;
             string newStr = string.Empty;
 
-            lstCompanies = actfwk.Groups.GetGroups(new Act.Shared.Collections.SortCriteria[] {
+            lstGroups = actfwk.Groups.GetGroups(new Act.Shared.Collections.SortCriteria[] {
                 new Act.Shared.Collections.SortCriteria(getFieldDescriptor(fieldName), ListSortDirection.Descending) });
 
-            if (lstCompanies != null && lstCompanies.Count > 0)
+            if (lstGroups != null && lstGroups.Count > 0)
             {
                 // Rows that throw while reading the field are skipped; the first value that parses
                 // ends the loop.
-                foreach (Group g in lstCompanies)
+                foreach (Group g in lstGroups)
                 {
                     try
                     {

@@ -22,7 +22,7 @@ namespace IxviVex
             var rtnBool = false;
             if (recordChanges == null || string.IsNullOrWhiteSpace(recordId)) return rtnBool;
             var uri = getApiUrl_Record(recordType, "records");
-            uri = uri.AppendFilterClage($"{recordType}id eq {recordId}");
+            uri = uri.AppendFilterClause($"{recordType}id eq {recordId}");
             // This matches PatchRecordAsync except that it sends a PUT, so the service replaces
             // the record rather than merging fields.
             var response = await putRequest(uri, recordChanges, datesUTC);
@@ -61,10 +61,10 @@ namespace IxviVex
         public async Task<List<T>> GetCustomEntities<T>(string entityName, string filter)
         {
             var returnList = new List<T>();
-            // Callers pass the bare condition, since AppendFilterClage adds it to the filter. Any
+            // Callers pass the bare condition, since AppendFilterClause adds it to the filter. Any
             // failure, including a null response, gives an empty list, never null.
             var uri = getApiUrl_Record(entityName, "records")
-                .AppendFilterClage($"{filter}");
+                .AppendFilterClause($"{filter}");
 
             var response = await getRequest(uri);
             if (response != null)

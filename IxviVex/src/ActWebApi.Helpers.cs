@@ -133,7 +133,7 @@ namespace IxviVex
         /// <summary>
         /// Adds a condition to the address's $filter, joined with "and" to one already there.
         /// </summary>
-        public static string AppendFilterClage(this string uri, string condition)
+        public static string AppendFilterClause(this string uri, string condition)
         {
             return uri + (uri.Contains("$filter=") ? " and " : (uri.Contains("?") ? "&$filter=" : "?$filter=")) + condition;
         }

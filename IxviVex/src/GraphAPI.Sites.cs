@@ -73,16 +73,16 @@ namespace IxviVex
 
                 string responseHandled = await httpResponseMessage.Content.ReadAsStringAsync();
 
-                SiteSitesCollectionResponse siteSitgesCollectionResponse = await responseHandler.HandleResponse<SiteSitesCollectionResponse>(httpResponseMessage);
+                SiteSitesCollectionResponse siteSitesCollectionResponse = await responseHandler.HandleResponse<SiteSitesCollectionResponse>(httpResponseMessage);
 
-                if (siteSitgesCollectionResponse?.Value != null && siteSitgesCollectionResponse.Value.Count > 0)
+                if (siteSitesCollectionResponse?.Value != null && siteSitesCollectionResponse.Value.Count > 0)
                 {
-                    sites.AddRange(siteSitgesCollectionResponse.Value);
+                    sites.AddRange(siteSitesCollectionResponse.Value);
                 }
 
                 // Throws NullReferenceException if the page failed to deserialise, because the
                 // null check above only guards AddRange.
-                getSitesURL = siteSitgesCollectionResponse.NextLink;
+                getSitesURL = siteSitesCollectionResponse.NextLink;
 
                 if (string.IsNullOrEmpty(getSitesURL))
                 {

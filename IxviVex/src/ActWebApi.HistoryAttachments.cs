@@ -14,6 +14,11 @@ namespace IxviVex
         // eg add an attachment
         public async Task<Attachment> CreateHistoryAttachmentAsync(History NewHistory, string fileName)
         {
+            return await CreateHistoryAttachmentAsync(NewHistory, fileName, true);
+        }
+
+        private async Task<Attachment> CreateHistoryAttachmentAsync(History NewHistory, string fileName, bool retryOnUnauthorized)
+        {
             Attachment attachment = null;
 
             try
@@ -76,22 +81,21 @@ namespace IxviVex
                             }
                             else
                             {
-                                if (webCallResult.StatusCode == HttpStatusCode.Unauthorized)
+                                if (webCallResult.StatusCode == HttpStatusCode.Unauthorized && retryOnUnauthorized)
                                 {
                                     // Signing in again must come before the retry, so the repeated
                                     // call picks up the new BearerToken when it builds its
                                     // headers.
                                     await AuthoriseAsync(true);
 
-                                    // The retry recurses with no limit, so a server that keeps
-                                    // answering unauthorised even after a forced sign-in makes
-                                    // this call repeat until the stack or the caller gives out.
-                                    attachment = await CreateHistoryAttachmentAsync(NewHistory, fileName);
+                                    // Only one retry is made: a second unauthorised reply is
+                                    // raised as an error below.
+                                    attachment = await CreateHistoryAttachmentAsync(NewHistory, fileName, false);
                                 }
                                 else
                                 {
-                                    // Any failure other than unauthorised is raised with the
-                                    // status code and the response body, so callers must catch it.
+                                    // Any other failure is raised with the status code and the
+                                    // response body, so callers must catch it.
                                     throw new Exception(String.Format("Error: {0} {1}", webCallResult.StatusCode, responseString));
                                 }
                             }
@@ -133,6 +137,11 @@ namespace IxviVex
         // eg delete an attachment
         public async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId)
         {
+            return await DeleteAttachmentAsync(parentRecordType, recordId, true);
+        }
+
+        private async Task<bool> DeleteAttachmentAsync(string parentRecordType, string recordId, bool retryOnUnauthorized)
+        {
             bool success;
 
             try
@@ -170,18 +179,18 @@ namespace IxviVex
                     }
                     else
                     {
-                        if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized)
+                        if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized && retryOnUnauthorized)
                         {
                             await AuthoriseAsync(true);
 
-                            // As with upload, the retry after a fresh sign-in repeats without
-                            // limit while the server keeps answering unauthorised.
-                            success = await DeleteAttachmentAsync(parentRecordType, recordId);
+                            // As with upload, one retry is made after a fresh sign-in; a second
+                            // unauthorised reply is reported as false below.
+                            success = await DeleteAttachmentAsync(parentRecordType, recordId, false);
                         }
                         else
                         {
-                            // Failures other than unauthorised are logged and reported as false
-                            // rather than thrown, unlike the upload path.
+                            // Other failures are logged and reported as false rather than
+                            // thrown, unlike the upload path.
                             var responseString = await httpResponseMessage.Content.ReadAsStringAsync();
 
                             if (responseString != null)

@@ -363,9 +363,7 @@ namespace IxviVex
                 var outputMessage = Logging.InnerExceptionRecursive(ex.InnerException, true);
                 bool hasOutputMessage = !(String.IsNullOrWhiteSpace(outputMessage));
 
-                // When this level's message is "Error", its inner chain is dropped entirely, not
-                // just the message.
-                if (hasOutputMessage && ex.Message != "Error")
+                if (hasOutputMessage)
                 {
                     if (includeExceptionTypes)
                         msg.AppendLine(@"#" + ex.InnerException.GetType().ToString() + @": " + outputMessage);

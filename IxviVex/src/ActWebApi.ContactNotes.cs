@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
@@ -11,9 +10,12 @@ namespace IxviVex
 {
     public partial class ActWebApi
     {
-        private static readonly AsyncLocal<bool> notesRetryAfterSignIn = new AsyncLocal<bool>();
-
         public async Task<List<WebApi.Note>> GetContactNoteSinglePageAsync(string contactId = "", string filter = "", string orderBy = "", string select = "", int pageSize = 30, int requestPage = 0)
+        {
+            return await GetContactNoteSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, true);
+        }
+
+        private async Task<List<WebApi.Note>> GetContactNoteSinglePageAsync(string contactId, string filter, string orderBy, string select, int pageSize, int requestPage, bool retryOnUnauthorized)
         {
             List<WebApi.Note> returnData = new List<WebApi.Note>();
             List<WebApi.Note> pageData = null;
@@ -53,22 +55,12 @@ namespace IxviVex
                     if (pageData != null && pageData.Count > 0)
                         returnData.AddRange(pageData);
                 }
-                else if (response.StatusCode == HttpStatusCode.Unauthorized)
+                else if (response.StatusCode == HttpStatusCode.Unauthorized && retryOnUnauthorized)
                 {
-                    if (notesRetryAfterSignIn.Value)
-                        throw new Exception(string.Format("Get ContactNotes Failed due to {0} {1}", response.StatusCode, responseString));
                     await this.AuthoriseAsync(true);
                     // Access was refused, so sign-in is refreshed with force and the same page is
-                    // requested again with the same arguments.
-                    notesRetryAfterSignIn.Value = true;
-                    try
-                    {
-                        return await GetContactNoteSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage);
-                    }
-                    finally
-                    {
-                        notesRetryAfterSignIn.Value = false;
-                    }
+                    // requested once more with the same arguments; a second refusal throws.
+                    return await GetContactNoteSinglePageAsync(contactId, filter, orderBy, select, pageSize, requestPage, false);
                 }
                 else if (response.StatusCode == HttpStatusCode.NotFound)
                     return default;

@@ -243,8 +243,9 @@ namespace IxviVex
             }
 
             // The mailbox is emptied before uploading, so contacts copied earlier are not created
-            // a second time. Reset authenticates again with the same credentials.
-            await this.ResetEmailContacts(syncUser);
+            // a second time. Reset authenticates again with the same credentials; when it fails,
+            // nothing is uploaded.
+            if (!await this.ResetEmailContacts(syncUser)) return success;
 
             // syncing email contacts
             try

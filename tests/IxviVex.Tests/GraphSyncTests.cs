@@ -92,6 +92,9 @@ namespace IxviVex.Tests
                 var settings = new ContactSyncSettings { masterAccount = new ContactSync_UserCredentials { emailAccount = "admin@contoso.example" } };
                 var sync = new ContactSync_MSGRAPH(new NoContactsAct { s = settings });
                 Assert.True(await sync.SyncContactsAsync(User("john@contoso.example")));
+                // Ann's reset sends its deletes to the hidden batch address and fails, so her
+                // mailbox is not initialised.
+                Assert.False(await sync.InitialiseEmailContactsAsync(User("ann@contoso.example")));
                 Assert.False(await sync.SyncContactsAsync(User("john@contoso.example", token: "stored token")));
 
                 settings.masterAccount.emailAccount = "john@contoso.example";

@@ -48,7 +48,7 @@ namespace IxviVex
                 List<User> deserializedUserList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<User>>(json);
                 // StartsWith uses culture-sensitive, case-sensitive comparison, and the earliest
                 // match in list order wins when several addresses share the prefix.
-                IxviVex.WebApi.User user = deserializedUserList.FirstOrDefault(p => p.email.StartsWith(userLogonName));
+                IxviVex.WebApi.User user = deserializedUserList.FirstOrDefault(p => p.email != null && p.email.StartsWith(userLogonName));
                 if (user == null)
                 {
                     user = deserializedUserList.FirstOrDefault(p => p.displayName == userLogonName);

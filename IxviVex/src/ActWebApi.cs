@@ -267,9 +267,9 @@ namespace IxviVex
         {
             List<Contact> result = new List<Contact>();
             System.Diagnostics.Debug.WriteLine($"Retrieving contacts edited after: {editedSince}");
-            // A null editedSince turns into an empty string, so the request becomes "contacts/?"
-            // with no filter.
-            result = await GetContactsAsync(editedSince.ToString());
+            // A null editedSince gives an empty filter, so the request becomes "contacts/?" with
+            // no filter.
+            result = await GetContactsAsync(editedSince.HasValue ? "$filter=" + Uri.EscapeDataString(string.Format(EditSinceFilter, editedSince.Value.ToString("s"))) : "");
 
             return result;
         }
@@ -291,7 +291,8 @@ namespace IxviVex
 
                 System.Diagnostics.Debug.WriteLine(logger);
 
-                System.IO.StreamWriter ixviVexLogger = new System.IO.StreamWriter(@"C:\temp\IxviVexLogger.txt");
+                System.IO.Directory.CreateDirectory(@"C:\temp");
+                using System.IO.StreamWriter ixviVexLogger = new System.IO.StreamWriter(@"C:\temp\IxviVexLogger.txt");
                 ixviVexLogger.AutoFlush = true;
                 ixviVexLogger.WriteLine(logger);
                 ixviVexLogger.WriteLine(string.Concat(@"ActWebApi GetContactsAsync set BearerToken"));
@@ -377,7 +378,8 @@ namespace IxviVex
             client = CreateNewClient();
             result = null;
 
-            System.IO.StreamWriter ixviVexLogger = new System.IO.StreamWriter(@"C:\temp\IxviVexLogger.txt");
+            System.IO.Directory.CreateDirectory(@"C:\temp");
+            using System.IO.StreamWriter ixviVexLogger = new System.IO.StreamWriter(@"C:\temp\IxviVexLogger.txt");
 
             System.Diagnostics.Debug.WriteLine($"Updating contact id: {EditedContact.ContactId}");
             var updateUri = BuildUpdateUri(ContactEndPoint, EditedContact.ContactId.ToString());
@@ -434,7 +436,7 @@ namespace IxviVex
         {
             List<Group> result;
             // A null editedSince becomes an empty filter, so all groups are requested.
-            result = await GetGroupsAsync(editedSince.ToString());
+            result = await GetGroupsAsync(editedSince.HasValue ? string.Format(EditSinceFilter, editedSince.Value.ToString("s")) : "");
 
             return result;
         }
@@ -556,9 +558,8 @@ namespace IxviVex
             if (await AuthoriseAsync() == "OK")
             {
                 var client = CreateNewClient();
-                // This requests the histories path of the contact, not the documents path, and
-                // returns History items.
-                var histories = await client.GetStringAsync(BuildRetrieveUri($"{ContactEndPoint}{contactId}/{HistoryEndPoint}", WebUtility.UrlEncode($"{filter}"), orderBy, select, pageSize, requestPage));
+                // The contact's documents are read as History items.
+                var histories = await client.GetStringAsync(BuildRetrieveUri($"{ContactEndPoint}{contactId}/{DocumentsEndPoint}", WebUtility.UrlEncode($"{filter}"), orderBy, select, pageSize, requestPage));
                 client.Dispose();
                 result = JsonConvert.DeserializeObject<List<History>>(histories);
             }

@@ -54,6 +54,8 @@ namespace ActWebApiServer
                     {
                         case null: return Reply.Of(ContactJson(contact));
                         case "histories": return Reply.Of(WebApiServer.Query(Histories(contact.ID), call.Options));
+                        // A contact's documents: its histories that carry a file.
+                        case "documents": return Reply.Of(WebApiServer.Query(Histories(contact.ID).Where(h => h["attachment"].HasValues), call.Options));
                         case "notes": return Reply.Of(WebApiServer.Query(Notes(contact.ID), call.Options));
                         case "tasks": return Reply.Of(WebApiServer.Query(Activities(contact, false), call.Options));
                         case "followups": return Reply.Of(WebApiServer.Query(Activities(contact, true), call.Options));
@@ -173,9 +175,8 @@ namespace ActWebApiServer
             Guid.TryParse(id, out Guid g) ? fw.Contacts.GetContactsByID(null, new[] { g }).Cast<Contact>().FirstOrDefault() : null;
 
         /// <summary>
-        /// Contacts newest edit first. Besides OData options the query may be a date alone (those
-        /// edited since) or ids joined by "', '" (those contacts). Without a page size the first
-        /// 50 are answered.
+        /// Contacts newest edit first. Besides OData options the query may be ids joined by "', '"
+        /// (those contacts). Without a page size the first 50 are answered.
         /// </summary>
         JArray Contacts(Dictionary<string, string> options)
         {
@@ -183,11 +184,8 @@ namespace ActWebApiServer
             if (options.TryGetValue("", out string raw))
             {
                 var ids = raw.Split(new[] { "', '" }, StringSplitOptions.None).Select(s => s.Trim('\'', ' ')).ToList();
-                if (!DateTime.TryParse(raw, out DateTime since))
-                    contacts = contacts.Where(c => ids.Contains((string)c["id"])).ToList();
+                contacts = contacts.Where(c => ids.Contains((string)c["id"])).ToList();
                 options = new Dictionary<string, string>();
-                if (ids.Count == 1 && DateTime.TryParse(raw, out since))
-                    options["$filter"] = raw;
             }
             return WebApiServer.Query(contacts, options, 50);
         }

@@ -242,8 +242,8 @@ namespace ActWebApiServer
     /// <summary>
     /// The $filter conditions the client sends: "field op value" joined by "and", op one of eq,
     /// ne, gt, ge, lt, le, the value a quoted string ('' for a quote), a date or a number. A field
-    /// is a property of the item or of its customFields. A filter that is only a date keeps the
-    /// items edited since then.
+    /// is a property of the item or of its customFields; a filter that is not such a condition is
+    /// refused.
     /// </summary>
     static class Filter
     {
@@ -254,9 +254,6 @@ namespace ActWebApiServer
 
         internal static bool Matches(JObject item, string filter)
         {
-            if (DateTime.TryParse(filter, out DateTime since))
-                return Compare(WebApiServer.Prop(item, "edited"), since.ToString("s")) >= 0;
-
             foreach (string part in Split(filter))
             {
                 var m = condition.Match(part);

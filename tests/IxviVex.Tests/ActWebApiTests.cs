@@ -63,7 +63,8 @@ namespace IxviVex.Tests
 
             var db = new JObject
             {
-                ["users"] = new JArray(new JObject { ["id"] = Guid.NewGuid(), ["login"] = "Chris", ["password"] = "secret", ["displayName"] = "Chris Smith", ["role"] = "Administrator", ["contactId"] = Me }),
+                ["users"] = new JArray(new JObject { ["id"] = Guid.NewGuid(), ["login"] = "Chris", ["password"] = "secret", ["displayName"] = "Chris Smith", ["role"] = "Administrator", ["contactId"] = Me },
+                    new JObject { ["id"] = Guid.NewGuid(), ["login"] = "Sam", ["password"] = "secret", ["displayName"] = "Sam Lee", ["role"] = "Standard" }),
                 ["fields"] = new JObject
                 {
                     ["Contact"] = new JArray(Field("first", "FIRSTNAME", "First Name"), Field("last", "LASTNAME", "Last Name"), Field("company", "COMPANYNAME", "Company"),
@@ -155,6 +156,7 @@ namespace IxviVex.Tests
             var groups = api.GetGroupsAsync("name eq 'Customers'").Result;
             Assert.Equal("Customers", Assert.Single(groups).name);
             Assert.Empty(api.GetGroupsAsync("name eq 'Nobody''s'").Result);
+            Assert.Empty(api.GetGroupsAsync(DateTime.Now.AddDays(1)).Result);
 
             Assert.Equal(new[] { Ann.ToString(), Bob.ToString() }, api.GetGroupContactsAsync(groups[0].id, (DateTime?)null).Result.Select(c => c.id));
             Assert.Equal(new[] { Ann.ToString() }, api.GetGroupContactsAsync(groups[0].id, DateTime.Now.AddDays(-5)).Result.Select(c => c.id));
@@ -171,7 +173,8 @@ namespace IxviVex.Tests
             Assert.Equal("Sent the offer", created.regarding);
 
             Assert.Equal(new[] { "Sent the offer", "Called Ann" }, api.GetContactHistoriesAsync(ann, null, 1).Result.Select(h => h.regarding));
-            Assert.Equal(2, api.GetContactDocumentSinglePageAsync(ann, null, null, null, 10, 0).Result.Count);
+            // Neither history carries a file, so Ann has no documents.
+            Assert.Empty(api.GetContactDocumentSinglePageAsync(ann, null, null, null, 10, 0).Result);
             Assert.Equal(2, api.GetHistoryAsync(ann, null, 1).Result.Count);
             Assert.Equal(created.id, api.GetHistoryAsync(Guid.Parse(created.id)).Result.id);
 
@@ -262,6 +265,8 @@ namespace IxviVex.Tests
             Assert.Equal(Me.ToString(), api.GetMyRecordAsync().Result.id);
             Assert.Equal("Chris Smith", api.GetUserByEmailPrefixOrName("chris@").Result.displayName);
             Assert.Equal("Chris", api.GetUserByEmailPrefixOrName("Chris Smith").Result.username);
+            // Sam has no contact record, so no e-mail address.
+            Assert.Equal("Sam", api.GetUserByEmailPrefixOrName("Sam Lee").Result.username);
         }
     }
 }

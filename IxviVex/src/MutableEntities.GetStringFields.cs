@@ -122,7 +122,7 @@ namespace IxviVex
                         // rather than a formatted year 1 date; callers then see it as empty.
                         if (dateVal == DateTime.MinValue) r = string.Empty;
                         else if (useFormatting) r = dateVal.ToString(stringFormat);
-                        else if (fd.ACTFieldType == FieldDataType.DateTime) r = dateVal.ToString("d");
+                        else if (fd.ACTFieldType == FieldDataType.DateTime) r = dateVal.ToString("g");
                         else if (fd.ACTFieldType == FieldDataType.Time) r = dateVal.ToShortTimeString();
                         else r = dateVal.ToShortDateString();
                     }

@@ -78,6 +78,7 @@ namespace IxviVex.Tests
             al.Contacts.setField(jane, "Birth Date", "1981-06-01");
             al.Contacts.setField(jane, "Customer", "no");
             al.Contacts.setField(jane, "Phone", "0299998888");
+            al.Contacts.setField(jane, "Sync Date", "2024-05-15 09:30");
             jane.Update();
 
             Contact again = LogOn(db, "Sam", "Sam#2024").Contacts.lookupContacts("last", "Citizen")[0];
@@ -86,6 +87,7 @@ namespace IxviVex.Tests
             Assert.Equal(new DateTime(1981, 6, 1), al.Contacts.getField(again, "Birth Date"));
             Assert.Equal(false, al.Contacts.getField(again, "Customer"));
             Assert.Equal("(02) 9999 8888", al.Contacts.getField_String(again, "Phone"));
+            Assert.Equal(new DateTime(2024, 5, 15, 9, 30, 0).ToString("g"), al.Contacts.getField_String(again, "Sync Date"));
         }
 
         [Fact]

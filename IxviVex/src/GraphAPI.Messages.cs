@@ -178,17 +178,19 @@ namespace IxviVex
                     filter = filter.Append(string.Format("&$filter=receivedDateTime ge {0}", odataDateFormat));
                 }
 
+                // Sent as the Prefer header of each page's request.
+                string prefer = null;
                 if (plainTextBody == true)
                 {
                     // Defaults to HTML if not specified
                     // https://docs.microsoft.com/en-us/graph/api/resources/message?view=graph-rest-1.0#properties
 
-                    filter = filter.Append("&$header=Prefer: outlook.body-content-type='text'");
+                    prefer = "outlook.body-content-type='text'";
                 }
 
                 if (url.IndexOf('?') < 0) url += "?" + filter.ToString().Substring(1);
 
-                var response = await GetHttpResponseWithToken(url);
+                var response = await GetHttpResponseWithToken(url, prefer: prefer);
 
                 if (response == null)
                     break;
@@ -250,7 +252,7 @@ namespace IxviVex
                 {
                     // Value is cleared, so the caller gets the final page's metadata only. The
                     // messages themselves exist only in the JSON file.
-                    responseObject.Value = null;
+                    if (responseObject != null) responseObject.Value = null;
                     messages = responseObject;
                     responseObject = null;
 

@@ -98,10 +98,10 @@ namespace IxviVex
         public Task<bool> ValidateAccessToken() => ForceMSGraphSync();
 
         /// <summary>
-        /// GETs url with the token. A timeout or a failed connection is logged (unless asked not
-        /// to) and gives null.
+        /// GETs url with the token, and with prefer as the Prefer header when given. A timeout or a
+        /// failed connection is logged (unless asked not to) and gives null.
         /// </summary>
-        public async Task<HttpResponseMessage> GetHttpResponseWithToken(string url, bool doNotWriteToLogOnHttpTimeout = false, bool doNotWriteToLogOnHttpConnectionError = false)
+        public async Task<HttpResponseMessage> GetHttpResponseWithToken(string url, bool doNotWriteToLogOnHttpTimeout = false, bool doNotWriteToLogOnHttpConnectionError = false, string prefer = null)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             await ValidateAccessToken();
@@ -110,6 +110,7 @@ namespace IxviVex
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Authorization = new AuthenticationHeaderValue(RequestHeaderType, authResult.AccessToken);
+                if (prefer != null) request.Headers.Add("Prefer", prefer);
                 return await httpClient.SendAsync(request);
             }
             catch (TaskCanceledException ex)

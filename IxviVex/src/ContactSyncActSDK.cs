@@ -790,7 +790,7 @@ namespace IxviVex
 
                 string sql = "SELECT MAX(synt.InnovaSyncDate_Date) AS lastsynctime " +
                                                "FROM TABLE_CONTACT c INNER JOIN  xtbl_ACT_CONTACT synt ON c.RECORDID = synt.LINKID " +
-                                               $"WHERE (synt.INNOVASYNCDATE_DATE > '{dateTimeToFind}') AND (synt.INNOVASYNCDATE_DATE <= '{dateTimeToFind}') AND c.INNOVAID_KEY IS NOT NULL and len(c.INNOVAID_KEY) = 28 ";
+                                               $"WHERE (synt.INNOVASYNCDATE_DATE > '{dateTimeToFind}') AND (synt.INNOVASYNCDATE_DATE <= '{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}') AND c.INNOVAID_KEY IS NOT NULL and len(c.INNOVAID_KEY) = 28 ";
 
                 Logging.WriteLine(sql);
 

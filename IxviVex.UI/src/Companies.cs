@@ -64,10 +64,11 @@ namespace IxviVex
 					try
 					{
 						string val = ac.Companies.getField_String(c, fieldName, null, "");
-						// TryParse overwrites num on every call, including calls that fail.
-						bool success = int.TryParse(val, out num);
+						// num keeps defaultValue until a value parses.
+						bool success = int.TryParse(val, out int parsed);
 						if (success)
 						{
+							num = parsed;
 							break;  // stop at the first value that is a number
 						}
 					}
@@ -233,7 +234,7 @@ namespace IxviVex
 				? new Act.Shared.Collections.SortCriteria[]{ new SortCriteria(this.getFieldDescriptor(sortByFieldName), System.ComponentModel.ListSortDirection.Ascending) }
 				: SortBy_CompanyName;
 			return actfwk.Lookups.LookupCompaniesReplace(fieldValue,
-				Act.Framework.Lookups.OperatorEnum.IsEqualTo, fd).GetCompanies(sortByFields);
+				operater, fd).GetCompanies(sortByFields);
 		}
 
 
@@ -270,9 +271,9 @@ namespace IxviVex
 					bool len = criteria.Count > 0;
 					if (len)
 					{
-						// Only the final criterion's joining operator is changed to And; all
-						// earlier ones stay Or.
-						criteria[criteria.Count - 1].LogicalOperator = Act.Framework.Lookups.LogicalOperator.And;
+						// Only the final criterion's joining operator is changed to End, which
+						// closes the chain; all earlier ones stay Or.
+						criteria[criteria.Count - 1].LogicalOperator = Act.Framework.Lookups.LogicalOperator.End;
 						CompanyList list = actfwk.Lookups.LookupCompaniesReplace(
 							criteria.ToArray()).GetCompanies(SortBy_CompanyName);
 						return list;
@@ -324,11 +325,12 @@ namespace IxviVex
 				else if (fromDate != null && toDate != null)
                 {
 					// Only the date parts are compared here. When both fall on the same day, a
-					// single IsEqualTo on fromDate, including its time, replaces the range.
+					// single IsEqualTo on fromDate's date alone replaces the range, so the whole
+					// day matches.
 					if (fromDate.Value.Date == toDate.Value.Date)
                     {
 						criteria = new Act.Framework.Lookups.Criteria[] {new Criteria(Act.Framework.Lookups.LogicalOperator.And, 0, 0, dateCriteriaColumn,
-							Act.Framework.Lookups.OperatorEnum.IsEqualTo, fromDate.Value.ToString()) 
+							Act.Framework.Lookups.OperatorEnum.IsEqualTo, fromDate.Value.ToShortDateString()) 
 						};
 					} else {
 						// Both bounds are inclusive: Nul starts the list and the second criterion

@@ -252,7 +252,7 @@ namespace IxviVex {
 				criteriaColumn = actfwk.Lookups.GetCriteriaColumn(fd);
 				if(fromDate.HasValue && !toDate.HasValue)
 					critarray = new List<Act.Framework.Lookups.Criteria> { new Act.Framework.Lookups.Criteria(
-							Act.Framework.Lookups.LogicalOperator.And, 0, 0, criteriaColumn, Act.Framework.Lookups.OperatorEnum.Date_GreaterOrEqual, fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss")) };
+							Act.Framework.Lookups.LogicalOperator.End, 0, 0, criteriaColumn, Act.Framework.Lookups.OperatorEnum.Date_GreaterOrEqual, fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss")) };
 				else if(!fromDate.HasValue && toDate.HasValue)
 					critarray = new List<Act.Framework.Lookups.Criteria> { new Act.Framework.Lookups.Criteria(
 							Act.Framework.Lookups.LogicalOperator.End, 0, 0, criteriaColumn, Act.Framework.Lookups.OperatorEnum.Date_LessOrEqual, toDate.Value.ToString("yyyy-MM-dd HH:mm:ss" )) };

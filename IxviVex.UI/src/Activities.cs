@@ -1007,12 +1007,12 @@ namespace IxviVex
                     {
                         // When a series ID is given, it is written into each item's Regarding, so
                         // later the open activities of this run can be found by text. A plain
-                        // Regarding gets the prefix: ID "42" and "Call back" become "REQ::42Call
-                        // back".
+                        // Regarding gets the prefix that clear_ActivitySeriesActivities looks for:
+                        // ID "42" and "Call back" become "REQ::42::Call back".
                         if (series.Items[i].Regarding.StartsWith("REQ:::"))
                             series.Items[i].Regarding = string.Format("REQ:::{0}{1}", _SeriesID, series.Items[i].Regarding.Substring(1));
                         else
-                            series.Items[i].Regarding = string.Format("REQ::{0}{1}", _SeriesID, series.Items[i].Regarding);
+                            series.Items[i].Regarding = string.Format("REQ::{0}::{1}", _SeriesID, series.Items[i].Regarding);
                     }
 
                     // Update the organizer with the record manager.

@@ -357,7 +357,6 @@ namespace IxviVex
                     }).ToList();
                 }
 
-                ixviVexLogger.Dispose();
                 client.Dispose();
             }
             return result;
@@ -419,7 +418,6 @@ namespace IxviVex
                 System.Diagnostics.Debug.WriteLine($"JsonConvert failed.");
             }
 
-            ixviVexLogger.Dispose();
             return result;
         }
         #endregion update contact
